@@ -1,0 +1,83 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using JobTracker.Shared.DTOs.Customers;
+namespace JobTracker.Client.Avalonia.Windows.Customers {
+    public partial class CustomerEditorWindow
+    {
+        private Control BuildHistoryEntry()
+        {
+            var heading = new TextBlock
+            {
+                FontWeight = FontWeight.SemiBold,
+                TextWrapping = TextWrapping.Wrap
+            };
+            heading.Bind(TextBlock.TextProperty, new Binding("Heading"));
+
+            var attribution = new TextBlock();
+            attribution.Bind(TextBlock.TextProperty, new Binding("Attribution"));
+            attribution.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("AppFontCaption"));
+            attribution.Classes.Add("muted");
+
+            var header = new StackPanel();
+            header.Bind(StackPanel.SpacingProperty, new DynamicResourceExtension("AppGapSmall"));
+            header.Children.Add(heading);
+            header.Children.Add(attribution);
+
+            var columnHeaders = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions
+                {
+                    new ColumnDefinition(new GridLength(140, GridUnitType.Pixel)),
+                    new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(1, GridUnitType.Star))
+                },
+                ColumnSpacing = 14,
+                Margin = new Thickness(10, 0, 10, 8)
+            };
+
+            var fieldHeader = new TextBlock { Text = "Field", FontWeight = FontWeight.SemiBold };
+            columnHeaders.Children.Add(fieldHeader);
+
+            var beforeHeader = new TextBlock { Text = "Before", FontWeight = FontWeight.SemiBold };
+            Grid.SetColumn(beforeHeader, 1);
+            columnHeaders.Children.Add(beforeHeader);
+
+            var afterHeader = new TextBlock { Text = "After", FontWeight = FontWeight.SemiBold };
+            Grid.SetColumn(afterHeader, 2);
+            columnHeaders.Children.Add(afterHeader);
+
+            var changes = new ItemsControl();
+            changes.Bind(ItemsControl.ItemsSourceProperty, new Binding("Changes"));
+            changes.ItemTemplate = new FuncDataTemplate<CustomerFieldChangeDto>((change, _) => BuildFieldChangeRow());
+
+            var openRelatedCustomer = new Button
+            {
+                Content = "Open related customer",
+                Margin = new Thickness(10, 10, 0, 0),
+                HorizontalAlignment = HorizontalAlignment.Left
+            };
+            openRelatedCustomer.Classes.Add("secondary");
+            openRelatedCustomer.Bind(Visual.IsVisibleProperty, new Binding("HasRelatedCustomer"));
+            openRelatedCustomer.Click += OnOpenHistoryCustomer;
+
+            var body = new StackPanel();
+            body.Bind(Visual.IsVisibleProperty, new Binding("HasChanges"));
+            body.Children.Add(columnHeaders);
+            body.Children.Add(changes);
+            body.Children.Add(openRelatedCustomer);
+
+            return new Expander
+            {
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                Margin = new Thickness(0, 0, 0, 12),
+                Header = header,
+                Content = body
+            };
+        }
+    }
+}

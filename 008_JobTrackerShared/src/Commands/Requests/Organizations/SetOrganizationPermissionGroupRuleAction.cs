@@ -1,0 +1,18 @@
+using CyvaTia.Security.Permissions;
+using TELRATRONet.Base.Shared.Commands.Interfaces;
+using TELRATRONet.Base.Shared.Commands.Responses;
+using JobTracker.Shared.DTOs.Organizations;
+
+namespace JobTracker.Shared.Commands.Requests.Organizations;
+
+/// <summary>
+/// Sets the rule state for one permission selector on a permission group.
+/// </summary>
+public sealed class SetOrganizationPermissionGroupRuleAction : IRequestCommand<CommandResponse<OrganizationAccessDto>>
+{
+  public Guid OrganizationId { get; init; }
+  public Guid PermissionGroupId { get; init; }
+  public string Selector { get; init; } = string.Empty;
+  public PermissionRuleState State { get; init; }
+  public long ExpectedRevision { get; init; }
+}

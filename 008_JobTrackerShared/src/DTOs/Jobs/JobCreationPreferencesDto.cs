@@ -1,0 +1,14 @@
+using JobTracker.Shared.DTOs.Addresses;
+
+namespace JobTracker.Shared.DTOs.Jobs;
+
+public sealed record JobCreationPreferencesDto
+{
+    public bool PrintJobCard { get; init; }
+
+    /// <summary>
+    /// Defaults to seven days when the stored preferences omit this value, so a missing field never
+    /// yields zero.
+    /// </summary>
+    public int DefaultDateOffsetDays { get; init; } = 7;
+}

@@ -1,0 +1,6 @@
+namespace JobTracker.Shared.Enums.Inventory;
+
+/// <summary>
+/// The default is TaxExclusive.
+/// </summary>
+public enum PriceTaxBasis { TaxExclusive, TaxInclusive }
