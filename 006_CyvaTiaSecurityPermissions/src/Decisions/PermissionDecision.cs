@@ -78,7 +78,7 @@ public sealed record PermissionDecision
         }
 
         // Explicit grant and denial need at least one selector; every other reason must have none.
-        var selectorReason = reason is PermissionDecisionReason.ExplicitGrant or PermissionDecisionReason.ExplicitDenial;
+        var selectorReason = reason is PermissionDecisionReason.ExplicitGrant or PermissionDecisionReason.ExplicitDeny;
         if (selectorReason != selectors.Count > 0)
         {
             throw new ArgumentException(

@@ -10,5 +10,6 @@ public enum PermissionDecisionReason
     Unrestricted = 2,
     ExplicitDeny = 3,
     ExplicitGrant = 4,
-    DeniedByDefault = 5
+    DeniedByDefault = 5,
+    InvalidPermission = 6
 }

@@ -11,6 +11,9 @@ namespace JobTracker.Shared.Quotes;
 public static class SalesPricing
 {
     public const int CurrencyLabelLength = 24, UnitPrecision = 14;
+    /// <summary>A currency label is non-blank text of at most <see cref="CurrencyLabelLength"/> characters with no outer spaces.</summary>
+    public static bool ValidCurrencyLabel(string? code) => !string.IsNullOrWhiteSpace(code)
+        && code.Length <= CurrencyLabelLength && code == code.Trim();
     public static bool ValidUnitPrice(decimal value) => value is >= 0
         and <= 999_999_999 && decimal.Round(value, UnitPrecision) == value;
     public static decimal UnitPrice(decimal price, PriceTaxBasis from, PriceTaxBasis to,

@@ -89,6 +89,17 @@ public sealed record DirectoryGridLayoutDto
         return order.ToArray();
     }
 
+    /// <summary>True when every saved column, width and the sort column belong to the grid and each width is positive.</summary>
+    public bool IsValid(DirectoryGridKind table)
+    {
+        var columns = Columns(table);
+        return System.Enum.IsDefined(table)
+            && ColumnOrder is not null && ColumnOrder.All(columns.Contains) && ColumnOrder.Distinct().Count() == ColumnOrder.Length
+            && VisibleColumns is not null && VisibleColumns.All(columns.Contains) && VisibleColumns.Distinct().Count() == VisibleColumns.Length
+            && ColumnWidths is not null && ColumnWidths.All(pair => columns.Contains(pair.Key) && double.IsFinite(pair.Value) && pair.Value > 0)
+            && (SortBy is null || columns.Contains(SortBy.Value));
+    }
+
     /// <summary>Gets the effective visible columns.</summary>
     public DirectoryColumn[] Visible(DirectoryGridKind table) => VisibleColumns.Length > 0
         ? VisibleColumns

@@ -17,7 +17,7 @@ public sealed record JobSplitViewDto
     public double FirstShare { get; init; } = 0.5;
 
     /// <summary>Display settings of the first pane.</summary>
-    public JobPanePreferencesDto First { get; init; } = new() { Settings = [Enums.Jobs.JobWorkSetting.Unknown] };
+    public JobPanePreferencesDto First { get; init; } = new() { Settings = [Enums.Jobs.JobWorkSetting.Workshop] };
 
     /// <summary>Display settings of the second pane.</summary>
     public JobPanePreferencesDto Second { get; init; } = new() { Settings = [Enums.Jobs.JobWorkSetting.OnSite] };

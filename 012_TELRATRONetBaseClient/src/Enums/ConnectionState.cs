@@ -1,0 +1,9 @@
+namespace TELRATRONet.Base.Client.Enums;
+
+public enum ConnectionState
+{
+    Disconnected,
+    Opening,
+    Connected,
+    Retrying
+}
