@@ -1,4 +1,4 @@
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Services.Accounts.Interfaces;
 using JobTracker.Shared.Commands.Requests.Accounts;
 using JobTracker.Shared.DTOs.Accounts;

@@ -1,6 +1,6 @@
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 
 namespace JobTracker.Client.Core.State;
 
@@ -159,7 +159,7 @@ public sealed class SavedListPreferences<T> where T : class, new()
                     ForgetUnconfirmed();
                     // On a concurrency conflict the server's current state is loaded and shown,
                     // with a notice once it has loaded.
-                    if (response.Error?.Type == CommandErrorType.Concurrency)
+                    if (response.Error?.Type == ErrorType.Concurrency)
                     {
                         await LoadAsync();
                         if (_loaded)

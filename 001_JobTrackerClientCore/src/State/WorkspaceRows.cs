@@ -15,6 +15,10 @@ public sealed partial class WorkspaceRows<T, TKey> : ObservableCollection<T>, IW
     object? _scope;
     readonly Func<T, T, bool> _sameContents;
 
+    /// <summary>Without sameContents, a row with the same key is kept while it equals the fresh one.</summary>
+    public WorkspaceRows(Func<T, TKey> key, Func<T, T, bool>? sameContents = null)
+        => (Key, _sameContents) = (key, sameContents ?? EqualityComparer<T>.Default.Equals);
+
     /// <summary>Raised before this collection's items reconcile, for the presentation to quiet updates.</summary>
     public event Action? RefreshStarting;
 

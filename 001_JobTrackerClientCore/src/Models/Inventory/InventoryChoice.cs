@@ -16,15 +16,15 @@ public static class InventoryChoices
     public static IReadOnlyList<InventoryChoice<StockMovementKind>> StockMovements { get; } =
     [
         new(StockMovementKind.Adjustment, "Correction"),
-        new(StockMovementKind.Receipt, "Stock received"),
-        new(StockMovementKind.Consumption, "Stock used")
+        new(StockMovementKind.Received, "Stock received"),
+        new(StockMovementKind.Used, "Stock used")
     ];
 
     /// <summary>Ordered catalogue item type choices.</summary>
     public static IReadOnlyList<InventoryChoice<CatalogueItemKind>> ItemKinds { get; } =
     [
-        new(CatalogueItemKind.Stock, "Stocked product"),
-        new(CatalogueItemKind.NonStock, "Non-stock product"),
+        new(CatalogueItemKind.StockedProduct, "Stocked product"),
+        new(CatalogueItemKind.NonStockProduct, "Non-stock product"),
         new(CatalogueItemKind.Service, "Service")
     ];
 }

@@ -1,5 +1,5 @@
-using D4RKNet.Base.Client.Interfaces;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Client.Interfaces;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Services.Accounts.Interfaces;
 using JobTracker.Shared.Commands.Requests.Accounts;
 using JobTracker.Shared.DTOs.Accounts;

@@ -1,8 +1,8 @@
 using CyvaTia.Networking.JwtRestClient.Interfaces;
 using CyvaTia.Networking.JwtRestClient.Models;
-using D4RKNet.Base.Client.Enums;
-using D4RKNet.Base.Client.Interfaces;
-using D4RKNet.Base.Client.Models;
+using TELRATRONet.Base.Client.Enums;
+using TELRATRONet.Base.Client.Interfaces;
+using TELRATRONet.Base.Client.Models;
 using JobTracker.Client.Core.Services.Abstractions;
 using JobTracker.Client.Core.Services.Auth.Interfaces;
 using JobTracker.Client.Core.Services.Networking;
@@ -136,7 +136,7 @@ public sealed class AuthSessionService(
     /// <summary>
     /// Changes the signed-in account's password.
     /// </summary>
-    public async Task<(bool IsSuccess, string Message)> ChangePasswordAsync(
+    public async Task<(bool IsSuccess, string Reason)> ChangePasswordAsync(
         string currentPassword,
         string newPassword)
     {

@@ -1,8 +1,8 @@
 using JobTracker.Client.Core.Services.Customers.Interfaces;
 using JobTracker.Shared.Commands.Requests.Customers;
 using JobTracker.Shared.DTOs.Customers;
-using CyteTro.Base.Client.Interfaces;
-using CyteTro.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Client.Interfaces;
+using TELRATRONet.Base.Shared.Commands.Responses;
 
 namespace JobTracker.Client.Core.Services.Customers;
 

@@ -9,7 +9,7 @@ internal static class JobLocalTime
 {
   public static (DateOnly? Date, TimeOnly? Time) From(JobDetailsDto details, TimeZoneInfo localZone)
   {
-    var isDue = details.WorkSetting == JobWorkSetting.Unset;
+    var isDue = details.WorkSetting == JobWorkSetting.Workshop;
     var date = isDue ? details.DueDate : details.AppointmentDate;
     var time = isDue ? details.DueTime : details.AppointmentTime;
 

@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
-using CyteTro.Base.Client.Interfaces;
-using CyteTro.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Client.Interfaces;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Services.Jobs.Interfaces;
 using JobTracker.Shared.Commands.Requests.Jobs;
 using JobTracker.Shared.DTOs.Jobs;
@@ -33,7 +33,7 @@ public sealed class JobsClientService(IConnectionService connection) : IJobsClie
     connection.SendRequestAsync(request, cancellationToken: cancellationToken);
 
   /// <inheritdoc />
-  public Task<CommandResponse<JobDto>> SetReturnedAsync(SetJobReturnedAction request,
+  public Task<CommandResponse<JobDto>> SetReturnedAsync(SetJobItemReturnsAction request,
     CancellationToken cancellationToken = default) =>
     connection.SendRequestAsync(request, cancellationToken: cancellationToken);
 

@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using D4RKNet.Base.Client.Interfaces;
+using TELRATRONet.Base.Client.Interfaces;
 using JobTracker.Client.Core.Services.Abstractions;
 
 namespace JobTracker.Client.Core.Services.Networking;

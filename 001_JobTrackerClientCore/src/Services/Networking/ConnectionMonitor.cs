@@ -2,8 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using D4RKNet.Base.Client.Enums;
-using D4RKNet.Base.Client.Interfaces;
+using TELRATRONet.Base.Client.Enums;
+using TELRATRONet.Base.Client.Interfaces;
 using JobTracker.Shared.Commands.Requests.Echo;
 
 namespace JobTracker.Client.Core.Services.Networking;

@@ -2,11 +2,11 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using D4RKNet.Base.Client.Enums;
-using D4RKNet.Base.Client.Interfaces;
-using D4RKNet.Base.Client.Models;
-using D4RKNet.Base.Shared.Commands.Interfaces;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Client.Enums;
+using TELRATRONet.Base.Client.Interfaces;
+using TELRATRONet.Base.Client.Models;
+using TELRATRONet.Base.Shared.Commands.Interfaces;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Services.Diagnostics;
 
 namespace JobTracker.Client.Core.Services.Networking;

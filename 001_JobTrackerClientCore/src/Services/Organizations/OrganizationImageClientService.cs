@@ -58,7 +58,7 @@ internal sealed class OrganizationImageClientService : Interfaces.IOrganizationI
         Guid organizationId,
         string version,
         bool thumbnail,
-        OrganizationImageKind kind = OrganizationImageKind.Brand,
+        OrganizationImageKind kind = OrganizationImageKind.Identity,
         CancellationToken cancellationToken = default)
     {
         if (organizationId == Guid.Empty)
@@ -74,7 +74,7 @@ internal sealed class OrganizationImageClientService : Interfaces.IOrganizationI
     public async Task<OrganizationImageClientResult> UploadAsync(
         Guid organizationId,
         OrganizationImageUpload upload,
-        OrganizationImageKind kind = OrganizationImageKind.Brand,
+        OrganizationImageKind kind = OrganizationImageKind.Identity,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(upload);
@@ -94,7 +94,7 @@ internal sealed class OrganizationImageClientService : Interfaces.IOrganizationI
 
     public async Task<OrganizationImageClientResult> ResetAsync(
         Guid organizationId,
-        OrganizationImageKind kind = OrganizationImageKind.Brand,
+        OrganizationImageKind kind = OrganizationImageKind.Identity,
         CancellationToken cancellationToken = default)
     {
         if (organizationId == Guid.Empty)
@@ -122,7 +122,7 @@ internal sealed class OrganizationImageClientService : Interfaces.IOrganizationI
 
     private static string Route(OrganizationImageKind kind) => kind switch
     {
-        OrganizationImageKind.Brand => "logo",
+        OrganizationImageKind.Identity => "logo",
         OrganizationImageKind.DocumentLogo => "document-logo",
         _ => throw new ArgumentOutOfRangeException(nameof(kind)),
     };

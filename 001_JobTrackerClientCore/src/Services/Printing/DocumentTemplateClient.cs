@@ -25,7 +25,7 @@ internal class DocumentTemplateClient(
     /// </summary>
     private string Route(Guid organizationId) => $"{settingsRoute}?organizationId={organizationId:D}";
     public async Task<DocumentTemplateDto> GetAsync(Guid organizationId, CancellationToken ct = default)
-        => State(await files.SendAsync(HttpMethod.Get, Route(organizationId), "template", cancellationToken: ct).ConfigureAwait(false));
+        => State(await files.SendAsync(HttpMethod.Get, Route(organizationId), "template", 64 * 1024, ct: ct).ConfigureAwait(false));
     public async Task<byte[]> DownloadAsync(Guid organizationId, string version, bool forPrinting, CancellationToken ct = default)
     {
         // Printing reads from the print route, while the settings screen reads the stored file
@@ -34,7 +34,7 @@ internal class DocumentTemplateClient(
         // The version is escaped because it is caller text; the 4194304-byte value, 4 MiB, is
         // passed as a limit on the download.
         var result = await files.SendAsync(HttpMethod.Get, $"{route}?organizationId={organizationId:D}&v={Uri.EscapeDataString(version)}",
-            "template", 4194304, cancellationToken: ct).ConfigureAwait(false);
+            "template", 4194304, ct: ct).ConfigureAwait(false);
         // A successful call with no body still throws, so callers never get an empty template.
         if (!result.Success || result.Bytes is not { Length: > 0 }) throw new InvalidOperationException(result.Message);
         return result.Bytes;
@@ -47,8 +47,8 @@ internal class DocumentTemplateClient(
         // Null version or file name go out as empty values rather than dropping the parameter.
         var route = $"{Route(organizationId)}&expectedVersion={Uri.EscapeDataString(expectedVersion ?? string.Empty)}&fileName={Uri.EscapeDataString(fileName ?? string.Empty)}";
         return State(await files.SendAsync(bytes is null ? HttpMethod.Delete : HttpMethod.Post, route,
-            "template", bytes: bytes,
-            contentType: "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", cancellationToken: ct).ConfigureAwait(false));
+            "template", 64 * 1024, content: bytes,
+            mediaType: "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", ct: ct).ConfigureAwait(false));
     }
     private static DocumentTemplateDto State(Networking.BinaryTransferResult result)
     {

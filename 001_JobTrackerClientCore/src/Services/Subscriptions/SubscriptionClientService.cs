@@ -1,8 +1,8 @@
 using System.Threading.Channels;
-using D4RKNet.Base.Client.Enums;
-using D4RKNet.Base.Client.Interfaces;
-using D4RKNet.Base.Client.Models;
-using D4RKNet.Base.Shared.Subscriptions;
+using TELRATRONet.Base.Client.Enums;
+using TELRATRONet.Base.Client.Interfaces;
+using TELRATRONet.Base.Client.Models;
+using TELRATRONet.Base.Shared.Subscriptions;
 using JobTracker.Client.Core.Logging;
 using JobTracker.Client.Core.Services.Subscriptions.Interfaces;
 using Microsoft.Extensions.Logging;
@@ -282,8 +282,8 @@ public sealed class SubscriptionClientService : ISubscriptionClientService, IAsy
 
             // Only validation and access-denied errors are treated as final. Any other failure
             // aborts the restore and leaves the remaining topics desired for the next attempt.
-            var definitivelyDenied = response.Error?.Type is D4RKNet.Base.Shared.Commands.Responses.ErrorType.Validation
-                or D4RKNet.Base.Shared.Commands.Responses.ErrorType.AccessDenied;
+            var definitivelyDenied = response.Error?.Type is TELRATRONet.Base.Shared.Commands.Responses.ErrorType.Validation
+                or TELRATRONet.Base.Shared.Commands.Responses.ErrorType.AccessDenied;
             if (!definitivelyDenied)
             {
                 throw new InvalidOperationException(

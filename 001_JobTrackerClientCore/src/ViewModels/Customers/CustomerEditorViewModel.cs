@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Services.Customers.Interfaces;
 using JobTracker.Client.Core.Services.Jobs.Interfaces;
 using JobTracker.Client.Core.Services.Networking;

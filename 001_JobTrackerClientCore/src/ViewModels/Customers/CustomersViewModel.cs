@@ -1,4 +1,4 @@
-using CyteTro.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JobTracker.Shared.DTOs.Customers;
@@ -294,14 +294,14 @@ public sealed partial class CustomersViewModel:ObservableObject
         if(change!=null&&change.OrganizationId!=Directory.OrganizationId)
             return;
 
-        if(change?.Kind is WorkspaceChangeKind.TagCreated or WorkspaceChangeKind.TagChanged)
+        if(change?.Kind is WorkspaceChangeKind.CustomerPreferences)
             await Directory.RefreshPreferencesAsync();
 
         await Directory.RefreshCurrentPageAsync();
 
         // Tag changes only reload preferences and the current page. Any other change, or a call
         // with no event, also refreshes every open editor.
-        if(change?.Kind is not(WorkspaceChangeKind.TagCreated or WorkspaceChangeKind.TagChanged))
+        if(change?.Kind is not(WorkspaceChangeKind.CustomerPreferences))
         {
             // The list is copied first because editors are awaited one by one and the list may
             // change between awaits.

@@ -236,7 +236,7 @@ public sealed class DiscountEntryViewModel : ObservableObject
             // With a line callback, fixed discounts are always before tax and other kinds drop the
             // basis.
             if (_lineAmountBeforeTax is not null)
-                fixedBasis = nextMode == DiscountKind.FixedAmount ? PriceTaxBasis.BeforeTax : null;
+                fixedBasis = nextMode == DiscountKind.FixedAmount ? PriceTaxBasis.TaxExclusive : null;
 
             Value = new()
             {

@@ -5,7 +5,7 @@ using JobTracker.Shared.Preferences;
 
 namespace JobTracker.Client.Core.ViewModels.Documents;
 
-public abstract class DocumentListViewModel<TColumn, TLayout> : DocumentFilterViewModel
+public abstract partial class DocumentListViewModel<TColumn, TLayout> : DocumentFilterViewModel
     where TColumn : struct, Enum
     where TLayout : DocumentListPreferences<TColumn>, new()
 {

@@ -92,12 +92,14 @@ public sealed class CheckedSelection<T> : ICheckedSelection
         Changed();
     }
 
-    public void SelectAll(bool selected)
+    public void SelectAll(bool selected = true)
     {
         SetSelection(selected
             ? _options.Select(option => option.Value).ToHashSet()
             : new HashSet<T>(), selected);
     }
+
+    public void Select(T value) => Select([value]);
 
     public void Select(IEnumerable<T> values)
     {

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Models.Inventory;
 using JobTracker.Client.Core.Services.Inventory;
 using JobTracker.Client.Core.Services.Inventory.Interfaces;
@@ -109,8 +109,8 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
     /// The item type is locked once the saved item has stock history.
     /// </summary>
     public bool CanChangeType => CanEdit && _saved?.HasStockHistory != true;
-    public bool ShowOpeningQuantity => !IsSaved && Kind?.Value == CatalogueItemKind.Stocked;
-    public bool IsStocked => Kind?.Value == CatalogueItemKind.Stocked;
+    public bool ShowOpeningQuantity => !IsSaved && Kind?.Value == CatalogueItemKind.StockedProduct;
+    public bool IsStocked => Kind?.Value == CatalogueItemKind.StockedProduct;
     private CatalogueRestockingDto? RestockingLevels =>
         !IsStocked ? null : new CatalogueRestockingDto
         {
@@ -131,8 +131,8 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
     }
     public string KindDescription => Kind?.Value switch
     {
-        CatalogueItemKind.Stocked => "Tracks quantity on hand, including fractional units.",
-        CatalogueItemKind.NonStock => "Sell or order in without tracking a stock balance.",
+        CatalogueItemKind.StockedProduct => "Tracks quantity on hand, including fractional units.",
+        CatalogueItemKind.NonStockProduct => "Sell or order in without tracking a stock balance.",
         CatalogueItemKind.Service => "Labour or other services, priced per unit.",
         _ => string.Empty
     };
@@ -156,7 +156,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
     public string Heading => !IsSaved ? "Create catalogue item" : IsEditing ? "Edit catalogue item" : Name;
     public string SaveLabel => IsSaved ? "Save changes" : "Create item";
     public string ArchiveLabel => IsArchived ? "Restore" : "Archive";
-    public string QuantityDisplay => _saved is { Details.Kind: CatalogueItemKind.Stocked } item
+    public string QuantityDisplay => _saved is { Details.Kind: CatalogueItemKind.StockedProduct } item
         ? $"{item.QuantityOnHand:0.####} {item.Details.Unit} in stock" : Kind?.Label ?? string.Empty;
     public string PriceCaption => "All amounts in " + CurrencyCode;
     public bool CanPreviousHistory => _historyPage > 1 && !IsBusy;
@@ -180,7 +180,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
     private bool CanWrite(string permission) => _connection?.IsReadOnly != true && Can(permission);
 
     private bool CanMove(string permission) => IsSaved && !IsEditing && !HasPendingOperation && !IsArchived
-        && _saved!.Details.Kind == CatalogueItemKind.Stocked && CanWrite(permission);
+        && _saved!.Details.Kind == CatalogueItemKind.StockedProduct && CanWrite(permission);
 
     private CatalogueDetailsDto Details()
     {
@@ -190,7 +190,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
             Code = Code,
             Description = Description,
             Unit = Unit,
-            Kind = Kind?.Value ?? CatalogueItemKind.Stocked,
+            Kind = Kind?.Value ?? CatalogueItemKind.StockedProduct,
             CostPrice = CostPrice,
             SellingPrice = SellingPrice,
             Restocking = RestockingLevels
@@ -223,7 +223,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
         ReorderAt = item.Details.Restocking?.ReorderAt;
         RestockTo = item.Details.Restocking?.RestockTo;
         // The stored prices are GST-exclusive.
-        CostBasis = PriceTaxBasis.GstExclusive;
+        CostBasis = PriceTaxBasis.TaxExclusive;
         // The selling price shown is rebuilt through the quote snapshot for the current tax rate,
         // so the field and its basis may differ from the stored details. The baseline is taken
         // after this, so the conversion alone never counts as an edit.
@@ -309,7 +309,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
                 // stays for review.
                 _saveUnconfirmed = InventorySaveOutcome.IsUnconfirmed(response?.Error?.Type);
                 ErrorMessage = response?.ErrorMessage ?? "This item was not saved.";
-                HasRemoteChanges = _saveUnconfirmed || response?.Error?.Type == CommandErrorType.Conflict;
+                HasRemoteChanges = _saveUnconfirmed || response?.Error?.Type == ErrorType.Conflict;
             }
             else
             {
@@ -373,8 +373,8 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
 
     [RelayCommand(CanExecute = nameof(CanAdjustStock))]
     private void Adjust() => StartMovement(CanAdjust
-        ? StockMovementKind.Adjust
-        : CanReceive ? StockMovementKind.Receive : StockMovementKind.Issue);
+        ? StockMovementKind.Adjustment
+        : CanReceive ? StockMovementKind.Received : StockMovementKind.Used);
 
     private void StartMovement(StockMovementKind kind)
     {
@@ -382,8 +382,8 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
         // when it starts.
         if (_saved is null || MovementDraft is not null || kind switch
         {
-            StockMovementKind.Receive => !CanReceive,
-            StockMovementKind.Issue => !CanUse,
+            StockMovementKind.Received => !CanReceive,
+            StockMovementKind.Used => !CanUse,
             _ => !CanAdjust
         })
         {
@@ -429,7 +429,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
             if (requestGeneration != _itemReadGeneration || !ReferenceEquals(scope, _session.Selected) || !CanView) { return; }
             // For a create that was never confirmed, NotFound shows it did not happen. The
             // unconfirmed state is cleared so the draft can be saved again.
-            if (_saveUnconfirmed && !IsSaved && response?.Error?.Type == CommandErrorType.NotFound)
+            if (_saveUnconfirmed && !IsSaved && response?.Error?.Type == ErrorType.NotFound)
             {
                 _saveUnconfirmed = false;
                 HasRemoteChanges = false;
@@ -505,7 +505,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
                 ErrorMessage = string.Empty;
                 await LoadHistoryAsync(_historyPage);
             }
-            else if (!IsSaved && response?.Error?.Type == CommandErrorType.NotFound)
+            else if (!IsSaved && response?.Error?.Type == ErrorType.NotFound)
             {
                 _saveUnconfirmed = false;
                 await ReviewCreateSettingsAsync();
@@ -552,7 +552,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(CanChoosePriceBasis));
         // When tax is not charged, a new item is forced to the tax-free basis. A saved item keeps
         // the basis Populate gave it.
-        if (!_tax.ChargeTax && !IsSaved) { CostBasis = SellingBasis = PriceTaxBasis.TaxFree; }
+        if (!_tax.ChargeTax && !IsSaved) { CostBasis = SellingBasis = PriceTaxBasis.TaxExclusive; }
     }
 
     public Task InitializeAsync() => IsSaved ? LoadHistoryAsync(_historyPage) : Task.CompletedTask;
@@ -628,7 +628,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
     {
         // Item kinds other than Stocked carry no opening stock or restock levels, so these are
         // cleared to keep them out of the signature and the save.
-        if (value?.Value != CatalogueItemKind.Stocked)
+        if (value?.Value != CatalogueItemKind.StockedProduct)
         {
             OpeningQuantity = 0;
             ReorderAt = RestockTo = null;

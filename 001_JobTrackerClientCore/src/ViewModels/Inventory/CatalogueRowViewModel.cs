@@ -26,14 +26,14 @@ public sealed class CatalogueRowViewModel(CatalogueItemDto item, SalesTaxSetting
     /// <summary>
     /// Only products carry stock, so other kinds show a dash instead of a quantity.
     /// </summary>
-    public string Quantity => _item.Details.Kind == Shared.Enums.Inventory.CatalogueItemKind.Product ? $"{_item.QuantityOnHand:0.####} {_item.Details.Unit}" : "-";
+    public string Quantity => _item.Details.Kind == Shared.Enums.Inventory.CatalogueItemKind.StockedProduct ? $"{_item.QuantityOnHand:0.####} {_item.Details.Unit}" : "-";
 
     /// <summary>
     /// When tax is not charged, the stored exclusive cost is converted to an inclusive figure;
     /// otherwise the stored cost is shown as it is.
     /// </summary>
     public string CostPrice => Price(!_tax.ChargeTax && _item.Details.CostPrice is decimal cost
-        ? SalesPricing.UnitPrice(cost, Shared.Enums.Inventory.PriceTaxBasis.Exclusive, Shared.Enums.Inventory.PriceTaxBasis.Inclusive, _tax.Rate)
+        ? SalesPricing.UnitPrice(cost, Shared.Enums.Inventory.PriceTaxBasis.TaxExclusive, Shared.Enums.Inventory.PriceTaxBasis.TaxInclusive, _tax.Rate)
         : _item.Details.CostPrice);
 
     /// <summary>
@@ -61,6 +61,6 @@ public sealed class CatalogueRowViewModel(CatalogueItemDto item, SalesTaxSetting
     private string Price(decimal? price) => price is decimal amount ? $"{_item.CurrencyCode} {amount:0.00}" : "-";
 
     private string StockAmount(decimal? amount) =>
-        _item.Details.Kind == Shared.Enums.Inventory.CatalogueItemKind.Product && amount is decimal quantity
+        _item.Details.Kind == Shared.Enums.Inventory.CatalogueItemKind.StockedProduct && amount is decimal quantity
             ? $"{quantity:0.####} {_item.Details.Unit}" : "-";
 }

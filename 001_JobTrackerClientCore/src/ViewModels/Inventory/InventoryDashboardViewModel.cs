@@ -31,8 +31,8 @@ public sealed partial class InventoryDashboardViewModel : ObservableObject
         // Loads run only while CanView holds, and a failed load clears the counts and shows
         // LoadError.
         _refresh = new LiveRefresh(() => CanView, LoadAsync, () => Clear(LoadError));
-        LowStock = new("Low stock", () => Open(InventoryStockFilter.Low), toneWhenNonZero: true);
-        OutOfStock = new("Out of stock", () => Open(InventoryStockFilter.Out), toneWhenNonZero: true);
+        LowStock = new("Low stock", () => Open(InventoryStockFilter.LowStock), highlight: true);
+        OutOfStock = new("Out of stock", () => Open(InventoryStockFilter.OutOfStock), highlight: true);
         Tiles = [LowStock, OutOfStock];
     }
 

@@ -1,7 +1,7 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Models.Inventory;
 using JobTracker.Client.Core.Services.Inventory;
 using JobTracker.Client.Core.Services.Inventory.Interfaces;
@@ -98,7 +98,7 @@ public sealed partial class StockMovementViewModel : ObservableObject
     /// kinds start at zero.
     /// </summary>
     public decimal MinimumQuantity =>
-        MovementKind == StockMovementKind.Count
+        MovementKind == StockMovementKind.Adjustment
             ? -999_999_999m
             : 0;
 
@@ -121,7 +121,7 @@ public sealed partial class StockMovementViewModel : ObservableObject
         $"{_item.QuantityOnHand.ToString("0.####", CultureInfo.CurrentCulture)} {_item.Details.Unit}";
 
     public string QuantityLabel =>
-        MovementKind == StockMovementKind.Count
+        MovementKind == StockMovementKind.Adjustment
             ? "Quantity change (+ / −) *" : "Quantity *";
 
     public decimal? ResultingQuantity
@@ -158,7 +158,7 @@ public sealed partial class StockMovementViewModel : ObservableObject
         _session.Selected.PermissionSnapshot?.Can("inventory.view") == true;
 
     public bool CanEdit =>
-        CanView && !IsBusy && !_item.IsArchived && _item.Details.Kind == CatalogueItemKind.Item &&
+        CanView && !IsBusy && !_item.IsArchived && _item.Details.Kind == CatalogueItemKind.StockedProduct &&
         _connection?.IsReadOnly != true &&
         SelectedKind is not null && CanRecord(MovementKind) && !_unconfirmed && !_saved;
 
@@ -173,7 +173,7 @@ public sealed partial class StockMovementViewModel : ObservableObject
             quantity < -999_999_999m ||
             quantity > 999_999_999m ||
             decimal.Round(quantity, 4) != quantity ||
-            (MovementKind != StockMovementKind.Count && quantity < 0) ||
+            (MovementKind != StockMovementKind.Adjustment && quantity < 0) ||
             string.IsNullOrWhiteSpace(Reason) ||
             Reason.Length > 1000 ||
             ResultingQuantity is not { } result ||
@@ -212,7 +212,7 @@ public sealed partial class StockMovementViewModel : ObservableObject
                 ErrorMessage = response.ErrorMessage ?? "The stock movement was not saved.";
                 // A conflict means ExpectedRevision no longer matched. Setting HasRemoteChanges
                 // turns CanSave off until the user chooses to use the latest item.
-                HasRemoteChanges = _unconfirmed || response.Error?.Type == CommandErrorType.Conflict;
+                HasRemoteChanges = _unconfirmed || response.Error?.Type == ErrorType.Conflict;
                 return;
             }
             await CompleteSaveAsync(recorded);

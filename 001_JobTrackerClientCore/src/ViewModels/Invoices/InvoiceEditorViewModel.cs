@@ -133,13 +133,13 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
     public bool CanChooseReceipt => CanCorrect && SelectedPayment is { ReversedUtc: null } && !IsCorrecting;
     public bool HasVoidAccess => CanAct && SavedInvoice?.Status != InvoiceStatus.Void && Can("invoices.void");
     public bool CanStartVoid => HasVoidAccess && !IsCorrecting;
-    public bool CanVoid => HasVoidAccess && PendingCorrection == InvoiceAction.VoidInvoice && HasReason;
+    public bool CanVoid => HasVoidAccess && PendingCorrection == InvoiceAction.Void && HasReason;
     public bool CanReverse => CanCorrect && CorrectionTarget is { ReversedUtc: null } && PendingCorrection == InvoiceAction.ReversePayment && HasReason;
     public bool CanRecordPayment
     {
         get
         {
-            var allowed = CanAct && SavedInvoice?.Status is InvoiceStatus.Sent or InvoiceStatus.PartiallyPaid;
+            var allowed = CanAct && SavedInvoice?.Status is InvoiceStatus.Unpaid or InvoiceStatus.PartlyPaid;
             return allowed && Can("invoices.payments");
         }
     }
@@ -166,10 +166,10 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
     public string CorrectionActionLabel => PendingCorrection switch
     {
         InvoiceAction.ReversePayment => "Reverse payment",
-        InvoiceAction.VoidInvoice => "Void invoice",
+        InvoiceAction.Void => "Void invoice",
         _ => "Save correction"
     };
-    public string CorrectionPrompt => PendingCorrection == InvoiceAction.VoidInvoice
+    public string CorrectionPrompt => PendingCorrection == InvoiceAction.Void
         ? $"Void {Heading} in full. Recorded receipts stay in the history. Handle any refund separately. Enter a reason."
         : CorrectionTarget is null ? string.Empty :
         $"Original receipt: {SavedInvoice?.CurrencyCode} {CorrectionTarget.Amount:N2} received {CorrectionTarget.Date:d}. Enter a reason for the change.";
@@ -280,7 +280,7 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
     {
         // Voiding needs no selected receipt; reversing or correcting requires a selected,
         // unreversed receipt, and any other action is refused.
-        var blocked = action == InvoiceAction.VoidInvoice
+        var blocked = action == InvoiceAction.Void
             ? !CanStartVoid
             : action is not (InvoiceAction.ReversePayment or InvoiceAction.CorrectPayment) || !CanChooseReceipt;
         if (blocked)
@@ -288,7 +288,7 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
             return;
         }
 
-        CorrectionTarget = action == InvoiceAction.VoidInvoice ? null : SelectedPayment;
+        CorrectionTarget = action == InvoiceAction.Void ? null : SelectedPayment;
         PendingCorrection = action;
         CorrectionReason = string.Empty;
         // Editing a receipt pre-fills its amount, date and reference; reversal and void start from
@@ -389,7 +389,7 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
         // A saved invoice outside edit mode has no content to save, so Save means issuing it.
         if (IsSaved && !IsEditing)
         {
-            return await ChangeAsync(InvoiceAction.IssueInvoice);
+            return await ChangeAsync(InvoiceAction.Issue);
         }
 
         var details = BuildDetails();
@@ -424,12 +424,12 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
         var correction = action is InvoiceAction.RecordPayment or InvoiceAction.CorrectPayment;
         var enabled = action switch
         {
-            InvoiceAction.IssueInvoice => CanIssue,
+            InvoiceAction.Issue => CanIssue,
             InvoiceAction.RecordPayment => CanSubmitPayment,
             InvoiceAction.CorrectPayment => CanSaveCorrection,
             InvoiceAction.ReversePayment => CanReverse,
-            InvoiceAction.VoidInvoice => CanVoid,
-            InvoiceAction.DeleteDraft => CanDelete,
+            InvoiceAction.Void => CanVoid,
+            InvoiceAction.Delete => CanDelete,
             _ => false
         };
         if (!enabled)
@@ -443,7 +443,7 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
             OperationId = Guid.CreateVersion7(),
             ExpectedRevision = Revision,
             Action = action,
-            IssueDueDate = action == InvoiceAction.IssueInvoice && DueDate is { } due
+            IssueDueDate = action == InvoiceAction.Issue && DueDate is { } due
                 ? DateOnly.FromDateTime(due) : null,
             Amount = correction ? PaymentAmount!.Value : 0,
             PaymentDate = correction ? DateOnly.FromDateTime(PaymentDate!.Value) : null,
@@ -453,9 +453,9 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
         };
         return MutateAsync(() => _invoices.ChangeAsync(request), action switch
         {
-            InvoiceAction.DeleteDraft => "Invoice deleted.",
-            InvoiceAction.IssueInvoice => "Invoice issued.",
-            InvoiceAction.VoidInvoice => "Invoice voided.",
+            InvoiceAction.Delete => "Invoice deleted.",
+            InvoiceAction.Issue => "Invoice issued.",
+            InvoiceAction.Void => "Invoice voided.",
             InvoiceAction.CorrectPayment => "Payment corrected.",
             InvoiceAction.ReversePayment => "Payment reversed.",
             _ => "Payment recorded."

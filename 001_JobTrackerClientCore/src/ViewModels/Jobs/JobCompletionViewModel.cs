@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Services.Jobs.Interfaces;
 using JobTracker.Client.Core.State;
 using JobTracker.Client.Core.ViewModels.Jobs.Items;
@@ -81,7 +81,7 @@ public sealed partial class JobCompletionViewModel : ObservableObject
     /// </summary>
     public bool CanSave => !IsBusy && !HasRemoteChanges && !_job.IsArchived && !_archivedRemotely
         && Can(IsCompletion ? "jobs.complete" : "jobs.items.return")
-        && (!IsCompletion || _job.Status == JobStatus.InProgress)
+        && (!IsCompletion || _job.Status == JobStatus.Open)
         && (IsCompletion || IsDirty) && !IsStockLoading && (!CanViewStock || !_stockReadFailed);
     /// <summary>
     /// False during Load and bulk changes, while the baseline may not match the entries yet.
@@ -372,7 +372,7 @@ public sealed partial class JobCompletionViewModel : ObservableObject
         HasRemoteChanges = false;
         ErrorMessage = job.IsArchived
             ? "This job is archived. Restore it before changing its work or item checks."
-            : IsCompletion && job.Status != JobStatus.InProgress
+            : IsCompletion && job.Status != JobStatus.Open
                 ? "This job is already completed. Its sign-off records are in the Completion tab."
                 : string.Empty;
         // The baseline includes the item checks as loaded, so a freshly loaded job is not dirty.

@@ -10,6 +10,9 @@ namespace JobTracker.Client.Core.ViewModels.Jobs
     public sealed class JobDashboardTileViewModel
         : DashboardCountViewModel
     {
+        public JobDashboardTileViewModel(string title, JobDashboardSection section, Action<JobDashboardSection> open)
+            : base(title, () => open(section)) => Section = section;
+
         /// <summary>
         /// Fixed at construction; the dashboard maps it to the matching count after each load.
         /// </summary>

@@ -20,23 +20,23 @@ public sealed class JobFieldChangeViewModel(JobFieldChangeDto change)
         JobField.Title => "Job title",
         JobField.Description => "Job description",
         JobField.Notes => "Notes",
-        JobField.Contact => "Customer name",
+        JobField.CustomerName => "Customer name",
         JobField.Phone => "Phone",
         JobField.Email => "Email",
-        JobField.PostalAddress => "Postal address",
-        JobField.WorkSetting => "Job setting",
-        JobField.ServiceAddress => "Job address",
+        JobField.CustomerAddress => "Postal address",
+        JobField.Setting => "Job setting",
+        JobField.JobAddress => "Job address",
         JobField.Schedule => "Date and time",
         JobField.Status => "Status",
         JobField.CustomerReference => "Customer reference",
-        JobField.Assignment => "Assigned to",
+        JobField.AssignedTo => "Assigned to",
         JobField.Items => "Items",
-        JobField.WorkPerformed => "Work completed",
-        JobField.CompletedBy => "Performed by",
+        JobField.WorkDone => "Work completed",
+        JobField.PerformedBy => "Performed by",
         JobField.AccountedItems => "Items returned / accounted for",
         JobField.Archived => "Archive state",
-        JobField.Customer => "Linked customer",
-        JobField.ContactPerson => "Linked contact",
+        JobField.LinkedCustomer => "Linked customer",
+        JobField.LinkedContact => "Linked contact",
         _ => "Job details",
     };
 
@@ -55,7 +55,7 @@ public sealed class JobFieldChangeViewModel(JobFieldChangeDto change)
 
         // Checked before the schedule parse so the on-site setting shows as "Mobile", matching the
         // job list's setting text.
-        if (change.Field == JobField.WorkSetting && value == nameof(JobWorkSetting.OnSite))
+        if (change.Field == JobField.Setting && value == nameof(JobWorkSetting.OnSite))
         {
             return "Mobile";
         }

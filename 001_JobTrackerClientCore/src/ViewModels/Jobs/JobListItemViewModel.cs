@@ -28,7 +28,7 @@ public sealed class JobListItemViewModel(JobDto job, TimeZoneInfo? localZone = n
     public JobDateState DateStateAt(DateTimeOffset now)
     {
         // Only active scheduled jobs get a date cue; archived or other statuses never show one.
-        if (Job.IsArchived || Job.Status != JobStatus.Scheduled)
+        if (Job.IsArchived || Job.Status != JobStatus.Open)
         {
             return JobDateState.None;
         }

@@ -53,7 +53,7 @@ public sealed class JobListRowViewModel : ObservableObject
     /// <summary>
     /// Outstanding items are flagged only while the job is on site.
     /// </summary>
-    public bool HasOutstandingItems => JobItem?.Job.Status == JobStatus.OnSite
+    public bool HasOutstandingItems => JobItem?.Job.Status == JobStatus.Completed
         && OutstandingCount > 0;
     public string OutstandingDisplay => $"{OutstandingCount} outstanding";
 

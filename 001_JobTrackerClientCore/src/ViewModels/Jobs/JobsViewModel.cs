@@ -20,7 +20,7 @@ using JobTracker.Client.Core.Services.Networking;
 using JobTracker.Client.Core.State;
 using JobTracker.Shared.Jobs;
 using JobTracker.Shared.DTOs.Jobs;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Shared.Preferences;
 
 namespace JobTracker.Client.Core.ViewModels.Jobs;
@@ -67,7 +67,7 @@ public sealed partial class JobsViewModel : ObservableObject
             var selected = SelectedAssignmentFilter ?? AllAssignments;
             var options = new List<JobAssignmentFilterOption>{AllAssignments, MyAssignments, UnassignedJobs};
             options.AddRange(data.Members.Select(member => new JobAssignmentFilterOption(
-                JobAssignmentFilter.Staff, member.Label, member.AccountId)));
+                JobAssignmentFilter.Member, member.Label, member.AccountId)));
             var restored = options.FirstOrDefault(option => option.Filter == selected.Filter
                 && option.AccountId == selected.AccountId);
             // A saved selection whose member is no longer returned stays in the list, so the
@@ -416,25 +416,25 @@ public sealed partial class JobsViewModel : ObservableObject
     /// and no regular jobs.
     /// </summary>
     public bool QuickJobsOnly =>
-        JobStatuses.Count == 1 && JobStatuses.Contains(JobStatusChoice.QuickCapture);
+        JobStatuses.Count == 1 && JobStatuses.Contains(JobStatusChoice.NeedsDetails);
     public CheckedSelection<JobStatusChoice> JobStatuses =>
         _jobStatuses ??= new([
             (JobStatusChoice.Open, "Open"),
             (JobStatusChoice.Completed, "Completed"),
             (JobStatusChoice.Closed, "Closed"),
             (JobStatusChoice.ItemsOutstanding, "Items outstanding"),
-            (JobStatusChoice.QuickCapture, "Needs details")
+            (JobStatusChoice.NeedsDetails, "Needs details")
         ], SelectionChanged, [
             default,
             JobStatusChoice.Completed,
-            JobStatusChoice.QuickCapture
+            JobStatusChoice.NeedsDetails
         ]);
     public CheckedSelection<bool> ArchiveChoices =>
         _archives ??= DirectorySelections.Archive(SelectionChanged);
     public CheckedSelection<JobWorkSetting> Settings =>
         _settings ??= new([
             (JobWorkSetting.Workshop, "Workshop"),
-            (JobWorkSetting.Mobile, "Mobile")
+            (JobWorkSetting.OnSite, "Mobile")
         ], SelectionChanged);
     public CheckedSelection<JobDateFilter> Dates =>
         _dates ??= new(DateFilters.Where(option => option.Value != JobDateFilter.All)
@@ -629,15 +629,15 @@ public sealed partial class JobsViewModel : ObservableObject
     public async Task RefreshLiveAsync(WorkspaceChangedEvent change = null)
     {
         if (change is not null && change.OrganizationId != _organizationId) return;
-        if (change is null or { Kind: WorkspaceChangeKind.Reconnected })
+        if (change is null or { Kind: WorkspaceChangeKind.OrganizationAdministration })
         {
             await LoadAssignmentFiltersAsync();
             foreach (var job in _editors.ToArray()) await job.LoadAssigneesAsync();
         }
-        if (change is null or { Kind: WorkspaceChangeKind.Settings or WorkspaceChangeKind.Member })
+        if (change is null or { Kind: WorkspaceChangeKind.JobPreferences or WorkspaceChangeKind.PersonalPreferences })
             await Preferences.InvalidateAsync();
-        if (change?.Kind == WorkspaceChangeKind.Reconnected) await RefreshListsAsync();
-        if (change is null or { Kind: WorkspaceChangeKind.JobContent or WorkspaceChangeKind.Settings or WorkspaceChangeKind.Member })
+        if (change?.Kind == WorkspaceChangeKind.OrganizationAdministration) await RefreshListsAsync();
+        if (change is null or { Kind: WorkspaceChangeKind.Jobs or WorkspaceChangeKind.JobPreferences or WorkspaceChangeKind.PersonalPreferences })
         {
             await RefreshListsAsync();
             // A change naming one record refreshes only its editors.
@@ -651,7 +651,7 @@ public sealed partial class JobsViewModel : ObservableObject
             if (suggestions is not null) await suggestions.RefreshLiveAsync();
             foreach (var job in _editors.ToArray()) await job.LoadItemSuggestionsAsync();
         }
-        if (change?.Kind == WorkspaceChangeKind.Enhancements)
+        if (change?.Kind == WorkspaceChangeKind.Customers)
             foreach (var job in _editors.ToArray()) await job.LoadCustomerLabelsAsync();
     }
     
@@ -922,7 +922,7 @@ public sealed partial class JobsViewModel : ObservableObject
         // next to Open.
         var includeIntakes = !nothingSelected && (quickJobsOnly ||
                              _pinDashboardIntakes && JobStatuses.Contains(JobStatusChoice.Open) ||
-                             JobStatuses.Contains(JobStatusChoice.QuickCapture) && Settings.AllChecked &&
+                             JobStatuses.Contains(JobStatusChoice.NeedsDetails) && Settings.AllChecked &&
                              Staff.AllChecked && Dates.AllChecked);
         // When both archive states are checked, null asks for all of them.
         bool? archived = ArchiveChoices.Count == 1 ? ArchiveChoices.Values[0] : null;

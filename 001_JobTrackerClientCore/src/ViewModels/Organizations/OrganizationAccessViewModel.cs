@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyvaTia.Security.Permissions;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Shared.DTOs.Organizations;
 using JobTracker.Shared;
 using JobTracker.Client.Core.Services.Networking;
@@ -266,25 +266,25 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
     [RelayCommand]
     private Task AddGroupAllowRuleAsync()
     {
-        return AddGroupRuleAsync(PermissionRuleState.Allow);
+        return AddGroupRuleAsync(PermissionRuleState.Granted);
     }
 
     [RelayCommand]
     private Task AddGroupDenyRuleAsync()
     {
-        return AddGroupRuleAsync(PermissionRuleState.Deny);
+        return AddGroupRuleAsync(PermissionRuleState.Denied);
     }
 
     [RelayCommand]
     private Task AddMemberAllowRuleAsync()
     {
-        return AddMemberRuleAsync(PermissionRuleState.Allow);
+        return AddMemberRuleAsync(PermissionRuleState.Granted);
     }
 
     [RelayCommand]
     private Task AddMemberDenyRuleAsync()
     {
-        return AddMemberRuleAsync(PermissionRuleState.Deny);
+        return AddMemberRuleAsync(PermissionRuleState.Denied);
     }
 
     private bool RuleMatchesSearch(string selector) =>
@@ -577,12 +577,12 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
                 .ToArray();
             // Owners are always shown as allowed, whatever their group or direct rules say.
             var effective = SelectedMember.IsOwner
-                ? PermissionRuleState.Allow
+                ? PermissionRuleState.Granted
                 : Combine(fromGroups.Select(group => group.State).Append(direct));
             var sources = fromGroups
                 .Where(group => group.State == effective)
                 .Select(group => group.Name);
-            var effectText = effective == PermissionRuleState.Allow
+            var effectText = effective == PermissionRuleState.Granted
                 ? "Allowed"
                 : "Denied";
             // The detail text is chosen in this order: owner, nothing granted, an exact direct
@@ -590,7 +590,7 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
             // effective state equals the result.
             var detail = SelectedMember.IsOwner
                 ? "Owner"
-                : effective == PermissionRuleState.None
+                : effective == PermissionRuleState.Unset
                     ? "Not allowed"
                     : exactRules.FirstOrDefault(rule => rule.State == effective
                         && rule.Selector == permission.Key) is not null
@@ -786,7 +786,7 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
                 rule.Selector,
                 permissionKey,
                 StringComparison.Ordinal))?.State
-            ?? PermissionRuleState.None;
+            ?? PermissionRuleState.Unset;
     }
 
     private static PermissionRuleState GetEffectiveState(
@@ -816,11 +816,11 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
     private static PermissionRuleState Combine(
         IEnumerable<PermissionRuleState> states)
     {
-        var effective = PermissionRuleState.None;
+        var effective = PermissionRuleState.Unset;
         foreach (var state in states)
         {
-            if (state == PermissionRuleState.Deny) return state;
-            if (state == PermissionRuleState.Allow) effective = state;
+            if (state == PermissionRuleState.Denied) return state;
+            if (state == PermissionRuleState.Granted) effective = state;
         }
 
         return effective;

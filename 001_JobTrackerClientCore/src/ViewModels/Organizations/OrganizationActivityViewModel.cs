@@ -39,7 +39,7 @@ public sealed partial class OrganizationActivityViewModel : ObservableObject
 
     public ViewModels.Filters.CheckedSelection<Guid> People { get; }
     public ViewModels.Filters.CheckedSelection<string> Permissions { get; }
-    private Shared.DTOs.Accounts.DirectoryColumn _sort = Shared.DTOs.Accounts.DirectoryColumn.CreatedUtc;
+    private Shared.DTOs.Accounts.DirectoryColumn _sort = Shared.DTOs.Accounts.DirectoryColumn.Date;
     private bool _descending = true;
 
     public WorkspaceRows<OrganizationActivityEntryViewModel, Guid> Entries { get; }
@@ -84,7 +84,7 @@ public sealed partial class OrganizationActivityViewModel : ObservableObject
     public string CountDisplay => TotalCount == 1 ? "1 matching change" : $"{TotalCount:N0} matching changes";
     public void SetSort(Shared.DTOs.Accounts.DirectoryColumn? column, bool descending)
     {
-        var next = column ?? Shared.DTOs.Accounts.DirectoryColumn.CreatedUtc;
+        var next = column ?? Shared.DTOs.Accounts.DirectoryColumn.Date;
         // Clearing the sort column restores newest first whatever direction was passed.
         var direction = column is null || descending;
         // An unchanged sort triggers no reload.

@@ -76,7 +76,7 @@ public sealed class OrganizationInviteListItemViewModel
     public string StatusDisplay => Status switch
     {
         OrganizationInviteStatus.Delivered => "Delivered",
-        OrganizationInviteStatus.Failed => "Delivery failed",
+        OrganizationInviteStatus.DeliveryFailed => "Delivery failed",
         OrganizationInviteStatus.Expired => "Expired",
         _ => "Sending"
     };

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Shared.DTOs.Organizations;
 using System.Collections.ObjectModel;
 using JobTracker.Client.Core.Services.Organizations.Interfaces;

@@ -230,7 +230,7 @@ public sealed partial class OrganizationSettingsViewModel : ObservableObject
     }
   }
 
-  public void ApplyLogoImageVersion(string? version, OrganizationImageKind kind = OrganizationImageKind.Logo)
+  public void ApplyLogoImageVersion(string? version, OrganizationImageKind kind = OrganizationImageKind.Identity)
   {
     if (!IsCurrentOrganization)
       return;

@@ -26,8 +26,8 @@ public sealed partial class OrganizationStoredPermissionRuleViewModel : Observab
     public string Selector => _rule.Selector;
     public PermissionRuleState State => _rule.State;
     public bool CanEdit => _canEdit;
-    public bool IsGranted => State == PermissionRuleState.Allow;
-    public bool IsDenied => State == PermissionRuleState.Deny;
+    public bool IsGranted => State == PermissionRuleState.Granted;
+    public bool IsDenied => State == PermissionRuleState.Denied;
     /// <summary>
     /// Any state other than Allow, Unset included, shows as "Denied".
     /// </summary>
@@ -38,13 +38,13 @@ public sealed partial class OrganizationStoredPermissionRuleViewModel : Observab
     /// allowing again.
     /// </summary>
     [RelayCommand]
-    private Task GrantAsync() => ChangeAsync(IsGranted ? PermissionRuleState.Unset : PermissionRuleState.Allow);
+    private Task GrantAsync() => ChangeAsync(IsGranted ? PermissionRuleState.Unset : PermissionRuleState.Granted);
 
     /// <summary>
     /// Deny mirrors Grant, so a second press on a denied rule returns it to Unset.
     /// </summary>
     [RelayCommand]
-    private Task DenyAsync() => ChangeAsync(IsDenied ? PermissionRuleState.Unset : PermissionRuleState.Deny);
+    private Task DenyAsync() => ChangeAsync(IsDenied ? PermissionRuleState.Unset : PermissionRuleState.Denied);
 
     [RelayCommand]
     private Task RemoveAsync() => ChangeAsync(PermissionRuleState.Unset);

@@ -1,8 +1,8 @@
 using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using D4RKNet.Base.Client.Interfaces;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Client.Interfaces;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Core.Services.Networking;
 using JobTracker.Client.Core.State;
 using JobTracker.Shared.Commands.Administration.Releases;
@@ -44,6 +44,8 @@ public sealed partial class ReleaseAdminViewModel : ObservableObject, IDisposabl
     /// A release counts as identity-locked once it has a saved copy, whether draft or published.
     /// </summary>
     public bool IdentityLocked => _saved is not null;
+    /// <summary>A published release keeps its package; a draft may take the same build again.</summary>
+    public bool PackageLocked => IsPublished;
     public int Build => Bundle.Build;
     public IReadOnlyList<ReleasePackageDto> Packages => Bundle.Packages;
     public bool IsPublished => _saved?.IsPublished == true;
@@ -71,7 +73,7 @@ public sealed partial class ReleaseAdminViewModel : ObservableObject, IDisposabl
         IsBusy = true;
         try
         {
-            var response = await _connection.SendRequestAsync(new GetAppReleasesRequest(), ct: ct);
+            var response = await _connection.SendRequestAsync(new GetAppReleasesRequest(), cancellationToken: ct);
             // Results are dropped when the account changed or lost administrator rights during the
             // await, so another user's data never fills the list.
             if (accountId != _user.AccountId || !_user.IsAdministrator)
@@ -195,7 +197,7 @@ public sealed partial class ReleaseAdminViewModel : ObservableObject, IDisposabl
                 Notes = Notes,
                 ExpectedRevision = _saved?.Revision ?? 0,
                 IsPublished = publish,
-            }, ct: ct);
+            }, cancellationToken: ct);
             // Same account check as in LoadAsync: a response for a previous session must not open
             // or change anything.
             if (accountId != _user.AccountId || !_user.IsAdministrator) return;

@@ -47,18 +47,18 @@ public sealed partial class DirectoryDashboardViewModel : ObservableObject
         _quotes = new DirectoryCountsSection("Quotes", [.. Enum.GetValues<QuoteStatus>()
             .Select(status => Tile(DashboardDirectory.Quotes,
                 (int)status + 1,
-                status == QuoteStatus.Sent ? "Awaiting acceptance" : status.ToString(),
-                status == QuoteStatus.Sent))]);
+                status == QuoteStatus.Issued ? "Awaiting acceptance" : status.ToString(),
+                status == QuoteStatus.Issued))]);
         _invoices = new DirectoryCountsSection("Invoices", [.. Enum.GetValues<InvoiceStatus>()
             .Select(status => Tile(DashboardDirectory.Invoices,
                 (int)status + 1,
                 status switch
                 {
-                    InvoiceStatus.PartiallyPaid => "Partly paid",
+                    InvoiceStatus.PartlyPaid => "Partly paid",
                     InvoiceStatus.Paid => "Fully paid",
                     _ => status.ToString()
                 },
-                status is InvoiceStatus.Sent or InvoiceStatus.PartiallyPaid))]);
+                status is InvoiceStatus.Unpaid or InvoiceStatus.PartlyPaid))]);
         RefreshAccess();
     }
 

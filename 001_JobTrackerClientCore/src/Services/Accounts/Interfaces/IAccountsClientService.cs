@@ -1,4 +1,4 @@
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Shared.DTOs.Accounts;
 
 namespace JobTracker.Client.Core.Services.Accounts.Interfaces;

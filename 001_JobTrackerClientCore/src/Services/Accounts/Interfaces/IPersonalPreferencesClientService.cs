@@ -1,4 +1,4 @@
-using CyteTro.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Shared.Commands.Requests.Accounts;
 using JobTracker.Shared.DTOs.Accounts;
 

@@ -1,4 +1,4 @@
-using CyteTro.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Shared.Commands.Requests.Customers;
 using JobTracker.Shared.DTOs.Customers;
 using JobTracker.Shared.DTOs.Jobs;

@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using CyteTro.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Shared.Commands.Requests.Jobs;
 using JobTracker.Shared.DTOs.Jobs;
 
@@ -26,7 +26,7 @@ public interface IJobsClientService
     CancellationToken cancellationToken = default);
 
   /// <summary>Flag the job as returned or clear the flag.</summary>
-  Task<CommandResponse<JobDto>> SetReturnedAsync(SetJobReturnedAction request,
+  Task<CommandResponse<JobDto>> SetReturnedAsync(SetJobItemReturnsAction request,
     CancellationToken cancellationToken = default);
 
   /// <summary>Archive or restore the job's owned view.</summary>

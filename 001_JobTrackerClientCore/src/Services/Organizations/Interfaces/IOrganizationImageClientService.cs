@@ -20,17 +20,17 @@ public interface IOrganizationImageClientService
 	/// Quote is the default kind when none is given; thumbnail picks the smaller image.
 	/// </summary>
 	Task<OrganizationImageDownloadResult> DownloadAsync(Guid organizationId, string version, bool thumbnail,
-		OrganizationImageKind kind = OrganizationImageKind.Quote, CancellationToken cancellationToken = default);
+		OrganizationImageKind kind = OrganizationImageKind.DocumentLogo, CancellationToken cancellationToken = default);
 
 	/// <summary>
 	/// Returns a client result, not a command response, so failures come back in that result.
 	/// </summary>
 	Task<OrganizationImageClientResult> UploadAsync(Guid organizationId, OrganizationImageUpload upload,
-		OrganizationImageKind kind = OrganizationImageKind.Quote, CancellationToken cancellationToken = default);
+		OrganizationImageKind kind = OrganizationImageKind.DocumentLogo, CancellationToken cancellationToken = default);
 
 	/// <summary>
 	/// Clears the uploaded image for that kind only; other kinds keep theirs.
 	/// </summary>
 	Task<OrganizationImageClientResult> ResetAsync(Guid organizationId,
-		OrganizationImageKind kind = OrganizationImageKind.Quote, CancellationToken cancellationToken = default);
+		OrganizationImageKind kind = OrganizationImageKind.DocumentLogo, CancellationToken cancellationToken = default);
 }

@@ -46,8 +46,8 @@ public interface IOrganizationsClientService
     Task<CommandResponse<OrganizationProfileDto>> UpdateProfileAsync(JobTracker.Shared.Commands.Requests.Organizations.UpdateOrganizationProfileAction request);
     Task<CommandResponse<OrganizationAccessDto>> GetAccessAsync(Guid organizationId);
     Task<CommandResponse<List<OrganizationPermissionGroupSummaryDto>>> GetPermissionGroupsAsync(Guid organizationId);
-    Task<CommandResponse<OrganizationAccessDto>> CreatePermissionGroupAsync(Guid organizationId, Guid permissionGroupId, string name, string description, long expectedRevision);
-    Task<CommandResponse<OrganizationAccessDto>> UpdatePermissionGroupAsync(Guid organizationId, Guid permissionGroupId, string name, string description, long expectedRevision);
+    Task<CommandResponse<OrganizationAccessDto>> CreatePermissionGroupAsync(Guid organizationId, Guid permissionGroupId, string name, string? description, long expectedRevision);
+    Task<CommandResponse<OrganizationAccessDto>> UpdatePermissionGroupAsync(Guid organizationId, Guid permissionGroupId, string name, string? description, long expectedRevision);
     Task<CommandResponse<OrganizationAccessDto>> DeletePermissionGroupAsync(Guid organizationId, Guid permissionGroupId, long expectedRevision);
     Task<CommandResponse<OrganizationAccessDto>> SetPermissionGroupRuleAsync(Guid organizationId, Guid permissionGroupId, string selector, PermissionRuleState state, long expectedRevision);
     Task<CommandResponse<OrganizationAccessDto>> SetMemberPermissionGroupAsync(Guid organizationId, Guid accountId, Guid permissionGroupId, bool isAssigned, long expectedRevision);

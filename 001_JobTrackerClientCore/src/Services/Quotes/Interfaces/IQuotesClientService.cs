@@ -1,6 +1,6 @@
 using JobTracker.Shared.Commands.Requests.Quotes;
 using JobTracker.Shared.DTOs.Quotes;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 
 namespace JobTracker.Client.Core.Services.Quotes.Interfaces;
 

@@ -116,6 +116,20 @@ public sealed partial class JobItemListViewModel : ObservableObject
         return true;
     }
 
+    /// <summary>Adds a new row under a fresh id; false when adding is not allowed or the name is blank.</summary>
+    public bool TryAdd(string name)
+    {
+        if (!this.CanAdd || string.IsNullOrWhiteSpace(name))
+        {
+            return false;
+        }
+
+        this.Rows.Add(new JobItemRowViewModel(new JobItemDto { ItemId = Guid.NewGuid(), Name = name.Trim() }, this));
+        this.ErrorMessage = string.Empty;
+        this.Changed();
+        return true;
+    }
+
     [RelayCommand(CanExecute = nameof(CanAdd))]
     private void Add() => this.TryCommitPending();
 

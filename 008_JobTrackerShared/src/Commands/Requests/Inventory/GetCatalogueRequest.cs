@@ -16,14 +16,14 @@ public sealed class GetCatalogueRequest : IRequestCommand<CommandResponse<Catalo
 	/// Single-value and list filters exist side by side; a null list applies no filter.
 	/// </summary>
 	public CatalogueItemKind? Kind { get; init; }
-	public IReadOnlyList<CatalogueItemKind>? Kinds { get; init; }
-	public InventoryStockFilter StockFilter { get; init; }
-	public IReadOnlyList<InventoryStockFilter>? StockLevels { get; init; }
+	public IReadOnlyList<CatalogueItemKind>? Kinds { get; set; }
+	public InventoryStockFilter StockFilter { get; set; }
+	public IReadOnlyList<InventoryStockFilter>? StockLevels { get; set; }
 	public InventoryListColumn SortBy { get; init; }
 	public bool SortDescending { get; init; }
 	/// <summary>
 	/// A null Archived value applies no archive filter.
 	/// </summary>
-	public bool? Archived { get; init; } = false;
+	public bool? Archived { get; set; } = false;
 	public int PageNumber { get; init; } = 1;
 }

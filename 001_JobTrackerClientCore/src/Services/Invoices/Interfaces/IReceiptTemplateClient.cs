@@ -1,0 +1,6 @@
+using JobTracker.Client.Core.Services.Printing.Interfaces;
+
+namespace JobTracker.Client.Core.Services.Invoices.Interfaces;
+
+/// <summary>The receipt template, told apart from the other template kinds in DI.</summary>
+public interface IReceiptTemplateClient : IDocumentTemplateClient;
