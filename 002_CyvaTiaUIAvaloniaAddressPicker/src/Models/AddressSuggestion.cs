@@ -1,7 +1,7 @@
 namespace CyvaTia.UI.Avalonia.AddressPicker.Models;
 
 /// <summary>
-/// Represents a single address suggestion returned by an <see cref="Services.IAddressRetrievalService" />.
+/// Represents a single address suggestion returned by an <see cref="Services.IAddressPickerDataSource" />.
 /// </summary>
 public sealed record AddressSuggestion
 {

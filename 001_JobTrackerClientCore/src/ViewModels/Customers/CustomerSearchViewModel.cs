@@ -304,6 +304,15 @@ public sealed partial class CustomerSearchViewModel : ObservableObject
 		}
 	}
 
+	/// <summary>Shows or hides one column; hiding the last visible column is ignored.</summary>
+	public void SetColumnVisible(CustomerListColumn column, bool visible)
+	{
+		var shown = visible ? Layout.VisibleColumns.Append(column).Distinct().ToArray() : Layout.VisibleColumns.Where(item => item != column).ToArray();
+		var preferences = Layout with { VisibleColumns = shown };
+		if (CanView && shown.Length > 0 && preferences.IsValid() && !Layout.VisibleColumns.SequenceEqual(shown))
+			Preferences.Change(preferences);
+	}
+
 	[RelayCommand]
 	private void ResetLayout()
 	{

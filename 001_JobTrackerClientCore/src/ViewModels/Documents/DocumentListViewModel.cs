@@ -81,6 +81,17 @@ public abstract partial class DocumentListViewModel<TColumn, TLayout> : Document
         }
     }
 
+    /// <summary>Shows or hides one column; hiding the last visible column is ignored.</summary>
+    public void SetColumnVisible(TColumn column, bool visible)
+    {
+        var shown = visible
+            ? Layout.VisibleColumns.Append(column).Distinct().ToArray()
+            : Layout.VisibleColumns.Where(item => !EqualityComparer<TColumn>.Default.Equals(item, column)).ToArray();
+        var proposed = Layout with { VisibleColumns = shown };
+        if (CanCustomize && shown.Length > 0 && proposed.IsValid() && !Layout.VisibleColumns.SequenceEqual(shown))
+            Preferences.Change(proposed);
+    }
+
     [RelayCommand]
     private void ResetLayout()
     {

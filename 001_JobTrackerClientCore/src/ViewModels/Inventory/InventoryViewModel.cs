@@ -240,6 +240,13 @@ public sealed partial class InventoryViewModel : ObservableObject
         // orders are not stored.
         if (CanCustomize && updated.IsValid() && !Layout.ColumnOrder.SequenceEqual(order)) Preferences.Change(updated);
     }
+    /// <summary>Shows or hides one column; hiding the last visible column is ignored.</summary>
+    public void SetColumnVisible(InventoryListColumn column, bool visible)
+    {
+        var shown = visible ? Layout.VisibleColumns.Append(column).Distinct().ToArray() : Layout.VisibleColumns.Where(item => item != column).ToArray();
+        var updated = Layout with { VisibleColumns = shown };
+        if (CanCustomize && shown.Length > 0 && updated.IsValid() && !Layout.VisibleColumns.SequenceEqual(shown)) Preferences.Change(updated);
+    }
     [RelayCommand] private void ResetLayout()
     { if (CanCustomize) { Preferences.Change(new()); RefreshFilters(); } }
     public void SetColumnWidths(IReadOnlyDictionary<InventoryListColumn, double> widths)

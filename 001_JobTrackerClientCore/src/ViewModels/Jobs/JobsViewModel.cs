@@ -557,6 +557,15 @@ public sealed partial class JobsViewModel : ObservableObject
             !Can("jobs.view")) return;
         ChangeLayout(Layout with {ColumnOrder = order});
     }
+
+    /// <summary>Shows or hides one column; hiding the last visible column is ignored.</summary>
+    public void SetColumnVisible(JobListColumn column, bool visible)
+    {
+        var shown = visible ? Layout.VisibleColumns.Append(column).Distinct().ToArray() : Layout.VisibleColumns.Where(item => item != column).ToArray();
+        if (shown.Length == 0 || !(Layout with {VisibleColumns = shown}).IsValid() || Layout.VisibleColumns.SequenceEqual(shown) ||
+            !Can("jobs.view")) return;
+        ChangeLayout(Layout with {VisibleColumns = shown});
+    }
     
     [RelayCommand] private void ResetLayout()
     {
