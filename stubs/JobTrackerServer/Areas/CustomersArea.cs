@@ -513,7 +513,7 @@ public static class CustomersArea
         // Extra people: linked contact customers first, then the people Xero sent, five at most.
         List<(string? First, string? Last, string? Email)> People(CustomerRecord x) =>
             x.Contacts.Select(id => w.Customers.GetValueOrDefault(id)).Where(p => p is { Usable: true })
-                .Select(p => (p!.Details.PrimaryFirstName ?? p.Details.Name, p.Details.PrimaryLastName, p.Details.Email))
+                .Select(p => ((string?)(p!.Details.PrimaryFirstName ?? p.Details.Name), p.Details.PrimaryLastName, p.Details.Email))
                 .Concat((x.Xero?.People ?? []).Select(p => (p.FirstName, p.LastName, p.Email))).Take(5).ToList();
         var withPeople = customers.Where(x => People(x).Count > 0).ToList();
         static string Cell(string? v) => v is null ? string.Empty
