@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
-using JobTracker.Client.Core.Api;
 
 namespace JobTracker.Client.Avalonia.Controls;
 

@@ -16,7 +16,7 @@ public sealed class TaxBasisPicker : ComboBox
 	/// binding mode.
 	/// </summary>
 	public static readonly StyledProperty<PriceTaxBasis> BasisProperty =
-		AvaloniaProperty.Register<TaxBasisPicker, PriceTaxBasis>(nameof(Basis), PriceTaxBasis.Exclusive, defaultBindingMode: global::Avalonia.Data.BindingMode.TwoWay);
+		AvaloniaProperty.Register<TaxBasisPicker, PriceTaxBasis>(nameof(Basis), PriceTaxBasis.TaxExclusive, defaultBindingMode: global::Avalonia.Data.BindingMode.TwoWay);
 
 	public static readonly StyledProperty<string> TaxLabelProperty =
 		AvaloniaProperty.Register<TaxBasisPicker, string>(nameof(TaxLabel), "tax");

@@ -32,7 +32,7 @@ namespace JobTracker.Client.Avalonia.Services
         {
             _preferences = preferences;
             // Falls back to following the system theme when no preference is stored.
-            Mode = _preferences.Get(PreferenceKey, ThemeMode.System);
+            Mode = _preferences.Get(PreferenceKey, ThemeMode.Auto);
             // Applies at construction so the stored theme is visible before any window renders.
             Apply();
         }
@@ -60,9 +60,9 @@ namespace JobTracker.Client.Avalonia.Services
         /// </summary>
         public void CycleMode() => SetMode(Mode switch
         {
-            ThemeMode.System => ThemeMode.Light,
+            ThemeMode.Auto => ThemeMode.Light,
             ThemeMode.Light => ThemeMode.Dark,
-            _ => ThemeMode.System
+            _ => ThemeMode.Auto
         });
 
         private void Apply()

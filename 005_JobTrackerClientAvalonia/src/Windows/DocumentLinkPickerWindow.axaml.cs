@@ -70,7 +70,8 @@ public partial class DocumentLinkPickerWindow : Window
             services.GetRequiredService<OrganizationSessionStore>(),
             org,
             quoteId,
-            invoiceId
+            invoiceId,
+            true
         );
         var list = new RelatedJobsView();
         list.ConfigurePicker(model);
@@ -163,7 +164,7 @@ public partial class DocumentLinkPickerWindow : Window
         // Only completed links are offered; if none remain the list is empty, nothing is selected
         // and Link stays disabled.
         var items = links
-            .Where(link => link.Kind == InvoiceLinkKind.Completed)
+            .Where(link => link.Kind == InvoiceLinkKind.Quote)
             .ToArray();
         var list = new ListBox
         {

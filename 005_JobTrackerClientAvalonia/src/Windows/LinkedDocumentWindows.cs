@@ -181,7 +181,7 @@ internal static class LinkedDocumentWindows
  services.GetRequiredService<IJobsClientService>(),
  services.GetRequiredService<OrganizationSessionStore>(),
  () => Task.CompletedTask,
- details: editor.BuildCustomerDetails());
+ initialDetails: editor.BuildCustomerDetails());
  // The document editor stays busy while the customer dialog is open.
  editor.IsBusy = true;
  try

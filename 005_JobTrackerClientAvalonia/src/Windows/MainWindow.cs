@@ -651,7 +651,7 @@ public partial class MainWindow : Window
             _checkingJobClose = true;
             try
             {
-                if (!await workspace.ConfirmLeaveAsync())
+                if (!await workspace.ConfirmDetachAsync())
                 {
                     return;
                 }

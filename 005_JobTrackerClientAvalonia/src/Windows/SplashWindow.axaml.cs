@@ -43,7 +43,7 @@ public partial class SplashWindow : Window
     {
         _animationClock.Start();
         _animationTimer.Start();
-        var authentication = _authGate.InitializeAsync();
+        var authentication = _authGate.TryRestoreAsync();
         var timeout = Task.Delay(MinimumDisplayTime);
         await Task.WhenAll(authentication, timeout);
         TransitionToApp();

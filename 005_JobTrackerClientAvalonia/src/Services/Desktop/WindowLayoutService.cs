@@ -335,7 +335,7 @@ public sealed partial class WindowLayoutService : ObservableObject, IAsyncDispos
                 _dirty = false;
                 // Only the Preferences window moves to the new scope; other windows stop saving
                 // until they are closed, and PrepareAsync rejects them.
-                if (_kind is not DesktopWindowKind.Preferences)
+                if (_kind is not DesktopWindowKind.Workspace)
                 {
                     return;
                 }

@@ -144,7 +144,7 @@ public static class InvoiceRenderer
             ["PaymentAmount"] = SpreadsheetSalesDocumentRenderer.Money(payment.Amount),
         }).ToArray();
         return SpreadsheetSalesDocumentRenderer.RenderRows(template ?? SalesDocumentTemplateBuilder.Starter(DocumentTemplateKind.Receipt), rows, values,
-            "PaymentAmount", "Payment", "Receipt", invoice.InvoiceReference, logo, paper, ct, autoshrink: true);
+            "PaymentAmount", "Payment", "Receipt", invoice.InvoiceReference, logo, paper, ct, paginateLedger: true);
     }
 
     /// <summary>

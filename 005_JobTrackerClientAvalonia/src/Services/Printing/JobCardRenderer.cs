@@ -78,7 +78,7 @@ public sealed class JobCardRenderer : IDisposable
         var details = card.Job.Details;
         // Mobile jobs show the appointment date and time; all other settings show the due date and
         // time.
-        var appointment = details.WorkSetting == Shared.Enums.Jobs.JobWorkSetting.Mobile;
+        var appointment = details.WorkSetting == Shared.Enums.Jobs.JobWorkSetting.OnSite;
         var scheduleText = JobTracker.Client.Core.Services.Jobs.JobDateTimeText.Schedule(
             appointment ? details.AppointmentDate : details.DueDate,
             appointment ? details.AppointmentTime : details.DueTime);

@@ -29,7 +29,7 @@ public static class QuoteTemplateBuilder
             },
             CurrencyCode = "NZD", TaxLabel = "GST", TaxRegistered = true,
             TaxRate = 15, TaxNumber = "123-456-789",
-            Discount = new() { Kind = DiscountKind.Percent, Value = 5 },
+            Discount = new() { Kind = DiscountKind.Percentage, Value = 5 },
             Lines = [
                 new()
                 {
@@ -40,7 +40,7 @@ public static class QuoteTemplateBuilder
                 {
                     LineId = Guid.NewGuid(), Description = "Wireless access point",
                     Unit = "each", Quantity = 6, UnitPrice = 180,
-                    Discount = new() { Kind = DiscountKind.Amount, Value = 30 }
+                    Discount = new() { Kind = DiscountKind.FixedAmount, Value = 30 }
                 }
             ],
             Terms = "Please contact us to confirm the scope and arrange a suitable date."

@@ -192,7 +192,7 @@ internal static class SpreadsheetDocumentLayout
             {
                 ct.ThrowIfCancellationRequested();
                 using var bytes = new MemoryStream();
-                page.Save(bytes, new GemBox.Spreadsheet.ImageSaveOptions(ImageSaveFormat.Tiff) { RenderingMode = RenderingMode.Svg, DpiX = 300, DpiY = 300 });
+                page.Save(bytes, new GemBox.Spreadsheet.ImageSaveOptions(ImageSaveFormat.Png) { RenderingMode = RenderingMode.Svg, DpiX = 300, DpiY = 300 });
                 // Each page's raster is keyed by its index in Pages before that page is added, so
                 // the two stay aligned.
                 document.SpreadsheetPages.Add(document.Pages.Count, bytes.ToArray());

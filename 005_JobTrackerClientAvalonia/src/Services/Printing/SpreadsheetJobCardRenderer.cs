@@ -72,7 +72,7 @@ public static class SpreadsheetJobCardRenderer
                 {
                     ct.ThrowIfCancellationRequested();
                     using var bytes = new MemoryStream();
-                    page.Save(bytes, new GemBox.Spreadsheet.ImageSaveOptions(ImageSaveFormat.Tiff) { RenderingMode = RenderingMode.Svg, DpiX = 300, DpiY = 300 });
+                    page.Save(bytes, new GemBox.Spreadsheet.ImageSaveOptions(ImageSaveFormat.Png) { RenderingMode = RenderingMode.Svg, DpiX = 300, DpiY = 300 });
                     document.SpreadsheetPages.Add(document.Pages.Count, bytes.ToArray());
                     // Number and Total are placeholders here and are rewritten after any
                     // continuation pages are appended.

@@ -40,14 +40,14 @@ internal static class SpreadsheetSalesDocumentRenderer
             var lt = byId[line.LineId];
             // Unit price and line discount are always worked out tax-exclusive, whatever display
             // basis is chosen.
-            var lineDiscount = SalesPricing.LineDiscount(line, lt, details.TaxRate, PriceTaxBasis.Exclusive, details.Discount.Value > 0);
+            var lineDiscount = SalesPricing.LineDiscount(line, lt, details.TaxRate, PriceTaxBasis.TaxExclusive, details.Discount.Value > 0);
             rows.Add(new Dictionary<string, string>(values)
             {
                 ["LineNumber"] = (rows.Count + 1).ToString(CultureInfo.InvariantCulture),
                 ["LineDescription"] = line.Description,
                 ["LineQuantity"] = Number(line.Quantity),
                 ["LineUnit"] = line.Unit,
-                ["LineUnitPrice"] = Money(SalesPricing.UnitPrice(line.UnitPrice, line.TaxBasis, PriceTaxBasis.Exclusive, details.TaxRate)),
+                ["LineUnitPrice"] = Money(SalesPricing.UnitPrice(line.UnitPrice, line.TaxBasis, PriceTaxBasis.TaxExclusive, details.TaxRate)),
                 ["LinePriceBasis"] = details.TaxRegistered ? "excl. " + details.TaxLabel : "",
                 ["LineSubtotal"] = Money(SalesPricing.LineSubtotal(line, lt, details.TaxRate, display, details.Discount.Value > 0)),
                 ["LineDiscount"] = lineDiscount == 0 ? "" : Money(lineDiscount),

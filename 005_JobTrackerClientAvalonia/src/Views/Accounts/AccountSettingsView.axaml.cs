@@ -2,7 +2,6 @@ using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Core.Models.Accounts;
 using JobTracker.Client.Core.Services.Accounts.Interfaces;
-using JobTracker.Client.Core.Validation;
 using JobTracker.Client.Core.ViewModels.Accounts;
 using Avalonia.Controls;
 using Avalonia.Interactivity;

@@ -102,7 +102,7 @@ public partial class AddressEditorView : UserControl
     public void Configure(
         Guid organizationId,
         IOrganizationAddressClientService? addresses,
-        AddressLookupPurpose purpose = AddressLookupPurpose.Any)
+        AddressLookupPurpose purpose = AddressLookupPurpose.OrganizationWorkplace)
     {
         JobTracker.Client.Avalonia.Services.JobAddressPickerSetup.Configure(AddressPicker, organizationId, addresses, purpose);
     }

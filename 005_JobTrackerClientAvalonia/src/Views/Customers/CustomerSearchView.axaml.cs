@@ -140,14 +140,14 @@ public partial class CustomerSearchView : UserControl
         CustomerList.Columns[0].Tag = CustomerListColumn.Customer;
         // The two template columns have no bound property, so sorting uses the name and the phone.
         CustomerList.Columns[0].SortMemberPath = nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Name);
-        CustomerList.Columns[1].Tag = CustomerListColumn.PhoneEmail;
+        CustomerList.Columns[1].Tag = CustomerListColumn.ContactDetails;
         CustomerList.Columns[1].SortMemberPath = nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Phone);
         // Widths are starting values in device-independent pixels; a saved width replaces them
         // once the layout is applied.
         Column(CustomerListColumn.Phone, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Phone), 150);
         Column(CustomerListColumn.Mobile, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Mobile), 150);
         Column(CustomerListColumn.Email, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Email), 230);
-        Column(CustomerListColumn.Address, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Address), 270);
+        Column(CustomerListColumn.PostalAddress, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Address), 270);
         Column(CustomerListColumn.StreetAddress, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.StreetAddress), 270);
         Column(CustomerListColumn.Website, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.Website), 220);
         Column(CustomerListColumn.AccountReference, nameof(CustomerDto.Details) + "." + nameof(CustomerDetailsDto.AccountReference), 160);
@@ -155,8 +155,8 @@ public partial class CustomerSearchView : UserControl
             archived => archived ? "Archived" : "Active"));
         // One converter is shared by both timestamp columns.
         var dateConverter = new FuncValueConverter<DateTime, string>(JobDateTimeText.LocalTimestamp);
-        Column(CustomerListColumn.CreatedUtc, nameof(CustomerDto.CreatedUtc), 205, dateConverter);
-        Column(CustomerListColumn.UpdatedUtc, nameof(CustomerDto.UpdatedUtc), 205, dateConverter);
+        Column(CustomerListColumn.Created, nameof(CustomerDto.CreatedUtc), 205, dateConverter);
+        Column(CustomerListColumn.Updated, nameof(CustomerDto.UpdatedUtc), 205, dateConverter);
     }
 
     private void Column(CustomerListColumn key, string property, double width, IValueConverter? converter = null) =>
@@ -167,11 +167,11 @@ public partial class CustomerSearchView : UserControl
     /// </summary>
     private static string ColumnLabel(CustomerListColumn key) => key switch
     {
-        CustomerListColumn.PhoneEmail => "Phone / email",
-        CustomerListColumn.Address => "Postal address",
+        CustomerListColumn.ContactDetails => "Phone / email",
+        CustomerListColumn.PostalAddress => "Postal address",
         CustomerListColumn.StreetAddress => "Street address",
         CustomerListColumn.AccountReference => "Account reference",
-        CustomerListColumn.UpdatedUtc => "Last updated",
+        CustomerListColumn.Updated => "Last updated",
         _ => key.ToString()
     };
 }

@@ -130,7 +130,7 @@ public partial class InventoryView : UserControl
 
     private void ConfigureColumns()
     {
-        var keys = new[] { InventoryListColumn.Name, InventoryListColumn.Kind, InventoryListColumn.Quantity,
+        var keys = new[] { InventoryListColumn.Item, InventoryListColumn.Type, InventoryListColumn.InStock,
             InventoryListColumn.SellingPrice, InventoryListColumn.InclusiveSellingPrice, InventoryListColumn.Status };
         var paths = new[] { "Name", "Kind", "Quantity", "SellingPrice", "InclusiveSellingPrice", "Status" };
         for (var i = 0; i < keys.Length; i++)
@@ -156,7 +156,7 @@ public partial class InventoryView : UserControl
 
     private string ColumnLabel(InventoryListColumn key) => key switch
     {
-        InventoryListColumn.Quantity => "In stock",
+        InventoryListColumn.InStock => "In stock",
         InventoryListColumn.SellingPrice => ViewModel?.SalesTax is { SalesRate: > 0 } tax ? $"Price excl. {tax.DisplayLabel}" : "Selling price",
         InventoryListColumn.CostPrice => "Cost price",
         InventoryListColumn.InclusiveSellingPrice => $"Price incl. {ViewModel?.SalesTax.DisplayLabel ?? "tax"}",

@@ -87,7 +87,7 @@ public partial class InvoicesView : UserControl
     private static string Label(InvoiceListColumn key) =>
         key switch
         {
-            InvoiceListColumn.UpdatedUtc => "Last updated",
+            InvoiceListColumn.Updated => "Last updated",
             _ => key.ToString()
         };
 
@@ -325,7 +325,7 @@ public partial class InvoicesView : UserControl
         }
 
         // A column-preference change reshapes the list.
-        if (change.Kind == WorkspaceChangeKind.DownloadPreferences)
+        if (change.Kind == WorkspaceChangeKind.PersonalPreferences)
         {
             // Preferences are refreshed before the reload below, so the reload uses the new
             // layout.
@@ -333,8 +333,8 @@ public partial class InvoicesView : UserControl
         }
 
         // Customer edits can change the names joined into the list.
-        if (change.Kind is WorkspaceChangeKind.Customer or WorkspaceChangeKind.DownloadPreferences or
-            WorkspaceChangeKind.Invoice or WorkspaceChangeKind.JobDocumentDueDate)
+        if (change.Kind is WorkspaceChangeKind.Customers or WorkspaceChangeKind.PersonalPreferences or
+            WorkspaceChangeKind.Invoices or WorkspaceChangeKind.Jobs)
         {
             await model.ReloadAsync();
         }
@@ -471,7 +471,7 @@ public partial class InvoicesView : UserControl
                 }
                 else
                 {
-                    await InvoiceWindows.ShowAsync(window, model.OrganizationId);
+                    await InvoiceWindows.ShowAsync(window, model.OrganizationId, null);
                 }
             }
             else if (model.Selected is { } invoice)

@@ -51,7 +51,7 @@ public partial class JobContactSection : UserControl
         CustomerEntry.ConfigureAddresses(
             organizationId,
             addresses,
-            Shared.DTOs.Organizations.AddressLookupPurpose.Postal);
+            Shared.DTOs.Organizations.AddressLookupPurpose.Job);
     }
 
     public void AcceptExistingAddress()

@@ -17,7 +17,6 @@ using CommunityToolkit.Mvvm.Input;
 using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Avalonia.Services.Desktop;
-using JobTracker.Client.Avalonia.Services.Reporting;
 using JobTracker.Client.Avalonia.Windows;
 using JobTracker.Client.Avalonia.Windows.Jobs;
 using JobTracker.Client.Core.Enums.Jobs;
@@ -230,9 +229,9 @@ public partial class JobsView : UserControl
             => JobList.Columns.Add(GridColumns.Text<JobListRowViewModel>(
                 key, ColumnLabel(key), property, width));
         Add(JobListColumn.JobNumber, nameof(JobListRowViewModel.JobReference), 120);
-        Add(JobListColumn.AssignedStaff, nameof(JobListRowViewModel.AssignedToDisplay), 175);
+        Add(JobListColumn.AssignedTo, nameof(JobListRowViewModel.AssignedToDisplay), 175);
         Add(JobListColumn.CustomerReference, nameof(JobListRowViewModel.CustomerReference), 180);
-        Add(JobListColumn.Contact, nameof(JobListRowViewModel.ContactName), 180);
+        Add(JobListColumn.Customer, nameof(JobListRowViewModel.ContactName), 180);
         Add(JobListColumn.Phone, nameof(JobListRowViewModel.Phone), 140);
         Add(JobListColumn.Email, nameof(JobListRowViewModel.Email), 210);
         Add(JobListColumn.JobAddress, nameof(JobListRowViewModel.Address), 250);
@@ -247,11 +246,11 @@ public partial class JobsView : UserControl
     /// </summary>
     private static string ColumnLabel(JobListColumn key) => key switch
     {
-        JobListColumn.Reference => "Job / Customer",
+        JobListColumn.Job => "Job / Customer",
         JobListColumn.JobNumber => "Job number",
-        JobListColumn.AssignedStaff => "Assigned to",
+        JobListColumn.AssignedTo => "Assigned to",
         JobListColumn.CustomerReference => "Customer reference",
-        JobListColumn.Contact => "Customer / Contact",
+        JobListColumn.Customer => "Customer / Contact",
         JobListColumn.JobAddress => "Job address",
         JobListColumn.PostalAddress => "Postal address",
         JobListColumn.Created => "Created",
@@ -394,7 +393,7 @@ public partial class JobsView : UserControl
 
             Add(JobRowAction.Close, "Close", "");
             Add(JobRowAction.Reopen, "Reopen", "");
-            Add(JobRowAction.ReopenForReview, "Return", " for review");
+            Add(JobRowAction.ReturnForReview, "Return", " for review");
             int printCount = selected.Count(item => !item.IsQuick);
             // The print item stays visible even when there are more than 25 cards. Its CanExecute
             // disables it, so the user sees why it can't run.
@@ -439,11 +438,11 @@ public partial class JobsView : UserControl
         {
             AddAction("Edit", JobRowAction.Edit);
             if (row.IsQuick)
-                AddAction("Create job", JobRowAction.ConvertCapture);
-            else if (row.JobItem.Job.Status == JobStatus.InProgress)
+                AddAction("Create job", JobRowAction.Convert);
+            else if (row.JobItem.Job.Status == JobStatus.Open)
                 AddAction("Mark completed", JobRowAction.Complete);
             else if (row.JobItem.Job.Status == JobStatus.Completed)
-                AddAction("Return for review", JobRowAction.ReopenForReview);
+                AddAction("Return for review", JobRowAction.ReturnForReview);
             else
             {
                 AddAction("Close job", JobRowAction.Close);

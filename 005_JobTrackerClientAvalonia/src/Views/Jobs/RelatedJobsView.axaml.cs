@@ -89,7 +89,7 @@ public partial class RelatedJobsView : UserControl
         // Index 4 is the fifth column declared in the markup (the link column); reordering the
         // XAML columns changes what this renames.
         JobsGrid.Columns[4].Header = _invoice is null ? "Customer match" : "Link";
-        ConfigureGrid(DirectoryGridKind.JobsPicker);
+        ConfigureGrid(DirectoryGridKind.RelatedJobs);
         UpdateActions();
     }
 
@@ -102,7 +102,7 @@ public partial class RelatedJobsView : UserControl
         // instance.
         JobsGrid.Columns.RemoveAt(4);
         DataContext = model;
-        ConfigureGrid(DirectoryGridKind.JobsRelatedPicker);
+        ConfigureGrid(DirectoryGridKind.JobPicker);
     }
 
     async Task StartAsync()
@@ -206,9 +206,9 @@ public partial class RelatedJobsView : UserControl
         RelatedJobsListViewModel model = Model!;
         PersonalDirectoryGrid.Configure(JobsGrid, kind, AppBootstrapper.Services.GetRequiredService<DirectoryGridSettings>(), message => model.ErrorMessage = message, (column, descending) => model.SetSort(column switch
         {
-            DirectoryColumn.JobNumber => JobListColumn.Reference,
-            DirectoryColumn.Title => JobListColumn.Title,
-            DirectoryColumn.ContactName => JobListColumn.Customer,
+            DirectoryColumn.JobNumber => JobListColumn.JobNumber,
+            DirectoryColumn.Title => JobListColumn.Job,
+            DirectoryColumn.Customer => JobListColumn.Customer,
             DirectoryColumn.Status => JobListColumn.Status,
             _ => JobListColumn.Updated,
         }, column is null || descending), RowMenu);

@@ -147,10 +147,10 @@ public partial class DocumentTemplateSettingsView : UserControl, IDisposable
             change.OrganizationId != Model?.OrganizationId ||
             change.Kind != (Model?.Kind switch
             {
-                DocumentTemplateKind.Invoice => WorkspaceChangeKind.OrganizationInvoiceTemplateChanged,
-                DocumentTemplateKind.Receipt => WorkspaceChangeKind.OrganizationReceiptTemplateChanged,
-                DocumentTemplateKind.Quote => WorkspaceChangeKind.OrganizationQuoteTemplateChanged,
-                _ => WorkspaceChangeKind.OrganizationJobCardTemplateChanged
+                DocumentTemplateKind.Invoice => WorkspaceChangeKind.InvoiceTemplate,
+                DocumentTemplateKind.Receipt => WorkspaceChangeKind.ReceiptTemplate,
+                DocumentTemplateKind.Quote => WorkspaceChangeKind.QuoteTemplate,
+                _ => WorkspaceChangeKind.JobCardTemplate
             }))
             return Task.CompletedTask;
 
@@ -264,7 +264,7 @@ public partial class DocumentTemplateSettingsView : UserControl, IDisposable
             };
             if (business.DocumentLogoVersion is { } version && _images is not null)
             {
-                var result = await _images.DownloadAsync(model.OrganizationId, version, false, OrganizationImageKind.Logo);
+                var result = await _images.DownloadAsync(model.OrganizationId, version, false, OrganizationImageKind.DocumentLogo);
                 // The logo version can change while the download runs. A result for an older
                 // version is dropped, because a newer refresh will fetch the current one.
                 if (!IsLoaded || !model.CanView || version != business.DocumentLogoVersion)
@@ -280,14 +280,14 @@ public partial class DocumentTemplateSettingsView : UserControl, IDisposable
         var document = model.Kind switch
         {
             DocumentTemplateKind.Receipt =>
-                InvoiceRenderer.CreateReceipt(invoicePreview, paper: JobCardPaper.A4, templateBytes: bytes, logo: logo),
+                InvoiceRenderer.CreateReceipt(invoicePreview, paper: JobCardPaper.A4, template: bytes, logo: logo),
             DocumentTemplateKind.Invoice =>
-                InvoiceRenderer.Create(invoicePreview, templateBytes: bytes, logo: logo),
+                InvoiceRenderer.Create(invoicePreview, false, JobCardPaper.A4, template: bytes, logo: logo),
             DocumentTemplateKind.Quote =>
-                SpreadsheetQuoteRenderer.Create(bytes ?? QuoteTemplateBuilder.Starter(), quotePreview, logo),
+                SpreadsheetQuoteRenderer.Create(bytes ?? QuoteTemplateBuilder.Starter(), quotePreview, logo, JobCardPaper.A4),
             _ => bytes is null
-                ? JobCardRenderer.Create([sampleJob], logo)
-                : SpreadsheetJobCardRenderer.Create(bytes, [sampleJob], logo)
+                ? JobCardRenderer.Create([sampleJob], logo, JobCardPaper.A4)
+                : SpreadsheetJobCardRenderer.Create(bytes, [sampleJob], logo, JobCardPaper.A4)
         };
         // ClearPreview disposes the previous document and bitmap, so the new document is assigned
         // only after the old one is released. Setting _page to 0 keeps the index within the new
@@ -383,6 +383,24 @@ public partial class DocumentTemplateSettingsView : UserControl, IDisposable
             _working = false;
             // Apply may have coincided with a change event for this template. Replay the refresh
             // that was deferred during the apply.
+            if (_pending)
+                await RefreshAsync();
+        }
+    }
+
+    private async void OnDefault(object? sender, RoutedEventArgs e)
+    {
+        // Restores the built-in template, like OnApply does for a staged file.
+        if (_working || Model is not { } model)
+            return;
+        _working = true;
+        try
+        {
+            await model.ApplyAsync(useDefault: true);
+        }
+        finally
+        {
+            _working = false;
             if (_pending)
                 await RefreshAsync();
         }

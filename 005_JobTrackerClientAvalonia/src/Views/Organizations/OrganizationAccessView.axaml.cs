@@ -39,7 +39,7 @@ public partial class OrganizationAccessView : UserControl
         if (layouts is not null)
             Controls.PersonalDirectoryGrid.Configure(
                 GroupsGrid,
-                DirectoryGridKind.OrganizationAccessGroups,
+                DirectoryGridKind.PermissionGroups,
                 layouts,
                 error => model.ErrorMessage = error);
         Loaded += async (_, _) => await model.InitializeAsync();
@@ -57,7 +57,7 @@ public partial class OrganizationAccessView : UserControl
         // repeated afterwards.
         await model.InitializeAsync();
         if (!model.CanManage) return;
-        var member = await new GroupMembersWindow(model, layouts: _layouts).ShowDialog<Guid?>(owner);
+        var member = await new GroupMembersWindow(model, null, _layouts).ShowDialog<Guid?>(owner);
         if (member is { } id)
             await EditMemberAsync(owner, id);
     }

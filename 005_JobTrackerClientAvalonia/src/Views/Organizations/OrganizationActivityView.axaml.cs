@@ -21,7 +21,7 @@ public partial class OrganizationActivityView : AVUI
 		DataContext = viewModel;
 		PersonalDirectoryGrid.Configure(
 			ActivityGrid,
-			JobTracker.Shared.DTOs.Accounts.DirectoryGridKind.OrganizationActivity,
+			JobTracker.Shared.DTOs.Accounts.DirectoryGridKind.Activity,
 			layouts,
 			error => viewModel.ErrorMessage = error,
 			viewModel.SetSort);

@@ -50,8 +50,8 @@ public sealed partial class OrganizationSettingsView : UserControl
         _imageCache = imageCache;
         _imagePicker = imagePicker;
         DataContext = viewModel;
-        PhysicalAddressView.Configure(viewModel.OrganizationId, addresses, AddressLookupPurpose.Physical);
-        PostalAddressView.Configure(viewModel.OrganizationId, addresses, AddressLookupPurpose.Physical);
+        PhysicalAddressView.Configure(viewModel.OrganizationId, addresses, AddressLookupPurpose.OrganizationWorkplace);
+        PostalAddressView.Configure(viewModel.OrganizationId, addresses, AddressLookupPurpose.OrganizationWorkplace);
         AttachedToVisualTree += OnAttachedToVisualTree;
     }
 
@@ -195,7 +195,7 @@ public sealed partial class OrganizationSettingsView : UserControl
         {
             // Images are excluded here because the two thumbnails are fetched below through the
             // image cache.
-            if (await business.InitializeAsync(loadImages: false))
+            if (await business.InitializeAsync())
             {
                 // Marks the addresses just loaded as the accepted baseline for both address
                 // editors. Save does the same after it succeeds.

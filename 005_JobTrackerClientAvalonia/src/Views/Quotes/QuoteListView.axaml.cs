@@ -26,17 +26,17 @@ public partial class QuoteListView : UserControl
         // Tags and sort paths are paired with the XAML columns by position, so the seven entries
         // must stay in the same order as the seven declared columns; adding or reordering a column
         // in the markup without this list mislabels layout keys.
-        foreach (var (column, key, binding) in new[] { (QuoteListColumn.QuoteReference,"QuoteReference"),(QuoteListColumn.Title,"Title"),(QuoteListColumn.RecipientName,"RecipientName"),(QuoteListColumn.Status,"Status"),(QuoteListColumn.Version,"Version"),(QuoteListColumn.CurrencyCode,"CurrencyCode"),(QuoteListColumn.Total,"Total") }.Select((item,index)=>(QuoteGrid.Columns[index],item.Item1,item.Item2)))
+        foreach (var (column, key, binding) in new[] { (QuoteListColumn.Quote,"QuoteReference"),(QuoteListColumn.Title,"Title"),(QuoteListColumn.Recipient,"RecipientName"),(QuoteListColumn.Status,"Status"),(QuoteListColumn.Revision,"Version"),(QuoteListColumn.Currency,"CurrencyCode"),(QuoteListColumn.Total,"Total") }.Select((item,index)=>(QuoteGrid.Columns[index],item.Item1,item.Item2)))
         {
             column.Tag = key;
             column.SortMemberPath = binding;
         }
         // Date columns are appended after the tagging loop, so they sit at indexes seven onward
         // and are never touched by it.
-        QuoteGrid.Columns.Add(GridColumns.Text<QuoteSummaryDto>(QuoteListColumn.CreatedUtc,"Created","CreatedUtc",180,new FuncValueConverter<DateTime,string>(JobDateTimeText.LocalTimestamp)));
-        QuoteGrid.Columns.Add(GridColumns.Text<QuoteSummaryDto>(QuoteListColumn.UpdatedUtc,"Updated","UpdatedUtc",180,new FuncValueConverter<DateTime,string>(JobDateTimeText.LocalTimestamp)));
+        QuoteGrid.Columns.Add(GridColumns.Text<QuoteSummaryDto>(QuoteListColumn.Created,"Created","CreatedUtc",180,new FuncValueConverter<DateTime,string>(JobDateTimeText.LocalTimestamp)));
+        QuoteGrid.Columns.Add(GridColumns.Text<QuoteSummaryDto>(QuoteListColumn.Updated,"Updated","UpdatedUtc",180,new FuncValueConverter<DateTime,string>(JobDateTimeText.LocalTimestamp)));
         // A quote without an expiry shows "-" instead of an empty cell.
-        QuoteGrid.Columns.Add(GridColumns.Text<QuoteSummaryDto>(QuoteListColumn.ExpiresUtc,"Expires","ExpiresUtc",180,new FuncValueConverter<DateTime?,string>(value=>value.HasValue?JobDateTimeText.LocalTimestamp(value.Value):"-")));
+        QuoteGrid.Columns.Add(GridColumns.Text<QuoteSummaryDto>(QuoteListColumn.Expires,"Expires","ExpiresUtc",180,new FuncValueConverter<DateTime?,string>(value=>value.HasValue?JobDateTimeText.LocalTimestamp(value.Value):"-")));
         // Must run after every column is present and tagged, since the layout works from the
         // column tags.
         _layout=QuoteGrid.ConfigureLayout<QuoteListColumn>(Label,key=>Model?.SortBy(key),order=>Model?.SetColumnOrder(order),widths=>Model?.SetColumnWidths(widths),HeaderMenu,item=>RowMenu(item));
@@ -55,7 +55,7 @@ public partial class QuoteListView : UserControl
     void OnLink(object? sender,RoutedEventArgs e)=>LinkRequested?.Invoke();
     void OnUnlink(object? sender,RoutedEventArgs e)=>UnlinkRequested?.Invoke();
 
-    static string Label(QuoteListColumn key)=>key==QuoteListColumn.UpdatedUtc?"Last updated":key.ToString();
+    static string Label(QuoteListColumn key)=>key==QuoteListColumn.Updated?"Last updated":key.ToString();
     /// <summary>
     /// Pushes the saved order, visibility, widths and sort from the model into the grid whenever
     /// the model's Layout changes.
@@ -81,7 +81,7 @@ public partial class QuoteListView : UserControl
         if(Model is not {CanPrintSelected:true,Selected:{} selected} model||TopLevel.GetTopLevel(this) is not Window parent)return;
         // Any failure to open the preview is turned into a message on the model rather than
         // escaping an async void handler.
-        try{using var window=QuoteDocumentWindow.Create(selected.OrganizationId,selected.QuoteId);await window.ShowRememberedDialogAsync(parent);}catch{model.ErrorMessage="The quote preview could not be opened.";}
+        try{using var window=QuoteDocumentWindow.Create(selected.OrganizationId,selected.QuoteId,null);await window.ShowRememberedDialogAsync(parent);}catch{model.ErrorMessage="The quote preview could not be opened.";}
     }
     void OpenSelected(){if(DataContext is QuoteListViewModel{Selected:{} row})OpenRequested?.Invoke(row);}
     /// <summary>

@@ -138,9 +138,9 @@ public partial class RelatedQuotesView : UserControl
         // configured.
         if (ct.IsCancellationRequested || change.OrganizationId != OrganizationId || Model is not { } model) return;
         // Preferences are reloaded before the list refresh below, which also runs for this kind.
-        if (change.Kind is WorkspaceChangeKind.QuoteSettingsChanged)
+        if (change.Kind is WorkspaceChangeKind.PersonalPreferences)
             await model.RefreshPreferencesAsync();
-        if (change.Kind is WorkspaceChangeKind.JobChanged or WorkspaceChangeKind.CustomerChanged or WorkspaceChangeKind.QuoteSettingsChanged or WorkspaceChangeKind.QuoteChanged or WorkspaceChangeKind.InvoiceChanged or WorkspaceChangeKind.DocumentLinksChanged)
+        if (change.Kind is WorkspaceChangeKind.Jobs or WorkspaceChangeKind.Customers or WorkspaceChangeKind.PersonalPreferences or WorkspaceChangeKind.Quotes or WorkspaceChangeKind.Invoices)
             await model.RefreshLiveAsync();
     }
 

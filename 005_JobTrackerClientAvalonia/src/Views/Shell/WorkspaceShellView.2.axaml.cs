@@ -15,6 +15,24 @@ using global::JobTracker.Client.Core.ViewModels.Workspace;
 
 public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
 {
+    // The controls InitializeComponent registers by name, looked up as markup-generated fields would be.
+    private RailIdentityRow OrganizationIdentityRow => Named<RailIdentityRow>();
+    private RailIdentityRow AccountIdentityRow => Named<RailIdentityRow>();
+    private ContentControl PageHost => Named<ContentControl>();
+    private Grid OrganizationOnboardingHost => Named<Grid>();
+    private Button DashboardNavigationButton => Named<Button>();
+    private Button JobsNavigationButton => Named<Button>();
+    private Button InventoryNavigationButton => Named<Button>();
+    private Button CustomersNavigationButton => Named<Button>();
+    private Button QuotesNavigationButton => Named<Button>();
+    private Button InvoicesNavigationButton => Named<Button>();
+    private Button MembersNavigationButton => Named<Button>();
+    private Button AccessNavigationButton => Named<Button>();
+    private Button ActivityNavigationButton => Named<Button>();
+
+    private T Named<T>([global::System.Runtime.CompilerServices.CallerMemberName] string name = "") where T : Control
+        => NameScope.GetNameScope(this)!.Find<T>(name)!;
+
     /// <summary>
     /// Builds the whole view in code, with no markup loaded at runtime. Every named control is
     /// registered in one shared NameScope, which is attached to this control and completed only
@@ -134,7 +152,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
 
         var organizations = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<WorkspaceOrganizationChoice>((_, _) => BuildOrganizationChoiceItem())
+            ItemTemplate = new FuncDataTemplate<WorkspaceOrganizationChoice>((_, _) => BuildOrganizationChoiceButton())
         };
         organizations.Bind(ItemsControl.ItemsSourceProperty, new Binding("Organizations"));
         // A height cap of 260 makes a long organisation list scroll inside the flyout instead of

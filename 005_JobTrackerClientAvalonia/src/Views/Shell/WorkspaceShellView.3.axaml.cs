@@ -16,7 +16,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
     /// Returns true only after every editor has been discarded; any false result leaves the
     /// workspace attached and its state untouched.
     /// </summary>
-    private async System.Threading.Tasks.Task<bool> ConfirmDetachAsync()
+    public async System.Threading.Tasks.Task<bool> ConfirmDetachAsync()
     {
         // While work is running the method always returns false, so leaving never proceeds
         // mid-operation, even if the user would discard.
@@ -85,10 +85,10 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
 
         // Record windows are closed before the editors are discarded.
         RecordWindows.CloseFor(_workspaceOrganizationId);
-        _jobsModel?.DiscardEditor(closeForm: false);
-        _customersView?.ViewModel?.DiscardEditors(closeForm: false);
+        _jobsModel?.DiscardEditor(force: false);
+        _customersView?.ViewModel?.DiscardEditors(force: false);
         _inventoryView?.ViewModel?.DiscardEditors(false);
-        _quotesView?.ViewModel?.DiscardEditors(closeForm: false);
+        _quotesView?.ViewModel?.DiscardEditors(force: false);
         _organizationSettingsView?.InventorySettings?.Discard();
         _organizationSettingsView?.DiscardTemplate();
         return true;
@@ -110,6 +110,31 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         return button;
     }
 
+    /// <summary>
+    /// Re-reads permissions after an access or connection change: the workspace's section flags,
+    /// every page model already opened, and the page shown now, which Render checks again and
+    /// leaves for home when it is no longer allowed.
+    /// </summary>
+    private void OnOrganizationAccessChanged()
+    {
+        _viewModel.RefreshOrganizationAccess();
+        _dashboardJobs?.RefreshAccess();
+        _dashboardInventory?.RefreshAccess();
+        _dashboardDirectories?.RefreshAccess();
+        _jobsModel?.RefreshAccess();
+        _customersView?.ViewModel?.RefreshAccess();
+        _inventoryView?.ViewModel?.RefreshAccess();
+        _quotesView?.ViewModel?.RefreshAccess();
+        ((_invoicesView as Control)?.DataContext as JobTracker.Client.Core.ViewModels.Invoices.InvoiceListViewModel)?.RefreshAccess();
+        (_organizationSettingsView?.DataContext as JobTracker.Client.Core.ViewModels.Organizations.OrganizationSettingsViewModel)?.RefreshAccess();
+        (_organizationMembersView?.DataContext as JobTracker.Client.Core.ViewModels.Organizations.OrganizationMembersViewModel)?.RefreshAccess();
+        (_organizationActivityView?.DataContext as JobTracker.Client.Core.ViewModels.Organizations.OrganizationActivityViewModel)?.RefreshAccess();
+        if (_navigationJournal.Current is { } current)
+        {
+            Render(current);
+        }
+    }
+
     private enum WorkspaceRoute
     {
         OrganizationOnboarding,
@@ -129,6 +154,6 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
 
     private sealed record WorkspaceNavigationEntry(
         WorkspaceRoute Route,
-        global::Avalonia.Controls.Control Page,
-        bool IsOnboarding);
+        global::Avalonia.Controls.Control? Page,
+        bool IsOnboarding = false);
 }

@@ -5,25 +5,17 @@ using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Avalonia.Navigation;
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Avalonia.Views.Accounts;
-using JobTracker.Client.Avalonia.Views.Activity;
 using JobTracker.Client.Avalonia.Views.Customers;
-using JobTracker.Client.Avalonia.Views.CustomerProfiles;
-using JobTracker.Client.Avalonia.Views.Home;
 using JobTracker.Client.Avalonia.Views.Inventory;
 using JobTracker.Client.Avalonia.Views.Invoices;
 using JobTracker.Client.Avalonia.Views.Jobs;
 using JobTracker.Client.Avalonia.Views.Organizations;
 using JobTracker.Client.Avalonia.Views.Quotes;
 using JobTracker.Client.Core.Services.Customers.Interfaces;
-using JobTracker.Client.Core.Services.Inventory.Interop;
-using JobTracker.Client.Core.Services.Inventory.StockMappings;
-using JobTracker.Client.Core.Services.Jobs.Calendars;
 using JobTracker.Client.Core.Services.Networking;
 using JobTracker.Client.Core.Services.Organizations;
 using JobTracker.Client.Core.Services.Organizations.Interfaces;
-using JobTracker.Client.Core.Services.PeripheralView;
 using JobTracker.Client.Core.State;
-using JobTracker.Client.Core.ValueObjects.Errors;
 using JobTracker.Client.Core.ViewModels.Accounts;
 using JobTracker.Client.Core.ViewModels.Customers;
 using JobTracker.Client.Core.ViewModels.Inventory;
@@ -33,8 +25,6 @@ using JobTracker.Client.Core.ViewModels.Organizations;
 using JobTracker.Client.Core.ViewModels.Quotes;
 using JobTracker.Client.Core.ViewModels.Workspace;
 using JobTracker.Shared.Commands.Events;
-using JobTracker.Shared.Commands.Inventory.Lifo;
-using JobTracker.Shared.Commands.Inventory.WebOrders;
 using JobTracker.Shared.DTOs.Organizations;
 using JobTracker.Shared.Enums;
 using JobTracker.Shared.Enums.Inventory;
@@ -252,7 +242,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         CloseWorkspaceMenus();
 
         // Sign-out proceeds only when leaving is confirmed, so unsaved work can stop it.
-        if (await ConfirmLeaveAsync())
+        if (await ConfirmDetachAsync())
         {
             SignOutRequested?.Invoke();
         }
@@ -505,7 +495,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
             .GetThumbnailAsync(
                 organizationId,
                 version,
-                OrganizationImageKind.Logo);
+                OrganizationImageKind.Identity);
 
         if (organizationId !=
                 _viewModel.OrganizationId ||
@@ -601,7 +591,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         }
 
         if (change.Kind ==
-            WorkspaceChangeKind.PreferencesChanged &&
+            WorkspaceChangeKind.PersonalPreferences &&
             _accountSettingsView is { } account)
         {
             await account.InvalidatePreferencesAsync(
@@ -618,14 +608,14 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         }
 
         if (change.Kind ==
-                WorkspaceChangeKind.PreferencesChanged &&
+                WorkspaceChangeKind.PersonalPreferences &&
             _directoryLayouts != null)
         {
             await _directoryLayouts.RefreshAsync();
         }
 
         if (change.Kind ==
-                WorkspaceChangeKind.PreferencesChanged &&
+                WorkspaceChangeKind.PersonalPreferences &&
             _inventoryView?.ViewModel is { } catalogue)
         {
             await catalogue.RefreshPreferencesAsync();
@@ -633,7 +623,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         }
 
         if (change.Kind ==
-                WorkspaceChangeKind.PreferencesChanged &&
+                WorkspaceChangeKind.PersonalPreferences &&
             _quotesView?.ViewModel is { } quoteList)
         {
             await quoteList.RefreshPreferencesAsync();
@@ -641,9 +631,8 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         }
 
         if ((change.Kind is
-                WorkspaceChangeKind.CustomerChanged or
-                WorkspaceChangeKind.QuoteChanged or
-                WorkspaceChangeKind.QuoteConversionChanged) &&
+                WorkspaceChangeKind.Customers or
+                WorkspaceChangeKind.Quotes) &&
             _dashboardDirectories != null)
         {
             await _dashboardDirectories
@@ -651,7 +640,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         }
 
         if (change.Kind ==
-            WorkspaceChangeKind.StockChanged)
+            WorkspaceChangeKind.Inventory)
         {
             if (_dashboardInventory != null)
             {
@@ -676,25 +665,25 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         // grouped with QuoteChanged alone; the quotes variable is only assigned when that last
         // branch matches.
         if (change.Kind is
-                WorkspaceChangeKind.JobChanged or
-                WorkspaceChangeKind.CustomerChanged or
-                WorkspaceChangeKind.QuoteChanged &&
+                WorkspaceChangeKind.Jobs or
+                WorkspaceChangeKind.Customers or
+                WorkspaceChangeKind.Quotes &&
             _quotesView?.ViewModel is { } quotes)
         {
             await quotes.RefreshLiveAsync();
         }
 
         if ((change.Kind ==
-                WorkspaceChangeKind.JobChanged ||
+                WorkspaceChangeKind.Jobs ||
             change.Kind ==
-                WorkspaceChangeKind.QuoteChanged) &&
+                WorkspaceChangeKind.Quotes) &&
             _dashboardInventory != null)
         {
             await _dashboardInventory.RefreshLiveAsync();
         }
 
         if (change.Kind ==
-                WorkspaceChangeKind.JobChanged &&
+                WorkspaceChangeKind.Jobs &&
             _dashboardJobs != null)
         {
             await _dashboardJobs.RefreshLiveAsync();
@@ -707,10 +696,10 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         }
 
         if (change.Kind is
-                WorkspaceChangeKind.JobChanged or
-                WorkspaceChangeKind.CustomerChanged or
-                WorkspaceChangeKind.OrganizationDetailsChanged or
-                WorkspaceChangeKind.PreferencesChanged)
+                WorkspaceChangeKind.Jobs or
+                WorkspaceChangeKind.Customers or
+                WorkspaceChangeKind.OrganizationAdministration or
+                WorkspaceChangeKind.PersonalPreferences)
         {
             if (_customersView?.ViewModel is { } directory)
             {
@@ -721,14 +710,14 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         // Membership changes can alter what the user may see, so administration pages are
         // refreshed and the remaining activity check is skipped.
         if (change.Kind ==
-            WorkspaceChangeKind.MembershipChanged)
+            WorkspaceChangeKind.OrganizationAdministration)
         {
             await RefreshAdministrationAsync();
             return;
         }
 
         if (change.Kind ==
-                WorkspaceChangeKind.ActivityRecorded &&
+                WorkspaceChangeKind.OrganizationActivity &&
             _viewModel.CanViewActivity &&
             _organizationActivityView
                 ?.DataContext

@@ -8,7 +8,6 @@ using CyvaTia.UI.Avalonia.TitleBar;
 using JobTracker.Client.Avalonia.Navigation;
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Avalonia.Views.Accounts;
-using JobTracker.Client.Avalonia.Views.Admin;
 using JobTracker.Client.Avalonia.Views.Customers;
 using JobTracker.Client.Avalonia.Views.Dashboard;
 using JobTracker.Client.Avalonia.Views.Inventory;
@@ -18,7 +17,6 @@ using JobTracker.Client.Avalonia.Views.Organizations;
 using JobTracker.Client.Avalonia.Views.Quotes;
 using JobTracker.Client.Avalonia.Windows;
 using JobTracker.Client.Core.Enums.Jobs;
-using JobTracker.Client.Core.Interfaces.Workspace;
 using JobTracker.Client.Core.Services.Accounts.Interfaces;
 using JobTracker.Client.Core.Services.Networking;
 using JobTracker.Client.Core.Services.Organizations.Interfaces;
@@ -261,7 +259,7 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
     /// Onboarding has no view instance of its own.
     /// </summary>
     private void NavigateToOrganizationOnboarding(bool recordHistory = true) =>
-        NavigateTo(new(WorkspaceRoute.OrganizationOnboarding, null, RequiresOrganization: true), recordHistory);
+        NavigateTo(new(WorkspaceRoute.OrganizationOnboarding, null, IsOnboarding: true), recordHistory);
 
     /// <summary>
     /// Chooses the clicked organization, or creates a new one, from the nav organization control.
@@ -276,7 +274,7 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
                 DataContext: JobTracker.Client.Core.ViewModels.Workspace.WorkspaceOrganizationChoice organization
             }
             && !organization.IsCurrent
-            && await ConfirmLeaveAsync())
+            && await ConfirmDetachAsync())
         {
             OrganizationSelectedRequested?.Invoke(organization.OrganizationId);
         }
@@ -288,7 +286,7 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
     private async void OnCreateOrganizationClicked(object? sender, RoutedEventArgs e)
     {
         CloseWorkspaceMenus();
-        if (await ConfirmLeaveAsync())
+        if (await ConfirmDetachAsync())
         {
             CreateOrganizationRequested?.Invoke();
         }
@@ -300,7 +298,7 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
     private async void OnJoinOrganizationClicked(object? sender, RoutedEventArgs e)
     {
         CloseWorkspaceMenus();
-        if (await ConfirmLeaveAsync())
+        if (await ConfirmDetachAsync())
         {
             JoinOrganizationRequested?.Invoke();
         }

@@ -3,7 +3,6 @@ using JobTracker.Shared.DTOs.Accounts;
 using JobTracker.Shared.DTOs.Customers;
 using JobTracker.Shared.Enums.Accounts;
 using JobTracker.Client.Core.ViewModels.Customers;
-using JobTracker.Client.Avalonia.ViewModels.Customers;
 using JobTracker.Client.Avalonia.Windows;
 using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Avalonia.Services.Desktop;
@@ -25,6 +24,18 @@ namespace JobTracker.Client.Avalonia.Windows.Customers;
 
 public partial class CustomerEditorWindow : DraftDocumentWindow
 {
+    // The controls the tab builders register by name, looked up as markup-generated fields would be.
+    private WorkspaceDataGrid LinkedJobsGrid => Named<WorkspaceDataGrid>();
+    private RelatedQuotesView QuotesSection => Named<RelatedQuotesView>();
+    private AddressEditorView PostalAddressView => Named<AddressEditorView>();
+    private AddressEditorView StreetAddressView => Named<AddressEditorView>();
+    private CustomerSearchView ContactsView => Named<CustomerSearchView>();
+    private CustomerSearchView ContactForView => Named<CustomerSearchView>();
+    private TabControl DocumentTabs => Named<TabControl>();
+
+    private T Named<T>([System.Runtime.CompilerServices.CallerMemberName] string name = "") where T : Control
+        => NameScope.GetNameScope(this)!.Find<T>(name)!;
+
     /// <summary>
     /// Parameterless constructor builds the full control tree. Any binding resolves against
     /// whatever DataContext is set afterwards.
@@ -60,7 +71,7 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
 
         this.Bind(WindowFormHints.RequiredProperty, new Binding("IsEditing"));
         Classes.Add("document-window");
-        RememberedWindow.SetKind(this, DesktopWindowKind.CustomerEditor);
+        RememberedWindow.SetKind(this, DesktopWindowKind.Customer);
         this.Bind(TitleProperty, new Binding("WindowTitle"));
         Width = 1040;
         BindResource(this, HeightProperty, "AppEditorHeight");
@@ -379,14 +390,14 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
         jobsGrid.Columns.Add(new DataGridTextColumn
         {
             Header = "Date",
-            Tag = DirectoryColumn.JobDate,
+            Tag = DirectoryColumn.Date,
             Binding = new Binding("TimingDisplay"),
             Width = new DataGridLength(200)
         });
         jobsGrid.Columns.Add(new DataGridTextColumn
         {
             Header = "Title",
-            Tag = DirectoryColumn.JobTitle,
+            Tag = DirectoryColumn.Title,
             Binding = new Binding("Title"),
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
             MinWidth = 140
@@ -394,7 +405,7 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
         jobsGrid.Columns.Add(new DataGridTextColumn
         {
             Header = "Customer",
-            Tag = DirectoryColumn.JobCustomer,
+            Tag = DirectoryColumn.Customer,
             Binding = new Binding("ContactName"),
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             MinWidth = 130

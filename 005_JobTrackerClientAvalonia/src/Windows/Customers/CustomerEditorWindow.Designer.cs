@@ -79,5 +79,37 @@ namespace JobTracker.Client.Avalonia.Windows.Customers {
                 Content = body
             };
         }
+
+        /// <summary>
+        /// One Field/Before/After row of a history entry, aligned with its 140,*,* column headers.
+        /// </summary>
+        private static Control BuildFieldChangeRow() => ChangeRow("140,*,*", 14, new Thickness(10, 6, 10, 6));
+
+        /// <summary>
+        /// One row of the update preview: Field/Before/After and the number of matching jobs.
+        /// </summary>
+        private static Control BuildFieldMatchRow()
+        {
+            var row = ChangeRow("120,*,*,Auto", 12, new Thickness(0, 3, 0, 3));
+            var jobs = new TextBlock();
+            jobs.Bind(TextBlock.TextProperty, new Binding("Jobs") { StringFormat = "{0} jobs" });
+            jobs.Classes.Add("muted");
+            Grid.SetColumn(jobs, 3);
+            row.Children.Add(jobs);
+            return row;
+        }
+
+        private static Grid ChangeRow(string columns, double spacing, Thickness margin)
+        {
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions(columns), ColumnSpacing = spacing, Margin = margin };
+            row.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Binding("Field"), TextWrapping = TextWrapping.Wrap });
+            var before = new SelectableTextBlock { [!TextBlock.TextProperty] = new Binding("Before"), TextWrapping = TextWrapping.Wrap };
+            Grid.SetColumn(before, 1);
+            row.Children.Add(before);
+            var after = new SelectableTextBlock { [!TextBlock.TextProperty] = new Binding("After"), TextWrapping = TextWrapping.Wrap };
+            Grid.SetColumn(after, 2);
+            row.Children.Add(after);
+            return row;
+        }
     }
 }

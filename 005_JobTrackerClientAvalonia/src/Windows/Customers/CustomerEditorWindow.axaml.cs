@@ -11,6 +11,7 @@ using JobTracker.Client.Core.Services.Jobs.Interfaces;
 using JobTracker.Client.Core.Services.Networking;
 using JobTracker.Client.Core.Services.Organizations.Interfaces;
 using JobTracker.Client.Core.ViewModels.Customers;
+using JobTracker.Client.Core.ViewModels.Jobs;
 using JobTracker.Client.Core.State;
 using JobTracker.Client.Avalonia.Services.Desktop;
 using JobTracker.Shared.DTOs.Accounts;
@@ -24,11 +25,6 @@ namespace JobTracker.Client.Avalonia.Windows.Customers;
 /// <summary>Window for editing one customer.</summary>
 public partial class CustomerEditorWindow : DraftDocumentWindow
 {
-    public CustomerEditorWindow()
-    {
-        InitializeComponent(true);
-    }
-
     public CustomerEditorWindow(
         CustomerEditorViewModel editor,
         IOrganizationAddressClientService addresses,
@@ -37,19 +33,18 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
         DirectoryGridSettings? layouts = null) : this()
     {
         DataContext = editor;
-        LinkedJobsGrid.OnOpenRow(async row =>
+        LinkedJobsGrid.OnOpenRow(row =>
         {
-            if (row is JobTrackerClientDto linked)
-                await editor.OpenLinkedJobCommand.ExecuteAsync(linked.ClientId);
+            if (row is JobListItemViewModel linked && (editor.SelectedJob = linked) is not null)
+                editor.OpenSelectedJobCommand.Execute(null);
+            return Task.CompletedTask;
         });
         // Falls back to the app-wide grid settings only once the bootstrapper is built; otherwise
         // the linked jobs grid keeps its default layout.
         layouts ??= AppBootstrapper.IsBuilt ? AppBootstrapper.Services.GetService<DirectoryGridSettings>() : null;
         if (layouts is not null)
-            PersonalDirectoryGrid.Configure(LinkedJobsGrid, DirectoryGridKind.LinkedJobs, layouts,
-                preview => DocumentPreview.Show(this, preview),
-                (column, ascending) => DocumentPreview.Sort(this, column, ascending),
-                DocumentPreview.Menu);
+            PersonalDirectoryGrid.Configure(LinkedJobsGrid, DirectoryGridKind.CustomerJobs, layouts,
+                error => editor.ErrorMessage = error);
         // A customer that has never been saved opens as a create window, with its own remembered
         // placement and the create height from resources.
         if (!editor.IsSaved)
@@ -62,8 +57,8 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
             QuotesSection.Configure(editor);
 
         WindowLiveSubscription.ObserveCustomers(this, events, editor.OrganizationId, editor.RefreshLiveAsync);
-        PostalAddressView.Configure(editor.OrganizationId, addresses, AddressLookupPurpose.StreetNumber);
-        StreetAddressView.Configure(editor.OrganizationId, addresses, AddressLookupPurpose.StreetNumber);
+        PostalAddressView.Configure(editor.OrganizationId, addresses, AddressLookupPurpose.Customer);
+        StreetAddressView.Configure(editor.OrganizationId, addresses, AddressLookupPurpose.Customer);
         // Accepts the loaded addresses once the window opens, so the address views start from the
         // stored values.
         Opened += (_, _) => { PostalAddressView.AcceptExistingAddress(); StreetAddressView.AcceptExistingAddress(); };

@@ -1,5 +1,3 @@
-namespace JobTracker.Client.Avalonia.Windows.Customers;
-
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Avalonia.Services.Desktop;
 using JobTracker.Client.Core.Services.Networking;
@@ -12,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 
+namespace JobTracker.Client.Avalonia.Windows.Customers;
 
 public partial class CustomerMergeWindow : DraftDocumentWindow {
     public CustomerMergeWindow() => InitializeComponent();
@@ -37,5 +36,5 @@ public partial class CustomerMergeWindow : DraftDocumentWindow {
     /// </summary>
     private void OnMerged(CustomerDto customer) => CloseWithoutPrompt();
 
-    private void OnClose(object? sender, Avalonia.Interactivity.RoutedEventArgs args) => Close();
+    private void OnClose(object? sender, global::Avalonia.Interactivity.RoutedEventArgs args) => Close();
 }

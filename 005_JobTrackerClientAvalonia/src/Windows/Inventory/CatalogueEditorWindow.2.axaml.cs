@@ -20,10 +20,8 @@ namespace JobTracker.Client.Avalonia.Windows.Inventory;
 /// </summary>
 public partial class CatalogueEditorWindow : DraftDocumentWindow
 {
-    public CatalogueEditorWindow()
-    {
-        InitializeComponent();
-    }
+    // The tabs InitializeComponent registers by name, looked up as a markup-generated field would be.
+    private TabControl DocumentTabs => NameScope.GetNameScope(this)!.Find<TabControl>("DocumentTabs")!;
 
     /// <summary>
     /// Builds the window in code; named controls become findable only once the name scope is
@@ -259,7 +257,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
                         [!InputElement.IsEnabledProperty] = new Binding("CanChangeType"),
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         [AutomationProperties.NameProperty] = "Item type",
-                        ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildKindItem())
+                        ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLabelItem())
                     },
                     new TextBlock
                     {
@@ -393,7 +391,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
                         Content = new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("History"),
-                            ItemTemplate = new FuncDataTemplate<InventoryActivityViewModel>((_, _) => BuildActivityItem())
+                            ItemTemplate = new FuncDataTemplate<InventoryActivityViewModel>((_, _) => BuildMovementSection())
                         }
                     },
                     new Grid

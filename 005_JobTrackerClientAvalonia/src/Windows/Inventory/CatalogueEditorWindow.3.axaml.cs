@@ -4,7 +4,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using JobTracker.Client.Avalonia.Helpers.Inventory;
 using JobTracker.Shared.DTOs.Inventory;
 
 namespace JobTracker.Client.Avalonia.Windows.Inventory;
@@ -14,16 +13,11 @@ namespace JobTracker.Client.Avalonia.Windows.Inventory;
 /// </summary>
 public partial class CatalogueEditorWindow : DraftDocumentWindow
 {
-    public CatalogueEditorWindow()
-    {
-        InitializeComponent();
-    }
+    /// <inheritdoc />
+    public string WindowTitleDraft => $"{Title} [DRAFT]";
 
     /// <inheritdoc />
-    public override string WindowTitleDraft => $"{Language.Title} [DRAFT]";
-
-    /// <inheritdoc />
-    public override string WindowTitleClean => Language.Title;
+    public string WindowTitleClean => Title ?? string.Empty;
 
     /// <summary>
     /// Item template that shows an entry's label.
@@ -105,7 +99,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
         changes.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Changes"),
-            ItemTemplate = new FuncDataTemplate<InventoryChangeDto>((_, _) => BuildChangeRow()),
+            ItemTemplate = new FuncDataTemplate<InventoryChangeDto>((_, _) => (Control)XamlClosure_31.Build_3(null!)),
         });
 
         section.Children.Add(changes);

@@ -9,7 +9,6 @@ using JobTracker.Client.Core.Services.Printing.Interfaces;
 using JobTracker.Client.Core.State;
 using JobTracker.Shared.Commands.Requests.Invoices;
 using JobTracker.Shared.DTOs.Invoices;
-using CyvaTia.UI.Avalonia.Services.WindowList.Interfaces;
 using JobTracker.Shared.Enums.Accounts;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -26,7 +25,7 @@ internal static class InvoiceDocumentWindow
         Guid id,
         InvoiceDocumentKind kind = InvoiceDocumentKind.Invoice,
         bool printOnOpen = false) =>
-        DocumentPreviewWindow.Create(CreateSource(org, id, kind), DesktopWindowKind.Document, printOnOpen);
+        DocumentPreviewWindow.Create(CreateSource(org, id, kind), DesktopWindowKind.InvoicePreview, printOnOpen);
 
     internal static DocumentPreviewSource CreateSource(
         Guid org,
@@ -102,7 +101,7 @@ internal static class InvoiceDocumentWindow
                     template = await receiptTemplates.DownloadAsync(
                         org,
                         version,
-                        includeBackground: true,
+                        forPrinting: true,
                         ct);
                 }
 
@@ -116,7 +115,7 @@ internal static class InvoiceDocumentWindow
                     template = await builtInTemplates.DownloadAsync(
                         org,
                         companyVersion,
-                        includeBackground: true,
+                        forPrinting: true,
                         ct);
                 }
 

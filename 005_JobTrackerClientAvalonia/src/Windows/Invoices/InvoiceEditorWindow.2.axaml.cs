@@ -30,13 +30,21 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
     private TextBox ReceiptReason = null!;
     private DocumentSaveButton SaveActions = null!;
 
+    private Control BuildPendingJobItem() => BuildFromTemplate("StagedItemTemplate");
+    private Control BuildPendingQuoteItem() => BuildFromTemplate("StagedLineTemplate");
+    private Control BuildPaymentItem() => BuildFromTemplate("WrappedLabelTemplate");
+
+    private Control BuildFromTemplate(string key) => ((IDataTemplate)Resources[key]!).Build(null)!;
+
     /// <summary>
     /// Builds the whole window in code. The names registered in the NameScope at the end let
     /// FindControl-style lookups resolve these fields by name.
     /// </summary>
     private void InitializeComponent()
     {
-        RememberedWindow.SetKind(this, DesktopWindowKind.InvoiceEditor);
+        // Loads InvoiceEditorWindow.axaml, which holds the item templates used below.
+        global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        RememberedWindow.SetKind(this, DesktopWindowKind.Invoice);
         Classes.Add("document-window");
         this[!WindowFormHints.RequiredProperty] = new Binding("IsEditing");
         this[!TitleProperty] = new Binding("Heading");

@@ -26,6 +26,7 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
    private void InitializeModel(InvoiceEditorViewModel model)
    {
       Opened += Window_Opened;
+      var services = AppBootstrapper.Services;
 
       var session = services.GetRequiredService<OrganizationSessionStore>();
       var connection = services.GetRequiredService<ConnectionAccessState>();
@@ -89,13 +90,11 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
 
          // Pricing changes only refresh pricing; the listed document, financial and inventory
          // kinds refresh live data, and any other kind does nothing.
-         if (change.Kind == WorkspaceChangeKind.PricingChanged)
+         if (change.Kind == WorkspaceChangeKind.Inventory)
             return model.RefreshPricingAsync();
 
-         return change.Kind is WorkspaceChangeKind.DocumentChanged
-            or WorkspaceChangeKind.DocumentsBulkChanged
-            or WorkspaceChangeKind.FinancialActivityChanged
-            or WorkspaceChangeKind.InventoryChanged
+         return change.Kind is WorkspaceChangeKind.Invoices
+            or WorkspaceChangeKind.Inventory
             ? model.RefreshLiveAsync()
             : Task.CompletedTask;
       }

@@ -49,45 +49,11 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
         HasUnsavedChanges = () => model.IsDirty;
         // The window treats itself as busy while either the model or the document form has an
         // operation running.
-        HasPendingOperation = () => model.IsBusy || DocumentForm.HasPendingOperation;
-        DocumentForm.ConfigureAddresses(model.OrganizationId, services.GetRequiredService<IOrganizationAddressClientService>(), JobTracker.Shared.DTOs.Organizations.AddressLookupPurpose.DocumentRecipient);
-        // Availability is refreshed each time the window opens and again after the connection is
-        // restored.
-        Opened += (_, _) => _ = model.RefreshAvailabilityAsync();
-        model.Deleted += CloseWithoutPrompt;
-        model.CustomerCreationRequested += () => CustomerLinkedDocumentEditors.CreateAndLink(this, model, DocumentForm.RecipientAddress);
-        model.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(InvoiceEditorViewModel.Addresses)) DocumentForm.RecipientAddress.Configure(model.Addresses); };
-
-        void OnWritabilityChanged(object? sender, PropertyChangedEventArgs e)
-        {
-            // Writability depends on both the selected organization and being online, so either
-            // change makes the model re-evaluate it.
-            if (e.PropertyName is nameof(OrganizationSessionStore.Selected) or nameof(ConnectionAccessState.IsOnline)) model.NotifyWritability();
-        }
-
-        Task OnWorkspaceChanged(WorkspaceChangedEvent change, CancellationToken cancellationToken) => model.ApplyWorkspaceChangeAsync(change, cancellationToken);
-
-        async Task OnConnectionRestored(bool restored, CancellationToken cancellationToken)
-        {
-            // The invoice is resynchronized before availability is refreshed, so availability
-            // reflects the restored state.
-            await model.SynchronizeAfterRestoreAsync();
-            await model.RefreshAvailabilityAsync();
-        }
-
-        session.PropertyChanged += OnWritabilityChanged;
-        connection.PropertyChanged += OnWritabilityChanged;
-        events.WorkspaceChanged += OnWorkspaceChanged;
-        events.ConnectionRestored += OnConnectionRestored;
-        // These subscriptions are on shared services that outlive the window, so they are removed
-        // on close so that a closed window is not kept alive or updated.
-        Closed += (_, _) =>
-        {
-            session.PropertyChanged -= OnWritabilityChanged;
-            connection.PropertyChanged -= OnWritabilityChanged;
-            events.WorkspaceChanged -= OnWorkspaceChanged;
-            events.ConnectionRestored -= OnConnectionRestored;
-        };
+        HasPendingOperation = () => model.IsBusy;
+        DocumentForm.ConfigureAddresses(model.OrganizationId, services.GetRequiredService<IOrganizationAddressClientService>(), JobTracker.Shared.DTOs.Organizations.AddressLookupPurpose.Invoice);
+        // The model's live wiring (opening, session and connection changes, server events,
+        // deletion, customer creation and edit mode) is InitializeModel's.
+        InitializeModel(model);
     }
 
     private void OnEdit(object? sender, RoutedEventArgs e) => Model.BeginEdit();
@@ -128,7 +94,7 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
         // acceptQuote is passed only after the user confirmed above, so declining the dialog never
         // records quote acceptance; a failed save or the Close choice ends here without emailing
         // or printing.
-        if (!await Model.SaveAsync(acceptQuote: Model.RequiresAcceptance) || choice == DocumentSaveChoice.Close) return;
+        if (!await Model.SaveAsync(acceptSource: Model.RequiresAcceptance) || choice == DocumentSaveChoice.Close) return;
         if (choice == DocumentSaveChoice.Email)
             await DocumentEmail.FromEditorAsync(this, Model, InvoiceDocumentWindow.CreateSource(Model.OrganizationId, Model.InvoiceId, InvoiceDocumentKind.Invoice));
         else if (choice == DocumentSaveChoice.Print)
@@ -159,7 +125,7 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
         // Only an empty invoice that is not already quote-sourced offers to copy the quote's
         // customer and charges, and only for a revised, accepted or invoiced quote; any other
         // quote is linked as a plain reference.
-        if (Model.Lines.Count == 0 && !Model.QuoteSourced && (quote.Version > 1 || quote.Status is Shared.Enums.Quotes.QuoteStatus.Accepted or Shared.Enums.Quotes.QuoteStatus.Invoiced))
+        if (Model.Lines.Count == 0 && !Model.QuoteSourced && (quote.Version > 1 || quote.Status is Shared.Enums.Quotes.QuoteStatus.Accepted))
         {
             var choice = await ConfirmationDialog.ChooseAsync(this, "Link quote",
                 $"Use the customer and charges from {quote.QuoteReference} for this invoice?",
@@ -198,7 +164,7 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
     {
         // Only a payment that leaves the saved invoice in Paid status goes on to offer closing
         // linked jobs; a failed save or a partial payment stops here with nothing further shown.
-        if (!await Model.ChangeAsync(InvoiceAction.AddPayment) || Model.SavedInvoice is not { Status: InvoiceStatus.Paid } paid) return;
+        if (!await Model.ChangeAsync(InvoiceAction.RecordPayment) || Model.SavedInvoice is not { Status: InvoiceStatus.Paid } paid) return;
         var services = AppBootstrapper.Services;
         var session = services.GetRequiredService<OrganizationSessionStore>().Selected;
         var permissions = session?.PermissionSnapshot;
@@ -217,13 +183,13 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
                 var jobResponse = await jobs.GetAsync(new GetJobRequest { OrganizationId = paid.OrganizationId, JobId = link.RecordId });
                 // Jobs that cannot be read, are not Active, or are archived are skipped, so only
                 // open jobs are ever offered for closing.
-                if (jobResponse is not { Success: true, Data: { Status: JobTracker.Shared.Enums.Jobs.JobStatus.Active, IsArchived: false } job }) continue;
+                if (jobResponse is not { Success: true, Data: { Status: JobTracker.Shared.Enums.Jobs.JobStatus.Open, IsArchived: false } job }) continue;
                 // The job counts as settled only when no linked invoice is still Draft, Unpaid or
                 // PartiallyPaid, and a failed query never counts as an empty result.
                 var unpaid = await invoices.GetPageAsync(new GetInvoicesRequest
                 {
                     OrganizationId = paid.OrganizationId, JobId = job.JobId,
-                    Statuses = [JobTracker.Shared.Enums.Invoices.InvoiceStatus.Draft, JobTracker.Shared.Enums.Invoices.InvoiceStatus.Unpaid, JobTracker.Shared.Enums.Invoices.InvoiceStatus.PartiallyPaid]
+                    Statuses = [JobTracker.Shared.Enums.Invoices.InvoiceStatus.Draft, JobTracker.Shared.Enums.Invoices.InvoiceStatus.Unpaid, JobTracker.Shared.Enums.Invoices.InvoiceStatus.PartlyPaid]
                 });
                 if (unpaid is { Success: true, Data.Items.Count: 0 }
                     && await ConfirmationDialog.ShowAsync(this, "Close completed job", $"{job.JobReference} · {job.Details.Title} is complete and its linked invoices are settled. Close the job?", "Close job", "Cancel"))
@@ -238,13 +204,13 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
         }
         catch { Model.ErrorMessage = "Payment recorded. The linked jobs can be reviewed from the dashboard."; }
     }
-    private async void OnCorrect(object? sender, RoutedEventArgs e) => await StartCorrectionAsync(InvoiceAction.Correct);
-    private async void OnReverse(object? sender, RoutedEventArgs e) => await StartCorrectionAsync(InvoiceAction.Reverse);
-    private async void OnVoid(object? sender, RoutedEventArgs e) => await StartCorrectionAsync(InvoiceAction.Void);
+    private async void OnCorrect(object? sender, RoutedEventArgs e) => await BeginCorrectionAsync(InvoiceAction.CorrectPayment);
+    private async void OnReverse(object? sender, RoutedEventArgs e) => await BeginCorrectionAsync(InvoiceAction.ReversePayment);
+    private async void OnVoid(object? sender, RoutedEventArgs e) => await BeginCorrectionAsync(InvoiceAction.Void);
     private void OnCancelCorrection(object? sender, RoutedEventArgs e) => Model.CancelCorrection();
     private async void OnApplyCorrection(object? sender, RoutedEventArgs e)
     {
-        // Applies only the correction staged earlier by StartCorrectionAsync; with none staged
+        // Applies only the correction staged earlier by BeginCorrectionAsync; with none staged
         // this does nothing.
         if (Model.PendingCorrection is { } action) await Model.ChangeAsync(action);
     }

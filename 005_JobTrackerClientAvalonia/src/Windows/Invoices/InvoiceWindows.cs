@@ -1,5 +1,5 @@
 using Avalonia.Controls;
-using D4RKNet.Base.Shared.Commands.Responses;
+using TELRATRONet.Base.Shared.Commands.Responses;
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Core.Services.Invoices.Interfaces;
 using JobTracker.Client.Core.Services.Inventory.Interfaces;
@@ -61,7 +61,7 @@ internal static class InvoiceWindows
                 // The quote was shown to the user at source.Revision. A mismatch means it changed
                 // since, so the user must refresh rather than invoice unseen content.
                 if (quote.Revision != source.Revision) return "The quote changed. Refresh it before creating an invoice.";
-                QuoteVersionDto? sourceVersion = quote.Versions.SelectSource(source.QuoteVersion, quote.CheckedAtUtc);
+                QuoteVersionDto? sourceVersion = InvoiceRules.SelectSource(quote.Versions, source.QuoteVersion, quote.CheckedAtUtc);
                 if (sourceVersion is null) return "Choose an accepted or unexpired issued quote version before creating an invoice.";
                 int selectedVersion = sourceVersion.Version;
                 // The chosen version is fixed into the source so the origin sent to prepare names

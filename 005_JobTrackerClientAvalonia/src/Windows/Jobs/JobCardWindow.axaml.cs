@@ -23,11 +23,11 @@ public sealed class JobCardWindow : DocumentPreviewWindow
     /// <summary>
     /// Parameterless constructor keeps the window kind registered even without a model or services.
     /// </summary>
-    public JobCardWindow() => RememberedWindow.SetKind(this, DesktopWindowKind.JobCardWindow);
+    public JobCardWindow() => RememberedWindow.SetKind(this, DesktopWindowKind.JobCards);
 
     public JobCardWindow(JobCardViewModel model, IPreferencesService preferences, ServerEventsService events, OrganizationSessionStore session)
         : base(Source(model), preferences, events, session)
-    { DataContext = model; RememberedWindow.SetKind(this, DesktopWindowKind.JobCardWindow); }
+    { DataContext = model; RememberedWindow.SetKind(this, DesktopWindowKind.JobCards); }
 
     /// <summary>
     /// Callbacks read the model when invoked, so title, file name and print state reflect cards

@@ -138,7 +138,7 @@ public partial class JobCompletionWindow : JobDocumentWindow, IDisposable
             // completion id returned by the save.
             var problem = await InvoiceWindows.RaiseAsync(owner, new InvoiceSource(
                 job.OrganizationId, InvoiceLinkKind.Job, job.JobId, job.Revision,
-                JobCompletionId: draft.CompletionId));
+                CompletionId: draft.CompletionId));
             if (problem is not null)
                 editor.ErrorMessage = "Job completed. " + problem;
         }

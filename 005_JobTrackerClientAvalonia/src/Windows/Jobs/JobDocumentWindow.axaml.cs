@@ -1,10 +1,6 @@
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Core.Services;
-using JobTracker.Client.Core.Services.Authentication;
-using JobTracker.Client.Core.Services.Email;
 using JobTracker.Client.Core.ViewModels.Customers;
-using JobTracker.Client.Core.ViewModels.Draftss;
-using JobTracker.Client.Core.ViewModels.Jobss;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace JobTracker.Client.Avalonia.Windows.Jobs

@@ -27,7 +27,7 @@ namespace JobTracker.Client.Avalonia.Windows.Jobs;
 public partial class JobEditorWindow : JobDocumentWindow
 {
     private readonly Func<Guid, Guid, Window> _createCardWindow = (organizationId, jobId) =>
-        JobCardWindow.Create(organizationId, jobId);
+        JobCardWindow.Create(organizationId, [jobId]);
 
     public JobEditorWindow()
     {
@@ -139,9 +139,8 @@ public partial class JobEditorWindow : JobDocumentWindow
         if (!IsVisible
             || cancellationToken.IsCancellationRequested
             || change.OrganizationId != (DataContext as JobEditorViewModel)?.OrganizationId
-            || (change.Kind != WorkspaceChangeKind.JobRestored
-                && change.Kind != WorkspaceChangeKind.JobStatusChanged
-                && change.Kind != WorkspaceChangeKind.InventoryChanged))
+            || (change.Kind != WorkspaceChangeKind.Jobs
+                && change.Kind != WorkspaceChangeKind.Inventory))
         {
             return;
         }
@@ -213,13 +212,13 @@ public partial class JobEditorWindow : JobDocumentWindow
                 services.GetRequiredService<IJobsClientService>(),
                 services.GetRequiredService<OrganizationSessionStore>(),
                 () => Task.CompletedTask,
-                details: editor.BuildCustomerDetails())
+                initialDetails: editor.BuildCustomerDetails())
             : new CustomerEditorViewModel(
                 services.GetRequiredService<ICustomersClientService>(),
                 services.GetRequiredService<IJobsClientService>(),
                 services.GetRequiredService<OrganizationSessionStore>(),
                 () => Task.CompletedTask,
-                job: editor.SavedJob);
+                sourceJob: editor.SavedJob);
         // Marks the editor busy while the modal customer window is open, which blocks close,
         // reload and cancel.
         editor.IsBusy = true;
@@ -228,7 +227,7 @@ public partial class JobEditorWindow : JobDocumentWindow
             await new CustomerEditorWindow(
                 draft,
                 services.GetRequiredService<IOrganizationAddressClientService>(),
-                formHints: true,
+                closeAfterSave: true,
                 events: services.GetRequiredService<ServerEventsService>()).ShowRememberedDialogAsync(this);
         }
         catch

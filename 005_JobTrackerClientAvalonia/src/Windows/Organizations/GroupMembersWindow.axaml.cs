@@ -36,7 +36,7 @@ public partial class GroupMembersWindow : Window
         MembershipTabs.IsVisible = groupId.HasValue;
 
         if (layouts is not null)
-            PersonalDirectoryGrid.Configure(People, DirectoryGridKind.GroupAccess, layouts,
+            PersonalDirectoryGrid.Configure(People, DirectoryGridKind.GroupMembers, layouts,
                 error => model.ErrorMessage = error);
 
         if (!groupId.HasValue)

@@ -42,7 +42,7 @@ public partial class PermissionDetailsWindow : Window
         var editor = member ? MemberRules : GroupRules;
         if (layouts is not null)
             editor.ConfigureLayout(
-                member ? DirectoryGridKind.OrganizationMembers : DirectoryGridKind.OrganizationGroups,
+                member ? DirectoryGridKind.MemberPermissions : DirectoryGridKind.GroupPermissions,
                 layouts, error => model.ErrorMessage = error);
         _member = member;
         _creating = create;

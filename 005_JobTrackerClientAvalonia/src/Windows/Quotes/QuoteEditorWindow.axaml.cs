@@ -102,14 +102,14 @@ public partial class QuoteEditorWindow : DraftDocumentWindow
 
             // A job change can alter pricing as well as live state, so both refreshes run
             // together; the early return keeps the live refresh from running a second time.
-            if (change.Kind == WorkspaceChangeKind.JobChanged)
+            if (change.Kind == WorkspaceChangeKind.Jobs)
             {
                 await Task.WhenAll(model.RefreshPricingAsync(), model.RefreshLiveAsync());
                 return;
             }
 
-            if (change.Kind is WorkspaceChangeKind.QuoteChanged or
-                WorkspaceChangeKind.InvoiceChanged or WorkspaceChangeKind.StockChanged)
+            if (change.Kind is WorkspaceChangeKind.Quotes or
+                WorkspaceChangeKind.Invoices or WorkspaceChangeKind.Inventory)
             {
                 await model.RefreshLiveAsync();
             }
@@ -240,7 +240,7 @@ public partial class QuoteEditorWindow : DraftDocumentWindow
             services.GetRequiredService<IJobsClientService>(),
             services.GetRequiredService<Core.State.OrganizationSessionStore>(),
             () => Task.CompletedTask,
-            clientService: services.GetRequiredService<ICustomersClientService>());
+            customers: services.GetRequiredService<ICustomersClientService>());
         draft.InitializeFromQuote(quote);
         try
         {
@@ -287,7 +287,7 @@ public partial class QuoteEditorWindow : DraftDocumentWindow
             services.GetRequiredService<IJobsClientService>(),
             services.GetRequiredService<Core.State.OrganizationSessionStore>(),
             () => Task.CompletedTask,
-            pendingQuote: editor.SavedQuote);
+            sourceQuote: editor.SavedQuote);
         // Busy is set before the dialog so other actions stay blocked.
         // CompleteCustomerCreationAsync runs in finally, whether the dialog opened or not; it
         // receives null here.
@@ -298,7 +298,7 @@ public partial class QuoteEditorWindow : DraftDocumentWindow
             {
                 await new JobTracker.Client.Avalonia.Windows.Customers.CustomerEditorWindow(
                     draft, services.GetRequiredService<IOrganizationAddressClientService>(),
-                    services: services.GetRequiredService<ServerEventsService>())
+                    events: services.GetRequiredService<ServerEventsService>())
                     .ShowRememberedDialogAsync(this);
             }
             catch

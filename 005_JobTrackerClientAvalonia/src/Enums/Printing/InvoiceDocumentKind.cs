@@ -1,0 +1,8 @@
+namespace JobTracker.Client.Avalonia.Enums.Printing;
+
+public enum InvoiceDocumentKind
+{
+    Invoice,
+    CreditNote,
+    Receipt
+}

@@ -1,0 +1,7 @@
+namespace JobTracker.Client.Avalonia.Enums.Printing;
+
+public enum JobCardPaper
+{
+    A4,
+    Letter
+}
