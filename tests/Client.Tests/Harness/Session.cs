@@ -1,0 +1,44 @@
+using JobTracker.Client.Avalonia;
+using JobTracker.Client.Core.Services.Auth.Interfaces;
+using JobTracker.Client.Core.State;
+using JobTracker.Client.Core.ViewModels.Auth;
+using JobTracker.Client.Core.ViewModels.Organizations;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace JobTracker.Tests.Client.Harness;
+
+/// <summary>Drives the program's own composition (AppBootstrapper.Services) the way its screens do.</summary>
+public static class Session
+{
+    public const string Password = "Analytical-Engine-1843";
+
+    public static T Get<T>() where T : notnull => AppBootstrapper.Services.GetRequiredService<T>();
+
+    /// <summary>A unique address for this test run.</summary>
+    public static string NewEmail(string name) => $"{name}.{Guid.NewGuid():N}@example.com";
+
+    /// <summary>Signs out whoever is signed in, registers a new account, verifies it with the mailed code and is signed in.</summary>
+    public static async Task<string> SignUpAsync(string displayName, string? email = null)
+    {
+        await Get<IAuthSessionService>().SignOutAsync();
+        email ??= NewEmail(displayName.Split(' ')[0].ToLowerInvariant());
+        var register = Get<RegisterViewModel>();
+        register.DisplayName = displayName;
+        register.Email = email;
+        register.Password = register.ConfirmPassword = Password;
+        Assert.True(await register.RegisterAsync(), register.ErrorMessage);
+        register.EmailVerification.Code = TestServer.LatestCode(email);
+        Assert.True(await register.EmailVerification.VerifyAsync(), register.EmailVerification.ErrorMessage);
+        return email;
+    }
+
+    /// <summary>Signs up and creates an organization, which becomes the selected one.</summary>
+    public static async Task<OrganizationSessionStore> SignUpWithOrganizationAsync(string displayName, string organizationName)
+    {
+        await SignUpAsync(displayName);
+        var create = Get<CreateOrganizationViewModel>();
+        create.OrganizationName = organizationName;
+        Assert.True(await create.CreateAsync(), create.ErrorMessage);
+        return Get<OrganizationSessionStore>();
+    }
+}
