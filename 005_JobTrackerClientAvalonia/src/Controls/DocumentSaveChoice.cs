@@ -5,8 +5,9 @@ public enum DocumentSaveChoice
 {
     Save,
     Issue,
-    Deliver,
     Email,
     Print,
-    Close
+    Close,
+    /// <summary>The main button while delivery is allowed; it is labelled "Save and email".</summary>
+    Deliver = Email
 }

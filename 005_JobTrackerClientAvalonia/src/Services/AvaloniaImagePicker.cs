@@ -24,6 +24,7 @@ public sealed class AvaloniaImagePicker
     /// <summary>
     /// A whole image (a document logo, printed as it is) skips the framing step and is centred at
     /// zoom 1. A dismissed picker or crop window gives <see cref="ImageChoiceResult.Cancelled"/>.
+    /// The focal point is sent from 0 to 100, as the upload records say; the cropper gives fractions.
     /// </summary>
     public async Task<ImageChoiceResult> ChooseAsync(Control owner, string title, bool wholeImage = false)
     {
@@ -56,7 +57,7 @@ public sealed class AvaloniaImagePicker
 
         var mediaType = MediaType(bytes);
         if (wholeImage)
-            return new ImageChoiceResult(new ImageChoice(bytes, mediaType, 0.5, 0.5, 1));
+            return new ImageChoiceResult(new ImageChoice(bytes, mediaType, 50, 50, 1));
 
         var crop = new ImageCropWindow(bytes, size.Width, size.Height);
         if (topLevel is Window window)
@@ -70,7 +71,7 @@ public sealed class AvaloniaImagePicker
         }
 
         return crop.Selection is { } selection
-            ? new ImageChoiceResult(new ImageChoice(bytes, mediaType, selection.FocalX, selection.FocalY, selection.Zoom))
+            ? new ImageChoiceResult(new ImageChoice(bytes, mediaType, selection.FocalX * 100, selection.FocalY * 100, selection.Zoom))
             : ImageChoiceResult.Cancelled;
     }
 

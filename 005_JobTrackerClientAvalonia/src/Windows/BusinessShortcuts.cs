@@ -14,7 +14,7 @@ internal static class BusinessShortcuts
     public static void ConfigureGlobalBusinessShortcuts(this Window window)
     {
         var save = new KeyBinding { Gesture = new KeyGesture(Key.S, KeyModifiers.Control) };
-        save.Bind(KeyBinding.CommandProperty, new Binding("SaveCommand"));
+        save.Bind(KeyBinding.CommandProperty, new Binding("DataContext.SaveCommand") { Source = window });
         window.KeyBindings.Add(save);
         ConnectionGuard.SetGuardShortcuts(window, true);
     }

@@ -114,7 +114,7 @@ public static class CustomersArea
         var w = c.Store.Workspace(r.OrganizationId);
         var search = r.Search?.Trim() ?? string.Empty;
         var related = r.RelatedToCustomerId is { } id ? w.Customers.GetValueOrDefault(id) : null;
-        var rows = w.Customers.Values.Where(x => x.MergedInto is null && (r.Archived is null || x.Archived == r.Archived)
+        var rows = w.Customers.Values.Where(x => (r.Archived is null || x.Archived == r.Archived)
             && (r.RelatedToCustomerId is null || related is not null && (r.Incoming ? x.Contacts.Contains(related.Id) : related.Contacts.Contains(x.Id)))
             && (search.Length == 0 || Fields.Any(f => Area.Has(f.Get(x.Details), search))));
         Func<CustomerRecord, object?> key = r.SortBy switch

@@ -124,7 +124,7 @@ public static class InventoryArea
         if (exists && item!.Archived) return Invalid(c, "Restore this item before editing it.");
         if (r.ExpectedSettingsRevision != w.Settings.Revision)
             return c.Fail<CatalogueItemDto>(ErrorType.Conflict, "Pricing and tax settings changed. Review the prices and save again.");
-        if (!SalesPricing.ValidCurrencyLabel(w.Settings.CurrencyCode))
+        if (w.Settings.Revision == 0 || !SalesPricing.ValidCurrencyLabel(w.Settings.CurrencyCode))
             return Invalid(c, "Choose a currency in Organisation settings → Pricing and inventory first.");
         var d = r.Details;
         if (r.ItemId == Guid.Empty || d is null || string.IsNullOrWhiteSpace(d.Name) || d.Name.Length > InventoryLimits.Name || Area.Long(d.Code, InventoryLimits.Code)
@@ -156,6 +156,7 @@ public static class InventoryArea
         var changes = new List<InventoryChangeDto>();
         void Diff(string field, object? before, object? after)
         {
+            if (!exists) before = null;
             if (!Equals(before?.ToString() ?? string.Empty, after?.ToString() ?? string.Empty))
                 changes.Add(new InventoryChangeDto { Field = field, Before = before?.ToString(), After = after?.ToString() });
         }

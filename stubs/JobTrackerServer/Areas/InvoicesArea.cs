@@ -68,7 +68,7 @@ public static class InvoicesArea
             OrganizationId = organizationId, InvoiceId = i.Id, InvoiceNumber = i.Number, HasPaymentHistory = i.Payments.Count > 0,
             LinkedQuoteVersion = i.SourceQuoteVersion, Revision = i.Revision, Status = i.Status, UpdatedUtc = i.UpdatedUtc, DueDate = i.DueDate,
             Title = i.Details.Title, CustomerName = i.Details.Recipient.Name, CurrencyCode = i.Details.CurrencyCode, Total = i.Totals.Total, Paid = i.Paid,
-            SourceFingerprint = i.Fingerprint, CompletionId = i.CompletionId, HasQuoteSource = i.SourceQuoteId is not null, IsDeleted = i.Deleted,
+            SourceFingerprint = i.Fingerprint, CompletionId = i.CompletionId, HasQuoteSource = i.SourceQuoteId is not null || i.CompletionId is not null, IsDeleted = i.Deleted,
             CustomerId = i.CustomerId, ContactCustomerId = i.ContactCustomerId, Details = i.Details, Totals = i.Totals,
             DisplayTaxBasis = w.Settings.DefaultTaxBasis,
             TemplateVersion = w.Templates.GetValueOrDefault(receipt ? DocumentTemplateKind.Receipt : DocumentTemplateKind.Invoice)?.Version!,

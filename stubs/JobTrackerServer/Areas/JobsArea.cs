@@ -77,7 +77,7 @@ public static class JobsArea
         router.On((SaveJobListPreferencesAction r, RequestContext c) => Area.SaveLayout(c, r.OrganizationId, JobPermissionKeys.View,
             r.ExpectedPreferences, r.Preferences, p => p.IsValid(), WorkspaceChangeKind.JobPreferences));
         router.On((GetJobCreationPreferencesRequest r, RequestContext c) =>
-            c.Deny<JobCreationPreferencesDto>(r.OrganizationId, JobPermissionKeys.View, false) ?? c.Ok(c.Store.Workspace(r.OrganizationId).Creation));
+            c.Deny<JobCreationPreferencesDto>(r.OrganizationId, JobPermissionKeys.View, false) ?? c.Ok(c.Preferences(r.OrganizationId).JobCreation));
         router.On((SaveJobCreationPreferencesAction r, RequestContext c) => SaveCreation(r, c));
     }
 
@@ -561,13 +561,12 @@ public static class JobsArea
     private static CommandResponse<JobCreationPreferencesDto> SaveCreation(SaveJobCreationPreferencesAction r, RequestContext c)
     {
         if (c.Deny<JobCreationPreferencesDto>(r.OrganizationId, JobPermissionKeys.Create, false) is { } denied) return denied;
-        var w = c.Store.Workspace(r.OrganizationId);
         if (r.Preferences is not { DefaultDateOffsetDays: >= 0 and <= JobLimits.MaximumDateOffsetDays })
             return c.Fail<JobCreationPreferencesDto>(ErrorType.Validation, "Use a default date offset from 0 to 365 days.");
-        if (r.ExpectedPreferences is not null && r.ExpectedPreferences != w.Creation)
+        if (r.ExpectedPreferences is not null && r.ExpectedPreferences != c.Preferences(r.OrganizationId).JobCreation)
             return c.Fail<JobCreationPreferencesDto>(ErrorType.Concurrency, "These settings changed on another client.");
-        w.Creation = r.Preferences;
         c.WorkspaceChanged(r.OrganizationId, WorkspaceChangeKind.JobCreationPreferences);
-        return c.Ok(w.Creation);
+        // The create-job defaults are the caller's own, kept in their personal preferences for the organization.
+        return c.Ok(c.SavePreferences(r.OrganizationId, p => p with { JobCreation = r.Preferences }).JobCreation);
     }
 }

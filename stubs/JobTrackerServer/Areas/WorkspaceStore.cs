@@ -34,7 +34,7 @@ public sealed class Workspace(Guid organizationId)
     public Dictionary<Guid, QuoteRecord> Quotes { get; } = [];
     public Dictionary<Guid, InvoiceRecord> Invoices { get; } = [];
     public Dictionary<Guid, ItemRecord> Items { get; } = [];
-    public InventorySettingsDto Settings { get; set; } = new() { Revision = 1 };
+    public InventorySettingsDto Settings { get; set; } = new();
     public JobItemSuggestionsDto Suggestions { get; set; } = new() { Revision = 1 };
     public JobCreationPreferencesDto Creation { get; set; } = new();
     /// <summary>Per-account list layouts, keyed by account and DTO type.</summary>

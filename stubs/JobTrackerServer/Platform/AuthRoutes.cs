@@ -232,7 +232,13 @@ public static class AuthRoutes
 
     private static IResult Logout(ServerStore store, Body body)
     {
-        if (SessionOf(store, body) is { } session) store.EndSession(null, session, DeviceSessionCloseReasons.Revoked);
+        // The device signing out closes its own socket, so no close reason is pushed to it (it would read as a
+        // sign-out from elsewhere).
+        if (SessionOf(store, body) is { } session)
+        {
+            session.EndReason ??= DeviceSessionCloseReasons.Revoked;
+            session.RefreshTokenHash = string.Empty;
+        }
         return Reply(new { success = true, message = "Signed out." });
     }
 

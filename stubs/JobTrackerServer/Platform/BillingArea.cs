@@ -13,6 +13,9 @@ namespace JobTracker.Server;
 /// </summary>
 public static class BillingArea
 {
+    /// <summary>The one plan offered, so an owner can pick it and reach the checkout, which then refuses.</summary>
+    private static readonly BillingPlanDto[] Plans = [new("prod_standard", "price_standard", "standard", "Standard", "nzd", 4900, ["jobs", "quotes", "invoices", "customers", "inventory"])];
+
     public static void Map(RequestRouter router)
     {
         router.On<GetOrganizationBillingRequest, CommandResponse<OrganizationBillingDto>>((r, ctx) =>
@@ -20,7 +23,7 @@ public static class BillingArea
             if (!ctx.IsMember(r.OrganizationId)) return ctx.Fail<OrganizationBillingDto>(ErrorType.AccessDenied, "You are not a member of this organization.");
             var org = ctx.Store.Organizations[r.OrganizationId];
             var subscription = ctx.Store.Subscription(org, ctx.AccountId);
-            return ctx.Ok(new OrganizationBillingDto("unpaid", null!, org.GraceUntilUtc, null, org.OwnerId == ctx.AccountId, false, [], subscription.EditableFeatures));
+            return ctx.Ok(new OrganizationBillingDto("unpaid", null!, org.GraceUntilUtc, null, org.OwnerId == ctx.AccountId, false, Plans, subscription.EditableFeatures));
         });
         router.On<OpenOrganizationBillingAction, CommandResponse<string>>((r, ctx) =>
         {
@@ -37,7 +40,7 @@ public static class BillingArea
         app.MapPost("/test/organizations/{id:guid}/grace-deadline", async (Guid id, HttpContext http) =>
         {
             DateTime? until = DateTime.TryParse(http.Request.Query["graceUntilUtc"], null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var q) ? q : null;
-            if (until is null && http.Request.ContentLength is > 0)
+            if (until is null && http.Request.HasJsonContentType())
                 until = (await http.Request.ReadFromJsonAsync<GraceRequest>())?.GraceUntilUtc?.ToUniversalTime();
             if (until is null) return Results.Text("Send GraceUntilUtc.", statusCode: 400);
             var store = http.RequestServices.GetRequiredService<ServerStore>();

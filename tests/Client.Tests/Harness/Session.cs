@@ -1,5 +1,6 @@
 using JobTracker.Client.Avalonia;
 using JobTracker.Client.Core.Services.Auth.Interfaces;
+using JobTracker.Client.Core.Services.Organizations;
 using JobTracker.Client.Core.State;
 using JobTracker.Client.Core.ViewModels.Auth;
 using JobTracker.Client.Core.ViewModels.Organizations;
@@ -32,6 +33,16 @@ public static class Session
         return email;
     }
 
+    /// <summary>Signs out whoever is signed in and signs in to an existing account with <see cref="Password"/>.</summary>
+    public static async Task SignInAsync(string email)
+    {
+        await Get<IAuthSessionService>().SignOutAsync();
+        var login = Get<LoginViewModel>();
+        login.Email = email;
+        login.Password = Password;
+        Assert.True(await login.LoginAsync(), login.ErrorMessage);
+    }
+
     /// <summary>Signs up and creates an organization, which becomes the selected one.</summary>
     public static async Task<OrganizationSessionStore> SignUpWithOrganizationAsync(string displayName, string organizationName)
     {
@@ -39,6 +50,10 @@ public static class Session
         var create = Get<CreateOrganizationViewModel>();
         create.OrganizationName = organizationName;
         Assert.True(await create.CreateAsync(), create.ErrorMessage);
+        // The server's ORGANIZATION_CONTEXT_CHANGED_EVENT for the new organization reloads the list, and a page
+        // drops the replies that arrive during that reload: wait it out before the test acts.
+        await Task.Delay(150);
+        await Get<OrganizationContextSubscriptionService>().RefreshAsync();
         return Get<OrganizationSessionStore>();
     }
 }

@@ -6,6 +6,7 @@ using JobTracker.Tests.Client.Harness;
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
 // One program runs per process (AppBootstrapper is process-wide), so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace JobTracker.Tests.Client.Harness;
 
@@ -23,6 +24,6 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Directory.CreateDirectory(Path.Combine(DataHome, "JobTracker"));
         File.WriteAllText(Path.Combine(DataHome, "JobTracker", "preferences.json"), $$"""{"server.base_url":"{{TestServer.BaseUrl}}"}""");
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }

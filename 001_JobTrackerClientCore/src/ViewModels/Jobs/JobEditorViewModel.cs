@@ -426,6 +426,8 @@ public sealed partial class JobEditorViewModel : ObservableObject
             if (saved) Saved?.Invoke();
         }
         if (saved && created) await LoadCustomerLabelsAsync();
+        // The save adds a history entry, so what hangs off the job is read again.
+        if (saved) await RefreshRelatedAsync();
     }
 
     public async Task ReloadAsync()

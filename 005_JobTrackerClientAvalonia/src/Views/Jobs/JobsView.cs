@@ -441,7 +441,7 @@ public partial class JobsView : UserControl
                 AddAction("Create job", JobRowAction.Convert);
             else if (row.JobItem.Job.Status == JobStatus.Open)
                 AddAction("Mark completed", JobRowAction.Complete);
-            else if (row.JobItem.Job.Status == JobStatus.Completed)
+            else if (row.JobItem.Job.Status == JobStatus.Closed)
                 AddAction("Return for review", JobRowAction.ReturnForReview);
             else
             {

@@ -7,6 +7,7 @@ using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Avalonia.Navigation;
 using JobTracker.Client.Avalonia.Services;
 using JobTracker.Client.Avalonia.Windows;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace JobTracker.Client.Avalonia.Views.Shell;
 
@@ -118,6 +119,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
     private void OnOrganizationAccessChanged()
     {
         _viewModel.RefreshOrganizationAccess();
+        RecordWindows.RefreshAccess(AppBootstrapper.Services.GetRequiredService<JobTracker.Client.Core.State.OrganizationSessionStore>());
         _dashboardJobs?.RefreshAccess();
         _dashboardInventory?.RefreshAccess();
         _dashboardDirectories?.RefreshAccess();

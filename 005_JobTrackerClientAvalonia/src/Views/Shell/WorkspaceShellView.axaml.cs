@@ -698,6 +698,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         if (change.Kind is
                 WorkspaceChangeKind.Jobs or
                 WorkspaceChangeKind.Customers or
+                WorkspaceChangeKind.CustomerPreferences or
                 WorkspaceChangeKind.OrganizationAdministration or
                 WorkspaceChangeKind.PersonalPreferences)
         {

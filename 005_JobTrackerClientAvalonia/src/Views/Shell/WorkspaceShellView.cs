@@ -266,13 +266,12 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
     /// </summary>
     private async void OnOrganizationSelectedClicked(object? sender, RoutedEventArgs e)
     {
+        // The choice is read before the menu closes: closing it detaches the row from its data.
+        var choice = (sender as Button)?.DataContext;
         CloseWorkspaceMenus();
         // A switch is requested only for an organization other than the current one, and only
         // after the user agrees to leave pending edits.
-        if (sender is Button
-            {
-                DataContext: JobTracker.Client.Core.ViewModels.Workspace.WorkspaceOrganizationChoice organization
-            }
+        if (choice is JobTracker.Client.Core.ViewModels.Workspace.WorkspaceOrganizationChoice organization
             && !organization.IsCurrent
             && await ConfirmDetachAsync())
         {

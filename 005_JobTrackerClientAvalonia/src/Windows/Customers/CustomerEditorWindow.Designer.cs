@@ -66,7 +66,7 @@ namespace JobTracker.Client.Avalonia.Windows.Customers {
             openRelatedCustomer.Click += OnOpenHistoryCustomer;
 
             var body = new StackPanel();
-            body.Bind(Visual.IsVisibleProperty, new Binding("HasChanges"));
+            columnHeaders.Bind(Visual.IsVisibleProperty, new Binding("HasChanges"));
             body.Children.Add(columnHeaders);
             body.Children.Add(changes);
             body.Children.Add(openRelatedCustomer);

@@ -94,7 +94,7 @@ public partial class InvoiceEditorWindow : DraftDocumentWindow
             return model.RefreshPricingAsync();
 
          return change.Kind is WorkspaceChangeKind.Invoices
-            or WorkspaceChangeKind.Inventory
+            or WorkspaceChangeKind.Quotes or WorkspaceChangeKind.Jobs
             ? model.RefreshLiveAsync()
             : Task.CompletedTask;
       }
