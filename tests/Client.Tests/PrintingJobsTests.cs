@@ -138,6 +138,9 @@ public class PrintingJobsTests
         var job = await JobAsync(org, "Replace hot water cylinder", "Ada Byron");
         var starter = SpreadsheetJobCardRenderer.Starter();
         var custom = Edit(starter, "xl/sharedStrings.xml", xml => xml.Replace(">Job card<", ">Workshop sheet<"));
+        // The company name moves from A1 into B2 (14 pt bold, a default-height row; A2:C2 unmerged so B2 is not covered).
+        custom = Edit(custom, "xl/worksheets/sheet1.xml", xml => xml.Replace("<c r=\"A1\" t=\"s\" s=\"2\"><v>0</v></c>", "").Replace("<mergeCell ref=\"A2:C2\"/>", "")
+            .Replace("<v>2</v></c></row>", "<v>2</v></c><c r=\"B2\" t=\"s\" s=\"2\"><v>0</v></c></row>"));
         var settings = Session.Get<DocumentTemplateSettingsViewModel>();
         await settings.LoadAsync();
         Assert.Equal("Default template", settings.CurrentName);
@@ -163,7 +166,7 @@ public class PrintingJobsTests
             Assert.True(document.SpreadsheetPages.Count > 0 && document.SpreadsheetPages.Count == document.Pages.Count);
             Assert.Contains($"Job {((JobCardViewModel)window.DataContext!).Cards[0].Job.JobReference}", await PdfTextAsync(document));
             // Placeholders are filled: the page matches the same template with the customer's name typed in.
-            var typed = Edit(custom, "xl/sharedStrings.xml", xml => xml.Replace(">{CustomerName}<", ">Ada Byron<"));
+            var typed = Edit(custom, "xl/sharedStrings.xml", xml => xml.Replace(">{CustomerName}<", ">Ada Byron<").Replace(">{CompanyName}<", ">Printing Co<"));
             using var expected = SpreadsheetJobCardRenderer.Create(typed, ((JobCardViewModel)window.DataContext!).Cards, null, JobCardPaper.A4);
             Assert.Equal(await expected.PreviewPngAsync(0, 1), await document.PreviewPngAsync(0, 1));
             window.Close();
