@@ -277,6 +277,8 @@ public class OrganizationJobsTests
         members.BeginRemoveMemberCommand.Execute(null);
         await members.RemoveMemberCommand.ExecuteAsync(null);
         Assert.Equal("Member removed.", members.StatusMessage);
+        // The removal changes the organization's context, after which the workspace opens the page afresh.
+        members = await MembersAsync();
         Assert.Equal(2, members.Members.Count);
 
         // The member leaves, and has no organization left.
@@ -351,6 +353,7 @@ public class OrganizationJobsTests
         access.GroupName = "Field technicians";
         await access.SaveGroupCommand.ExecuteAsync(null);
         Assert.Equal("Access updated.", access.StatusMessage);
+        await SettleAsync();
         stale.NewGroupName = "Office";
         await stale.CreateGroupCommand.ExecuteAsync(null);
         Assert.Equal("Access settings changed elsewhere. The latest settings were loaded.", stale.ErrorMessage);
