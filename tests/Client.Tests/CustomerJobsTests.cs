@@ -36,9 +36,6 @@ public class CustomerJobsTests
     private static async Task<CustomersViewModel> WorkspaceAsync(string organization)
     {
         await Session.SignUpWithOrganizationAsync("Ada Lovelace", organization);
-        // Waits out the organization list reload that the new organization's server event starts, which replaces the
-        // selected organization and would drop replies to requests made before it.
-        await Session.Get<OrganizationContextSubscriptionService>().RefreshAsync();
         var model = Session.Get<CustomersViewModel>();
         await model.Directory.InitializeAsync();
         return model;

@@ -41,19 +41,7 @@ public class JobJobsTests
     private static async Task<JobsViewModel> WorkspaceAsync(string organization)
     {
         await SignUpWithOrganizationAsync("Ada Lovelace", organization);
-        // The new organization's server event reloads the organization list; waiting it out keeps later replies.
-        await Get<OrganizationContextSubscriptionService>().RefreshAsync();
         return Get<JobsViewModel>();
-    }
-
-    private static async Task UntilAsync(Func<bool> condition, string failure)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            Assert.True(waited < 15000, failure);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
     }
 
     /// <summary>A job stored the way another member's editor would store it.</summary>

@@ -35,13 +35,6 @@ public class OrganizationJobsTests
         await SettleAsync();
     }
 
-    /// <summary>Waits out the reloads the server's pushes start (a page drops replies that arrive after one).</summary>
-    private static async Task SettleAsync()
-    {
-        await Task.Delay(150);
-        await Get<OrganizationContextSubscriptionService>().RefreshAsync();
-    }
-
     private static async Task<OrganizationMembersViewModel> MembersAsync()
     {
         await SettleAsync();

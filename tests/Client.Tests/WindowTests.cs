@@ -168,15 +168,6 @@ public class WindowTests
         return window;
     }
 
-    private static async Task UntilAsync(Func<bool> condition, string failure)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            Assert.True(waited < 15000, failure);
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
 
     private static T? Find<T>(Visual root) where T : Visual => root.GetVisualDescendants().OfType<T>().FirstOrDefault();
 

@@ -36,7 +36,6 @@ public sealed class Workspace(Guid organizationId)
     public Dictionary<Guid, ItemRecord> Items { get; } = [];
     public InventorySettingsDto Settings { get; set; } = new();
     public JobItemSuggestionsDto Suggestions { get; set; } = new() { Revision = 1 };
-    public JobCreationPreferencesDto Creation { get; set; } = new();
     /// <summary>Per-account list layouts, keyed by account and DTO type.</summary>
     public Dictionary<(Guid Account, Type Kind), object> Preferences { get; } = [];
     /// <summary>First reply of each OperationId, returned again for a repeated submission.</summary>

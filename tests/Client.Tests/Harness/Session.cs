@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using JobTracker.Client.Avalonia;
 using JobTracker.Client.Core.Services.Auth.Interfaces;
 using JobTracker.Client.Core.Services.Organizations;
@@ -50,10 +51,28 @@ public static class Session
         var create = Get<CreateOrganizationViewModel>();
         create.OrganizationName = organizationName;
         Assert.True(await create.CreateAsync(), create.ErrorMessage);
-        // The server's ORGANIZATION_CONTEXT_CHANGED_EVENT for the new organization reloads the list, and a page
-        // drops the replies that arrive during that reload: wait it out before the test acts.
+        await SettleAsync();
+        return Get<OrganizationSessionStore>();
+    }
+
+    /// <summary>
+    /// Waits out the organization list reload that a server event (ORGANIZATION_CONTEXT_CHANGED_EVENT) starts: a page
+    /// drops the replies that arrive during that reload.
+    /// </summary>
+    public static async Task SettleAsync()
+    {
         await Task.Delay(150);
         await Get<OrganizationContextSubscriptionService>().RefreshAsync();
-        return Get<OrganizationSessionStore>();
+    }
+
+    /// <summary>Runs the UI thread's jobs until the condition holds, failing after 15 seconds.</summary>
+    public static async Task UntilAsync(Func<bool> condition, string failure)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            Assert.True(waited < 15000, failure);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
     }
 }
