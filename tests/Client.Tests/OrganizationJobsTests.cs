@@ -225,18 +225,23 @@ public class OrganizationJobsTests
 
         var images = Get<IOrganizationImageClientService>();
         var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+        // Images upload beside unsaved details: the reload the shell runs on the server's events keeps them editable.
+        settings.Phone = "09 555 0202";
         var logo = await images.UploadAsync(settings.OrganizationId, new OrganizationImageUpload(png, "image/png", 50, 50, 1), OrganizationImageKind.Identity);
         Assert.True(logo is { Success: true, Version: not null }, logo.Message);
         settings.ApplyLogoImageVersion(logo.Version, OrganizationImageKind.Identity);
         Assert.Equal(logo.Version, Store.Selected?.LogoImageVersion);
         var document = await images.UploadAsync(settings.OrganizationId, new OrganizationImageUpload(png, "image/png", 50, 50, 1));
         Assert.True(document.Success, document.Message);
+        Assert.True(await settings.InitializeAsync(preserveDraft: true), settings.ErrorMessage);
+        Assert.Equal((false, true, "09 555 0202"), (settings.NeedsReview, settings.CanEdit, settings.Phone));
+        Assert.True(await settings.SaveAsync(), settings.ErrorMessage);
         Assert.Equal(png, (await images.DownloadAsync(settings.OrganizationId, document.Version!, thumbnail: false)).Bytes);
         Assert.True((await images.ResetAsync(settings.OrganizationId)).Success);
 
         var reloaded = Get<OrganizationSettingsViewModel>();
         Assert.True(await reloaded.InitializeAsync(), reloaded.ErrorMessage);
-        Assert.Equal(("office@lovelace.example", "09 555 0101", true), (reloaded.ContactEmail, reloaded.Phone, reloaded.PostalAddressSameAsPrimary));
+        Assert.Equal(("office@lovelace.example", "09 555 0202", true), (reloaded.ContactEmail, reloaded.Phone, reloaded.PostalAddressSameAsPrimary));
         Assert.Contains("12 Queen Street", reloaded.PhysicalAddress.AddressLine);
         Assert.Equal(logo.Version, reloaded.LogoImageVersion);
         Assert.Null(reloaded.DocumentLogoVersion);

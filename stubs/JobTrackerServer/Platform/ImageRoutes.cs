@@ -56,7 +56,6 @@ public static class ImageRoutes
             if (problem is not null) return Results.Text(problem, statusCode: 400);
             var org = ctx.Store.Organizations[organizationId];
             set(org, image);
-            org.UpdatedUtc = DateTime.UtcNow;
             ctx.Activity(organizationId, "organization.profile.updated", image is null ? $"Removed the {name.Replace('-', ' ')}" : $"Changed the {name.Replace('-', ' ')}",
                 OrganizationPermissionKeys.DetailsEdit, null, null);
             if (name == "logo") ctx.Store.AccessChanged(ctx, org);
