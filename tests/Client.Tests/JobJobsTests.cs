@@ -1,9 +1,12 @@
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Avalonia.Views.Jobs;
 using JobTracker.Client.Avalonia.Views.Shell;
 using JobTracker.Client.Avalonia.Windows.Jobs;
@@ -221,11 +224,35 @@ public class JobJobsTests
     public async Task An_open_job_is_edited_rescheduled_assigned_and_given_items_up_to_the_limit()
     {
         var jobs = await WorkspaceAsync("Editing Plumbing");
+        // The job's customer changed the phone since; F2 on the row opens the editor as the job stored it.
+        var customers = Get<ICustomersClientService>();
+        var ada = (await customers.SaveAsync(new SaveCustomerAction
+        { OrganizationId = Org, CustomerId = Guid.CreateVersion7(), OperationId = Guid.NewGuid(), Details = new CustomerDetailsDto { Name = "Ada Lovelace", Phone = "021 555 0123" } })).Data!;
         var stored = await StoreAsync("Replace hot water cylinder");
-        await jobs.InitializeAsync();
-        await jobs.RunRowActionAsync(jobs.Rows.Single(), JobRowAction.Edit);
+        stored = (await Service.SaveAsync(new SaveJobAction
+        {
+            OrganizationId = Org, JobId = stored.JobId, ExpectedRevision = stored.Revision, Assignment = new(),
+            Details = stored.Details with { Contact = new JobContactDto { CustomerId = ada.CustomerId, Name = "Ada Lovelace", Phone = "021 555 0123" } }
+        })).Data!;
+        Assert.True((await customers.SaveAsync(new SaveCustomerAction
+        { OrganizationId = Org, CustomerId = ada.CustomerId, OperationId = Guid.NewGuid(), ExpectedRevision = ada.Revision, Details = ada.Details with { Phone = "021 555 0999" } })).Success);
+        var window = new Window { Content = new JobsView(jobs, Get<IOrganizationAddressClientService>()), Width = 1200, Height = 800 };
+        window.Show();
+        await UntilAsync(() => jobs.Rows.Count == 1 && !jobs.IsBusy, "the job never listed");
+        var grid = window.GetVisualDescendants().OfType<DataGrid>().First();
+        grid.SelectedItem = jobs.Rows.Single();
+        grid.Focus();
+        window.KeyPressQwerty(PhysicalKey.F2, RawInputModifiers.None);
+        await UntilAsync(() => window.OwnedWindows.OfType<JobEditorWindow>().Any(), "F2 never opened the editor");
+        var customer = window.OwnedWindows.OfType<JobEditorWindow>().Single().GetVisualDescendants().OfType<CommittedAutoCompleteBox>()
+            .First(box => AutomationProperties.GetName(box) == "Customer");
         var editor = jobs.Editor;
-        Assert.True(editor.IsEditing);
+        await UntilAsync(() => editor.IsEditing && customer.ItemsSource is not null, "the editor never opened for editing");
+        // A lookup the box starts by itself for the customer's name has its answer within this pause.
+        var settled = DateTime.UtcNow.AddMilliseconds(500);
+        await UntilAsync(() => DateTime.UtcNow > settled, "the editor never settled");
+        Assert.Equal((true, false, "021 555 0123", false), (editor.IsEditing, editor.IsDirty, editor.Phone, customer.IsDropDownOpen));
+        window.Close();
         await editor.LoadAssigneesAsync();
         editor.AppointmentTime = new TimeSpan(14, 0, 0);
         editor.SelectedAssignee = editor.Assignees.Single(member => member.AccountId == Me);
@@ -236,7 +263,7 @@ public class JobJobsTests
         var saved = await ReadAsync(stored.JobId);
         Assert.Equal((new TimeOnly(14, 0), Me, "Ladder"), (saved.Details.DueTime!.Value, saved.AssignedToAccountId!.Value, saved.Details.Items.Single().Name));
         await editor.InitializeHistoryAsync();
-        Assert.Equal(["Job updated", "Job created"], editor.History.Select(entry => entry.Description));
+        Assert.Equal(["Job updated", "Job updated", "Job created"], editor.History.Select(entry => entry.Description));
 
         // The 101st item is refused with the item-limit message and the entry is kept.
         editor.BeginEditCommand.Execute(null);

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -160,9 +162,20 @@ public class SalesDocumentJobsTests
         editor.SelectCustomerSuggestion(Assert.Single(await editor.SuggestCustomersAsync("Ada B")));
         Assert.Equal(("Ada Byron", "ada@example.com", customer.CustomerId), (editor.RecipientName, editor.Email, editor.CustomerId));
 
+        // In the window, typing part of the item's name in the line's box offers it from the catalogue; Down and Enter take it.
         editor.AddCustomLineCommand.Execute(null);
         var cylinder = editor.Lines[0];
-        cylinder.SelectCatalogue!(cylinder, Assert.Single(await cylinder.SuggestCatalogue!("cylinder", default)));
+        var window = new QuoteEditorWindow(editor);
+        window.Show();
+        await Until(() => window.GetVisualDescendants().OfType<SalesLineDescription>().Any(), "the line shows");
+        var entry = window.GetVisualDescendants().OfType<SalesLineDescription>().Single().GetVisualDescendants().OfType<CommittedAutoCompleteBox>().Single();
+        entry.Focus();
+        window.KeyTextInput("cyl");
+        await Until(() => entry.IsDropDownOpen, "the catalogue item is offered");
+        Assert.Equal([item.ItemId], entry.ItemsSource!.Cast<CatalogueItemDto>().Select(offered => offered.ItemId));
+        window.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        window.CloseWithoutPrompt();
         cylinder.Quantity = 2;
         Assert.Equal(("180 L cylinder", 1450m, true), (cylinder.Description, cylinder.UnitPrice, cylinder.FromCatalogue));
         var labour = AddLine(editor, "Labour", 3, 115m);
