@@ -174,6 +174,7 @@ public class SalesDocumentJobsTests
         await Until(() => entry.IsDropDownOpen, "the catalogue item is offered");
         Assert.Equal([item.ItemId], entry.ItemsSource!.Cast<CatalogueItemDto>().Select(offered => offered.ItemId));
         window.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+        Assert.Equal("180 L cylinder", entry.Text);
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         window.CloseWithoutPrompt();
         cylinder.Quantity = 2;

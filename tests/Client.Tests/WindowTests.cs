@@ -153,6 +153,7 @@ public class WindowTests
         Assert.True(window.IsVisible);
         window.CaptureRenderedFrame()?.Dispose();
         log.CheckStyles(window);
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<AutoCompleteBox>(), box => box.IsDropDownOpen);
         var problems = log.Check(window);
         Assert.True(problems.Count == 0, string.Join("\n", problems));
     }
