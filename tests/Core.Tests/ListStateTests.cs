@@ -3,12 +3,18 @@ using System.Globalization;
 using JobTracker.Client.Core.Services.Jobs;
 using JobTracker.Client.Core.State;
 using JobTracker.Client.Core.ViewModels.Filters;
+using static Core.Tests.Server;
 
 namespace Core.Tests;
 
 public sealed class ListStateTests
 {
     private sealed record Row(int Id, string Name);
+
+    private sealed class Layout
+    {
+        public int Version { get; init; }
+    }
 
     [Fact]
     public void WorkspaceRows_reconcile_in_place_keeping_unchanged_rows_and_replace_on_a_new_scope()
@@ -67,6 +73,42 @@ public sealed class ListStateTests
         Assert.Equal([], selection.FilterValues!);
         Assert.False(selection.AllChecked);
         Assert.Equal(3, changes);
+    }
+
+    [Fact]
+    public async Task SavedListPreferences_reload_asked_for_while_the_scope_moves_during_a_load_or_a_save_loads_the_new_scope()
+    {
+        // The organization context is reloaded in the middle of a read and of a save, and the list
+        // asks for its preferences again at that moment.
+        var scope = new object();
+        var reads = 0;
+        SavedListPreferences<Layout>? preferences = null;
+        async Task MoveScope()
+        {
+            scope = new object();
+            await preferences!.InvalidateAsync();
+        }
+        preferences = new(
+            async () =>
+            {
+                if (++reads == 1) await MoveScope();
+                return Ok(new Layout { Version = reads });
+            },
+            async (value, _) =>
+            {
+                await MoveScope();
+                return Ok(value);
+            },
+            _ => true, () => scope, () => Task.CompletedTask);
+
+        await preferences.LoadAsync();
+        Assert.True(preferences.IsLoaded);
+        Assert.Equal(2, preferences.Value.Version);
+
+        preferences.Change(new Layout { Version = 10 });
+        await preferences.SaveCommand.ExecutionTask!;
+        Assert.True(preferences.IsLoaded);
+        Assert.Equal(3, preferences.Value.Version);
     }
 
     [Theory]

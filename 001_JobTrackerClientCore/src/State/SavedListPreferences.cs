@@ -125,9 +125,8 @@ public sealed class SavedListPreferences<T> where T : class, new()
         finally
         {
             _loading = false;
-            // A reload requested during this load runs now, unless a change is waiting or the
-            // scope moved.
-            if (_reloadPending && _pending is null && scope == _scope())
+            // A reload requested during this load runs now, unless a change is waiting.
+            if (_reloadPending && _pending is null)
             {
                 _loaded = false;
                 await LoadAsync();
@@ -152,6 +151,11 @@ public sealed class SavedListPreferences<T> where T : class, new()
                     // a late confirmation applies to neither.
                     _pending = null;
                     _loaded = false;
+                    if (_reloadPending)
+                    {
+                        await LoadAsync();
+                        await _refresh();
+                    }
                     return;
                 }
                 if (!response.Success || response.Data is not { } data || !_valid(data))
