@@ -143,8 +143,10 @@ public sealed partial class PersonalPreferencesViewModel : ObservableObject, IDi
                        ?? this.Organizations.FirstOrDefault();
 
         // _applying stops the change handler from clearing saved values and starting a second load
-        // when the selection is only being reconciled.
-        _applying = true;
+        // when the selection is first set or keeps the same organization; a different organization
+        // resets and reloads.
+        _applying = SelectedOrganization == null || selected == null
+            || selected.OrganizationId == SelectedOrganization.OrganizationId;
         try { SelectedOrganization = selected; }
         finally { _applying = false; }
 
@@ -458,8 +460,8 @@ public sealed partial class PersonalPreferencesViewModel : ObservableObject, IDi
 
     partial void OnSelectedOrganizationChanged(OrganizationDto? value)
     {
-        // Reconciliation in RefreshOrganizations sets the selection with _applying on, so it does
-        // not reset or reload.
+        // Reconciliation in RefreshOrganizations that keeps the same organization sets the selection
+        // with _applying on, so it does not reset or reload.
         if (_applying)
             return;
         CancelPending();
