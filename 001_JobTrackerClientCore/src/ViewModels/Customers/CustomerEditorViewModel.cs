@@ -92,7 +92,11 @@ public sealed partial class CustomerEditorViewModel : ObservableObject
 				PrimaryFirstName = initialDetails.PrimaryFirstName ?? string.Empty;
 				PrimaryLastName = initialDetails.PrimaryLastName ?? string.Empty;
 				Phone = initialDetails.Phone ?? string.Empty;
+				Mobile = initialDetails.Mobile ?? string.Empty;
 				Email = initialDetails.Email ?? string.Empty;
+				Website = initialDetails.Website ?? string.Empty;
+				AccountReference = initialDetails.AccountReference ?? string.Empty;
+				Notes = initialDetails.Notes ?? string.Empty;
 				PostalAddress.Load(initialDetails.Address, initialDetails.PostalAddressDetails);
 				StreetAddress.Load(initialDetails.StreetAddress, initialDetails.StreetAddressDetails);
 			}
