@@ -444,7 +444,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
             }
             // Finding the item settles an unconfirmed save either way, because the form is
             // compared with the server revision from here on.
-            _saveUnconfirmed = false;
+            if (_saveUnconfirmed) { _saveUnconfirmed = false; HasRemoteChanges = false; }
 
             // Only a newer revision is applied. A dirty form keeps the user's edits and only flags
             // HasRemoteChanges, which blocks Save until the latest copy is used.
