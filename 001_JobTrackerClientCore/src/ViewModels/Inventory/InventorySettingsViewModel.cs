@@ -98,6 +98,7 @@ public sealed partial class InventorySettingsViewModel(IInventoryClientService i
                 RefreshState();
                 return;
             }
+            if (_saveUnconfirmed) NeedsReview = false;
             _saveUnconfirmed = false;
             _saved = data;
             if (discard || !changedRemotely)
