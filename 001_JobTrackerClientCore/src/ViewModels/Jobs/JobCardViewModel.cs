@@ -77,6 +77,7 @@ public sealed partial class JobCardViewModel : ObservableObject
         if (!CanPrint || JobIds.Count is < 1 or > 25 || JobIds.Contains(Guid.Empty))
         {
             ErrorMessage = "Select up to 25 saved jobs with permission to print job cards.";
+            IsBusy = false;
             Clear();
             return false;
         }
