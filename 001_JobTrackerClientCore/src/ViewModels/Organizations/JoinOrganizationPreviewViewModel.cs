@@ -59,6 +59,9 @@ public sealed partial class JoinOrganizationPreviewViewModel : ObservableObject
 
         IsBusy = true;
         ErrorMessage = string.Empty;
+        IsPreviewed = false;
+        OrganizationName = string.Empty;
+        MaskedEmail = string.Empty;
 
         try
         {
