@@ -876,9 +876,17 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
         OrganizationAccessGroupViewModel? newValue)
     {
         // Changing the group name or description resumes the live refresh. Setting them to the
-        // selected group's values also clears the name and description part of the draft.
-        GroupName = newValue?.Name ?? string.Empty;
-        GroupDescription = newValue?.Description ?? string.Empty;
+        // selected group's values also clears the name and description part of the draft. Unsaved
+        // edits are kept when the same group is reselected after a reload and were not saved.
+        var keepEdits = oldValue is not null && newValue is not null
+            && oldValue.PermissionGroupId == newValue.PermissionGroupId
+            && (GroupName != oldValue.Name || GroupDescription != oldValue.Description)
+            && (GroupName.Trim() != newValue.Name || GroupDescription.Trim() != newValue.Description);
+        if (!keepEdits)
+        {
+            GroupName = newValue?.Name ?? string.Empty;
+            GroupDescription = newValue?.Description ?? string.Empty;
+        }
         // Typed rule text is kept when the same group is reselected after a reload and cleared
         // only when a different group is picked.
         if (oldValue?.PermissionGroupId != newValue?.PermissionGroupId)
