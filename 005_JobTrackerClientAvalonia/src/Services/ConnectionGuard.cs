@@ -52,7 +52,7 @@ namespace JobTracker.Client.Avalonia.Services
                 {
                     // GetValue creates at most one registration per control, even if both
                     // Protected and GuardShortcuts are set.
-                    Registrations.GetValue(control, static value => new Registration(value));
+                    Registrations.GetValue(control, static value => new Registration(value)).Update();
                 }
                 else if (Registrations.TryGetValue(control, out var registration))
                 {
