@@ -134,9 +134,9 @@ internal sealed class SalesDocumentTextFlow
         while (groups.Sum(group => group.Max(field => field.ExtraRows(batch))) > capacity)
         {
             batch++;
-            // The batch may grow only while no field's tallest row, at most batch lines plus
-            // SheetOverhead, stays within AvailableHeight.
-            if (!_fields.Any(field => Math.Min(batch, field.Lines.Length) * field.LineHeight
+            // The batch may grow only while some room is left below the used range and no field's
+            // tallest row, at most batch lines plus SheetOverhead, exceeds AvailableHeight.
+            if (capacity >= 0 && !_fields.Any(field => Math.Min(batch, field.Lines.Length) * field.LineHeight
                                       + SheetOverhead > AvailableHeight))
             {
                 continue;
