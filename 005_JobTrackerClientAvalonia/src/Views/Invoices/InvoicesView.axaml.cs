@@ -206,6 +206,7 @@ public partial class InvoicesView : UserControl
     private void Configure(INotifyPropertyChanged? parent, Func<InvoiceSource?>? source,
         Func<bool>? allowWrite)
     {
+        Stop();
         _parent = parent;
         _source = source;
         _allowWrite = allowWrite;
