@@ -81,7 +81,7 @@ internal sealed class CommandHandlerScanner
                 }
 
                 // Duplicate-name guard
-                if (!options.AllowMultipleHandlersPerCommand && !registeredNames.Add(commandName))
+                if (!options.AllowMultipleHandlersPerCommand && !registeredTypes.Contains(type) && !registeredNames.Add(commandName))
                 {
                     if (options.ThrowOnDuplicateCommandNames)
                     {
@@ -97,8 +97,8 @@ internal sealed class CommandHandlerScanner
                     continue;
                 }
 
-                // Runs after the name check, so a repeated type still claims its name in
-                // registeredNames first.
+                // Runs after the name check; a repeated type bypasses that check and is
+                // dropped here.
                 if (!registeredTypes.Add(type))
                 {
                     continue;
