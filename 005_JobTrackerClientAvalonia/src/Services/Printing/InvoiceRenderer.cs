@@ -57,8 +57,8 @@ public static class InvoiceRenderer
             // Negating the quantity per line lets the renderer compute negative line amounts from
             // unchanged unit prices.
             details = details with { Lines = details.Lines.Select(line => line with { Quantity = -line.Quantity }).ToArray() };
-            // Total is not set here, so it takes the DTO default rather than the negated invoice
-            // total; the template's totals come from these fields.
+            // Total is computed from the negated Net and Tax, so it is the negated invoice total;
+            // the template's totals come from these fields.
             totals = new QuoteTotalsDto
             {
                 Subtotal = -totals.Subtotal, Discount = -totals.Discount, Net = -totals.Net, Tax = -totals.Tax,
