@@ -1,4 +1,3 @@
-using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using TELRATRONet.Base.Shared.Commands.Responses;
 
@@ -75,7 +74,7 @@ public sealed class SavedListPreferences<T> where T : class, new()
         // A running save loop picks up the newest waiting value itself; starting a second one
         // would send two saves at once.
         if (!SaveCommand.IsRunning)
-            ((ICommand)SaveCommand).Execute(null);
+            SaveCommand.Execute(null);
     }
 
     /// <summary>Forgets the loaded state and applies no load started before now's.</summary>

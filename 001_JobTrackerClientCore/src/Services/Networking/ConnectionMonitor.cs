@@ -38,8 +38,7 @@ public sealed class ConnectionMonitor : IAsyncDisposable
                 // transport is already opening or retrying.
                 if (!access.CanWrite)
                 {
-                    var state = connection.State;
-                    if (state is not ConnectionState.Opening and not ConnectionState.Retrying)
+                    if (connection.State is not ConnectionState.Opening and not ConnectionState.Retrying)
                     {
                         await recovery.RetryAsync(ct).ConfigureAwait(false);
                     }

@@ -37,8 +37,8 @@ public sealed class ServerEventsService
 
     public void SetUiSynchronizationContext(SynchronizationContext context) => _ui = context;
 
-    internal Task RaiseConnectionRestoredAsync(bool restored, CancellationToken cancellationToken = default)
-        => PublishAsync(ConnectionRestored, restored, cancellationToken);
+    internal Task RaiseConnectionRestoredAsync(bool reconnected, CancellationToken cancellationToken = default)
+        => PublishAsync(ConnectionRestored, reconnected, cancellationToken);
 
     private Task ReceiveAsync<T>(string commandName, ICommandContext context,
         Func<Func<T, CancellationToken, Task>?> handlers, CancellationToken cancellationToken)

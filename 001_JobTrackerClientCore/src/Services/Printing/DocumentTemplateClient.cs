@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using JobTracker.Client.Core.Services.Networking;
 using JobTracker.Client.Core.Services.Printing.Interfaces;
 using JobTracker.Shared.DTOs.Printing;
+using JobTracker.Shared.Printing;
 
 namespace JobTracker.Client.Core.Services.Printing;
 
@@ -34,7 +35,7 @@ internal class DocumentTemplateClient(
         // The version is escaped because it is caller text; the 4194304-byte value, 4 MiB, is
         // passed as a limit on the download.
         var result = await files.SendAsync(HttpMethod.Get, $"{route}?organizationId={organizationId:D}&v={Uri.EscapeDataString(version)}",
-            "template", 4194304, ct: ct).ConfigureAwait(false);
+            "template", SpreadsheetTemplateFormat.MaximumBytes, ct: ct).ConfigureAwait(false);
         // A successful call with no body still throws, so callers never get an empty template.
         if (!result.Success || result.Bytes is not { Length: > 0 }) throw new InvalidOperationException(result.Message);
         return result.Bytes;
@@ -48,7 +49,7 @@ internal class DocumentTemplateClient(
         var route = $"{Route(organizationId)}&expectedVersion={Uri.EscapeDataString(expectedVersion ?? string.Empty)}&fileName={Uri.EscapeDataString(fileName ?? string.Empty)}";
         return State(await files.SendAsync(bytes is null ? HttpMethod.Delete : HttpMethod.Post, route,
             "template", 64 * 1024, content: bytes,
-            mediaType: "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", ct: ct).ConfigureAwait(false));
+            mediaType: SpreadsheetTemplateFormat.MediaType, ct: ct).ConfigureAwait(false));
     }
     private static DocumentTemplateDto State(Networking.BinaryTransferResult result)
     {

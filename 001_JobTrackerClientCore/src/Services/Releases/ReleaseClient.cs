@@ -83,7 +83,7 @@ public sealed class ReleaseClient : IDisposable
             || catalogue.Releases.Any(release => release is null
                 || !release.IsPublished || !ReleaseRules.IsValid(release.Bundle)
                 || release.Title is null || release.Title.Length > 120
-                || release.Notes is null || release.Notes.Length > 16_000
+                || release.Notes is null || release.Notes.Length > ReleaseRules.MaximumNotesLength
                 || (release.DownloadBaseUrl is not null
                     && !ReleaseRules.IsDownloadBase(release.DownloadBaseUrl))))
         {

@@ -6,6 +6,7 @@ using JobTracker.Shared.DTOs.Accounts;
 using JobTracker.Shared.DTOs.Jobs;
 using JobTracker.Shared.DTOs.Organizations;
 using JobTracker.Shared.Enums.Accounts;
+using JobTracker.Shared.Limits;
 using JobTracker.Client.Core.Services.Accounts.Interfaces;
 using JobTracker.Client.Core.Services.Networking;
 using JobTracker.Client.Core.State;
@@ -38,7 +39,7 @@ public sealed partial class PersonalPreferencesViewModel : ObservableObject, IDi
     private OrganizationDto? _copySource;
 
     [ObservableProperty]
-    private decimal? _defaultDateOffsetDays = 7;
+    private decimal? _defaultDateOffsetDays = JobLimits.DefaultDateOffsetDays;
 
     [ObservableProperty]
     private bool _printJobCard;
@@ -481,8 +482,8 @@ public sealed partial class PersonalPreferencesViewModel : ObservableObject, IDi
             return;
         // Accepts only whole numbers from 0 to 365; for example 7 is queued, while 7.5, -1 or an
         // empty field show an error and queue nothing.
-        if (value is not { } date || date < 0
-            || date > 365 || date != decimal.Truncate(date))
+        if (value is not { } days || days < 0
+            || days > JobLimits.MaximumDateOffsetDays || days != decimal.Truncate(days))
         {
             Status = string.Empty;
             ErrorMessage = "Enter a whole number from 0 to 365.";

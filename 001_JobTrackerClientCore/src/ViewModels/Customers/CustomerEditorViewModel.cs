@@ -49,7 +49,7 @@ public sealed partial class CustomerEditorViewModel : ObservableObject
 	/// Counters bumped on each jobs or history load; a response is applied only if its counter is
 	/// still the latest, so slower earlier responses are dropped.
 	/// </summary>
-	private int _relatedRequest;
+	private int _jobsRequest;
 	private int _historyRequest;
 	private int _jobsPage = 1;
 	private int _historyPage = 1;
@@ -446,12 +446,12 @@ public sealed partial class CustomerEditorViewModel : ObservableObject
 	private async Task LoadJobsAsync(int page)
 	{
 		// The counter is bumped even when jobs are hidden so any in-flight response is discarded.
-		var request = ++_relatedRequest; if (!CanViewJobs) { LinkedJobs.Clear(); return; }
+		var request = ++_jobsRequest; if (!CanViewJobs) { LinkedJobs.Clear(); return; }
 		var scope = _session.Selected;
 		try
 		{
 			var response = await _jobs.GetPageAsync(new GetJobsRequest { OrganizationId = OrganizationId, CustomerId = CustomerId, PageNumber = page, Archived = null, SortBy = _jobsSort, SortDescending = _jobsDescending });
-			if (request != _relatedRequest || scope != _session.Selected || !CanViewJobs) return;
+			if (request != _jobsRequest || scope != _session.Selected || !CanViewJobs) return;
 			if (!response.Success || response.Data is null) { ErrorMessage = response.ErrorMessage ?? "Linked jobs could not be loaded."; return; }
 			// A page emptied by deletions or sort changes steps back until it finds rows or
 			// reaches page 1; for example an empty page 3 loads page 2.
@@ -463,7 +463,7 @@ public sealed partial class CustomerEditorViewModel : ObservableObject
 			// The page number comes from the server, which may adjust the requested one.
 			_jobsPage = response.Data.PageNumber; HasMoreJobs = response.Data.HasMore; RefreshState();
 		}
-		catch { if (request == _relatedRequest) ErrorMessage = "Linked jobs could not be loaded."; }
+		catch { if (request == _jobsRequest) ErrorMessage = "Linked jobs could not be loaded."; }
 	}
 	private async Task LoadHistoryAsync(int page)
 	{
@@ -500,7 +500,7 @@ public sealed partial class CustomerEditorViewModel : ObservableObject
 		foreach (var name in new[] { nameof(XeroContactInfo), nameof(IsSaved), nameof(IsArchived), nameof(IsMerged), nameof(MergedIntoCustomerId), nameof(MergeMessage), nameof(CanMerge), nameof(IsDirty), nameof(CanEdit), nameof(CanStartEditing), nameof(CanCancelEdits), nameof(CanViewQuotes), nameof(CanManageContacts), nameof(CanCreateContact), nameof(CanArchive), nameof(CanViewJobs), nameof(CanUpdateJobs), nameof(WindowTitle), nameof(EditorTitle), nameof(SaveLabel), nameof(StatusDisplay), nameof(ArchiveLabel), nameof(HasPreview), nameof(PreviewSummary), nameof(JobsPageDisplay), nameof(HistoryPageDisplay), nameof(CanPreviousJobs), nameof(CanPreviousHistory), nameof(CanSaveCustomerOnly) }) OnPropertyChanged(name);
 		SaveCommand.NotifyCanExecuteChanged(); BeginEditCommand.NotifyCanExecuteChanged(); MergeCommand.NotifyCanExecuteChanged(); OpenSelectedJobCommand.NotifyCanExecuteChanged(); PreviousJobsCommand.NotifyCanExecuteChanged(); PreviousHistoryCommand.NotifyCanExecuteChanged();
 		// Losing job rights drops any in-flight job load and clears the list.
-		if (!CanViewJobs) { _relatedRequest++; LinkedJobs.Clear(); SelectedJob = null; }
+		if (!CanViewJobs) { _jobsRequest++; LinkedJobs.Clear(); SelectedJob = null; }
 	}
 	/// <summary>
 	/// A permission counts only while the selected organization is the one this customer belongs

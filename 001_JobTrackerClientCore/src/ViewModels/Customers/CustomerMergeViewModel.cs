@@ -102,21 +102,21 @@ public sealed partial class CustomerMergeViewModel : ObservableObject, IDisposab
             var duplicateRead = _customers.GetAsync(new GetCustomerRequest { OrganizationId = OrganizationId, CustomerId = Duplicate.CustomerId }, _lifetime.Token);
             await Task.WhenAll(keptRead, duplicateRead);
             if (!Current(version, scope)) return;
-            if (keptRead.Result is not { Success: true, Data: { } k } ||
-                duplicateRead.Result is not { Success: true, Data: { } d } ||
-                k.OrganizationId != OrganizationId || d.OrganizationId != OrganizationId ||
-                k.CustomerId != Kept.CustomerId || d.CustomerId != Duplicate.CustomerId)
+            if (keptRead.Result is not { Success: true, Data: { } latestKept } ||
+                duplicateRead.Result is not { Success: true, Data: { } latestDuplicate } ||
+                latestKept.OrganizationId != OrganizationId || latestDuplicate.OrganizationId != OrganizationId ||
+                latestKept.CustomerId != Kept.CustomerId || latestDuplicate.CustomerId != Duplicate.CustomerId)
             {
                 ErrorMessage = "Both customers must be available before merging."; return;
             }
 
             // Compare revisions before overwriting Kept and Duplicate, because the comparison
             // needs the values the user actually reviewed.
-            var diverged = Kept.Revision != k.Revision || Duplicate.Revision != d.Revision;
+            var diverged = Kept.Revision != latestKept.Revision || Duplicate.Revision != latestDuplicate.Revision;
             // The checkbox choices are carried over into the rebuilt rows, so refreshed values
             // keep the user's picks without a silent re-preview.
-            Kept = k; Duplicate = d; RebuildFields(selected);
-            if (k.IsArchived || d.IsArchived)
+            Kept = latestKept; Duplicate = latestDuplicate; RebuildFields(selected);
+            if (latestKept.IsArchived || latestDuplicate.IsArchived)
             {
                 ErrorMessage = "A customer was archived or merged. Close this window and review the customer kept."; return;
             }

@@ -297,10 +297,10 @@ public sealed partial class CustomerSearchViewModel : ObservableObject
 	public void SetColumnOrder(System.Collections.Generic.IEnumerable<CustomerListColumn> columns)
 	{
 		var order = columns.ToArray();
-		var preferences = Layout with { ColumnOrder = order };
-		if (CanView && preferences.IsValid() && !Layout.ColumnOrder.SequenceEqual(order))
+		var proposed = Layout with { ColumnOrder = order };
+		if (CanView && proposed.IsValid() && !Layout.ColumnOrder.SequenceEqual(order))
 		{
-			Preferences.Change(preferences);
+			Preferences.Change(proposed);
 		}
 	}
 
@@ -308,9 +308,9 @@ public sealed partial class CustomerSearchViewModel : ObservableObject
 	public void SetColumnVisible(CustomerListColumn column, bool visible)
 	{
 		var shown = visible ? Layout.VisibleColumns.Append(column).Distinct().ToArray() : Layout.VisibleColumns.Where(item => item != column).ToArray();
-		var preferences = Layout with { VisibleColumns = shown };
-		if (CanView && shown.Length > 0 && preferences.IsValid() && !Layout.VisibleColumns.SequenceEqual(shown))
-			Preferences.Change(preferences);
+		var proposed = Layout with { VisibleColumns = shown };
+		if (CanView && shown.Length > 0 && proposed.IsValid() && !Layout.VisibleColumns.SequenceEqual(shown))
+			Preferences.Change(proposed);
 	}
 
 	[RelayCommand]

@@ -37,17 +37,17 @@ public sealed partial class CustomersViewModel:ObservableObject
         var editor=_editors.FirstOrDefault(item=>item.CustomerId==customer.CustomerId);
         // An editor that is saving or holds unsaved edits blocks Edit, Archive, Restore and Merge
         // for that customer. CreateJob is not blocked, because it does not change the customer.
-        var running=editor?.IsBusy==true||editor?.IsDirty==true;
+        var editorPending=editor?.IsBusy==true||editor?.IsDirty==true;
 
         bool Can(String key)=>_session.Selected?.PermissionSnapshot?.Can(key)==true;
 
         return action switch
         {
-            CustomerRowAction.Edit=>!running&&!customer.IsArchived&&Can("customers.edit"),
+            CustomerRowAction.Edit=>!editorPending&&!customer.IsArchived&&Can("customers.edit"),
             CustomerRowAction.CreateJob=>!customer.IsArchived&&Can("jobs.view")&&Can("jobs.create"),
-            CustomerRowAction.Archive=>!running&&!customer.IsArchived&&Can("customers.archive"),
-            CustomerRowAction.Restore=>!running&&customer.IsArchived&&!customer.IsMerged&&Can("customers.restore"),
-            CustomerRowAction.Merge=>!running&&!customer.IsArchived&&Can("customers.merge"),
+            CustomerRowAction.Archive=>!editorPending&&!customer.IsArchived&&Can("customers.archive"),
+            CustomerRowAction.Restore=>!editorPending&&customer.IsArchived&&!customer.IsMerged&&Can("customers.restore"),
+            CustomerRowAction.Merge=>!editorPending&&!customer.IsArchived&&Can("customers.merge"),
             _=>false
         };
     }

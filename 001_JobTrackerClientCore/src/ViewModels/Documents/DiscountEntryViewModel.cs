@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using JobTracker.Shared.DTOs.Quotes;
 using JobTracker.Shared.Enums.Inventory;
 using JobTracker.Shared.Enums.Quotes;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Client.Core.ViewModels.Documents;
 
@@ -220,7 +221,7 @@ public sealed class DiscountEntryViewModel : ObservableObject
         // decimals, fixed amounts two decimals, both under one billion.
         IsInvalid = !string.IsNullOrWhiteSpace(input)
             && (!valid
-                || amount > 999_999_999
+                || amount > QuoteLimits.MaximumAmount
                 || (IsPercentage && amount > 100)
                 || Math.Round(amount, IsPercentage ? 4 : 2) != amount);
         // On success only the number is kept, so "$20" displays as "20" with the mode shown

@@ -56,8 +56,7 @@ public abstract partial class DocumentListViewModel<TColumn, TLayout> : Document
             return;
         }
 
-        var preferences = Preferences;
-        preferences.Change(Layout with
+        Preferences.Change(Layout with
         {
             SortBy = column,
             SortDescending = EqualityComparer<TColumn>.Default.Equals(Layout.SortBy, column)
@@ -116,8 +115,7 @@ public abstract partial class DocumentListViewModel<TColumn, TLayout> : Document
             return;
         }
 
-        var preferences = Preferences;
-        preferences.Change(Layout with
+        Preferences.Change(Layout with
         {
             ColumnWidths = ListColumnWidths.Merge(Layout.ColumnWidths, widths),
         });
@@ -128,8 +126,7 @@ public abstract partial class DocumentListViewModel<TColumn, TLayout> : Document
     {
         if (CanCustomize && Layout.ColumnWidths.Count > 0)
         {
-            var preferences = Preferences;
-            preferences.Change(Layout with { ColumnWidths = new() });
+            Preferences.Change(Layout with { ColumnWidths = new() });
         }
     }
 }

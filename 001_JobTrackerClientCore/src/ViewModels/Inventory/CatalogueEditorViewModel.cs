@@ -11,6 +11,7 @@ using JobTracker.Shared.Commands.Requests.Inventory;
 using JobTracker.Shared.DTOs.Inventory;
 using JobTracker.Shared.DTOs.Quotes;
 using JobTracker.Shared.Enums.Inventory;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Client.Core.ViewModels.Inventory;
 
@@ -268,7 +269,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
         var opening = ShowOpeningQuantity ? OpeningQuantity ?? 0 : 0;
         // The cap is 999,999,999 with at most four decimal places. 2.5 passes; 1.23456 fails
         // because rounding to four places changes it.
-        if (opening is > 999_999_999 or < 0 || decimal.Round(opening, 4) != opening)
+        if (opening is > InventoryLimits.MaximumAmount or < 0 || decimal.Round(opening, InventoryLimits.DecimalPlaces) != opening)
         {
             ErrorMessage = "Current quantity must be zero or positive, with up to four decimal places.";
             return;
@@ -424,8 +425,7 @@ public sealed partial class CatalogueEditorViewModel : ObservableObject
             // read that starts meanwhile makes this response stale.
             var requestGeneration = ++_itemReadGeneration;
             var scope = _session.Selected;
-            var request = new GetCatalogueItemRequest { OrganizationId = _organizationId, ItemId = ItemId };
-            var response = await _inventory.GetAsync(request);
+            var response = await _inventory.GetAsync(new GetCatalogueItemRequest { OrganizationId = _organizationId, ItemId = ItemId });
             if (requestGeneration != _itemReadGeneration || !ReferenceEquals(scope, _session.Selected) || !CanView) { return; }
             // For a create that was never confirmed, NotFound shows it did not happen. The
             // unconfirmed state is cleared so the draft can be saved again.

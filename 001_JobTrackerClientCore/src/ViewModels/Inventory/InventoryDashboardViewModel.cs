@@ -36,8 +36,8 @@ public sealed partial class InventoryDashboardViewModel : ObservableObject
         Tiles = [LowStock, OutOfStock];
     }
 
-    public bool CanView => _session.Selected is { } item && item.OrganizationId == _organizationId
-        && item.PermissionSnapshot?.Can("inventory.view") == true;
+    public bool CanView => _session.Selected is { } organization && organization.OrganizationId == _organizationId
+        && organization.PermissionSnapshot?.Can("inventory.view") == true;
 
     public event Action<InventoryStockFilter>? InventoryRequested;
 

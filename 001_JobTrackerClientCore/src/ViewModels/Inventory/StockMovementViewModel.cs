@@ -10,6 +10,7 @@ using JobTracker.Client.Core.State;
 using JobTracker.Shared.Commands.Requests.Inventory;
 using JobTracker.Shared.DTOs.Inventory;
 using JobTracker.Shared.Enums.Inventory;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Client.Core.ViewModels.Inventory;
 
@@ -99,7 +100,7 @@ public sealed partial class StockMovementViewModel : ObservableObject
     /// </summary>
     public decimal MinimumQuantity =>
         MovementKind == StockMovementKind.Adjustment
-            ? -999_999_999m
+            ? -InventoryLimits.MaximumAmount
             : 0;
 
     /// <summary>
@@ -131,8 +132,8 @@ public sealed partial class StockMovementViewModel : ObservableObject
             // An empty or out-of-range quantity gives null, so ResultDisplay stays blank instead
             // of showing a misleading total.
             if (Quantity is not { } quantity ||
-                quantity < -999_999_999m ||
-                quantity > 999_999_999m) return null;
+                quantity < -InventoryLimits.MaximumAmount ||
+                quantity > InventoryLimits.MaximumAmount) return null;
             var current = _item.QuantityOnHand;
             // Used subtracts the quantity, and the other kinds add the signed value. For example,
             // 10 on hand and Used 3 gives 7, while Count -2 gives 8.
@@ -170,15 +171,15 @@ public sealed partial class StockMovementViewModel : ObservableObject
         if (!CanSave) return;
         if (Quantity is not { } quantity ||
             quantity == 0 ||
-            quantity < -999_999_999m ||
-            quantity > 999_999_999m ||
-            decimal.Round(quantity, 4) != quantity ||
+            quantity < -InventoryLimits.MaximumAmount ||
+            quantity > InventoryLimits.MaximumAmount ||
+            decimal.Round(quantity, InventoryLimits.DecimalPlaces) != quantity ||
             (MovementKind != StockMovementKind.Adjustment && quantity < 0) ||
             string.IsNullOrWhiteSpace(Reason) ||
-            Reason.Length > 1000 ||
+            Reason.Length > InventoryLimits.Reason ||
             ResultingQuantity is not { } result ||
             result < 0 ||
-            result > 999_999_999m)
+            result > InventoryLimits.MaximumAmount)
         {
             ErrorMessage = "Enter a valid quantity and reason. Stock cannot go below zero.";
             return;

@@ -135,14 +135,8 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
     public bool CanStartVoid => HasVoidAccess && !IsCorrecting;
     public bool CanVoid => HasVoidAccess && PendingCorrection == InvoiceAction.Void && HasReason;
     public bool CanReverse => CanCorrect && CorrectionTarget is { ReversedUtc: null } && PendingCorrection == InvoiceAction.ReversePayment && HasReason;
-    public bool CanRecordPayment
-    {
-        get
-        {
-            var allowed = CanAct && SavedInvoice?.Status is InvoiceStatus.Unpaid or InvoiceStatus.PartlyPaid;
-            return allowed && Can("invoices.payments");
-        }
-    }
+    public bool CanRecordPayment => CanAct && SavedInvoice?.Status is InvoiceStatus.Unpaid or InvoiceStatus.PartlyPaid &&
+        Can("invoices.payments");
     public bool CanSubmitPayment => !IsCorrecting && CanRecordPayment &&
         ValidAmount(SavedInvoice!.Balance);
     /// <summary>
@@ -421,7 +415,7 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
     {
         // Recording and correcting send amount, date and the payment reference; the other actions
         // send zero and use the correction reason as the note.
-        var correction = action is InvoiceAction.RecordPayment or InvoiceAction.CorrectPayment;
+        var sendsPayment = action is InvoiceAction.RecordPayment or InvoiceAction.CorrectPayment;
         var enabled = action switch
         {
             InvoiceAction.Issue => CanIssue,
@@ -445,10 +439,10 @@ public sealed partial class InvoiceEditorViewModel : SalesDocumentEditorViewMode
             Action = action,
             IssueDueDate = action == InvoiceAction.Issue && DueDate is { } due
                 ? DateOnly.FromDateTime(due) : null,
-            Amount = correction ? PaymentAmount!.Value : 0,
-            PaymentDate = correction ? DateOnly.FromDateTime(PaymentDate!.Value) : null,
+            Amount = sendsPayment ? PaymentAmount!.Value : 0,
+            PaymentDate = sendsPayment ? DateOnly.FromDateTime(PaymentDate!.Value) : null,
             PaymentId = CorrectionTarget?.PaymentId,
-            Note = correction ? PaymentReference : CorrectionReason,
+            Note = sendsPayment ? PaymentReference : CorrectionReason,
             CorrectionReason = action == InvoiceAction.CorrectPayment ? CorrectionReason : null
         };
         return MutateAsync(() => _invoices.ChangeAsync(request), action switch

@@ -9,6 +9,7 @@ using JobTracker.Client.Core.ViewModels.Jobs.Items;
 using JobTracker.Shared.Commands.Requests.Jobs;
 using JobTracker.Shared.DTOs.Jobs;
 using JobTracker.Shared.Enums.Jobs;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Client.Core.ViewModels.Jobs;
 
@@ -207,8 +208,8 @@ public sealed partial class JobCompletionViewModel : ObservableObject
         // Limits are 10,000 characters for the work text and 200 for the performer name.
         // Item-check updates skip these checks.
         if (IsCompletion
-            && (string.IsNullOrWhiteSpace(WorkDone) || WorkDone.Length > 10_000
-                || string.IsNullOrWhiteSpace(PerformedBy) || PerformedBy.Length > 200))
+            && (string.IsNullOrWhiteSpace(WorkDone) || WorkDone.Length > JobLimits.Description
+                || string.IsNullOrWhiteSpace(PerformedBy) || PerformedBy.Length > JobLimits.Name))
         {
             ErrorMessage = "Enter the work completed and who performed it.";
             return;
@@ -491,11 +492,11 @@ public sealed partial class JobCompletionViewModel : ObservableObject
                 var row = new JobStockUsageViewModel(requirement, RefreshState)
                 { IsSelected = canSelect, CanSelect = canSelect };
                 if (previous.TryGetValue((requirement.QuoteId, requirement.LineId, requirement.ItemId,
-                    requirement.AcceptedVersion), out var saved))
+                    requirement.AcceptedVersion), out var previousRow))
                 {
                     // A previously ticked row stays unticked if it is no longer selectable.
-                    row.IsSelected = canSelect && saved.IsSelected;
-                    row.Quantity = saved.Quantity;
+                    row.IsSelected = canSelect && previousRow.IsSelected;
+                    row.Quantity = previousRow.Quantity;
                 }
                 StockItems.Add(row);
             }

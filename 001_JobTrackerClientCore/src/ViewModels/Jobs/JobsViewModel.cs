@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Collections.ObjectModel;
 using System.Text.Json;
-using System.Windows.Input;
 using JobTracker.Client.Core.Enums.Jobs;
 using JobTracker.Client.Core.Models.Jobs;
 using JobTracker.Client.Core.Services.Customers.Interfaces;
@@ -254,7 +253,7 @@ public sealed partial class JobsViewModel : ObservableObject
             // If the job is already open, completion goes through that editor so its draft and
             // unsaved state are respected.
             var opened = _editors.FirstOrDefault(item => item.JobId == row.Id);
-            if (opened is not null) ((ICommand)opened.CompleteCommand).Execute(null);
+            if (opened is not null) opened.CompleteCommand.Execute(null);
             else if (SignOffRequested is { } signOff)
             {
                 // A temporary editor is registered while sign-off runs, so Eligible treats the row
@@ -279,7 +278,7 @@ public sealed partial class JobsViewModel : ObservableObject
         await OpenJobCommand.ExecuteAsync(row.JobItem);
         var existing = Records._editors.FirstOrDefault(item => item.JobId == row.Id);
         if (existing is null) return;
-        if (action == JobRowAction.Edit && existing.CanStartEditing) ((ICommand)existing.BeginEditCommand).Execute(null);
+        if (action == JobRowAction.Edit && existing.CanStartEditing) existing.BeginEditCommand.Execute(null);
     }
 
     public IReadOnlyList<JobEditorViewModel> OpenEditors => _editors;

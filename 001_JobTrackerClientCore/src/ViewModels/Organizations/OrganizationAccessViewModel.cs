@@ -23,7 +23,7 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
     private OrganizationAccessDto? _snapshot;
     private Task? _initialLoad;
     private bool _initialized;
-    private string? _lastPermissionArea;
+    private string? _lastPermissionTopic;
 
     public OrganizationAccessViewModel(
         UserSessionStore userSession,
@@ -429,7 +429,7 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
         // they were found. For example, discovered {Invoices, Reports, Jobs} gives Jobs, Invoices,
         // Reports.
         var orderedTopics = new[] { "General", "Jobs", "Customers", "Quotes", "Invoices", "Inventory", "Members" };
-        var priorArea = SelectedPermissionTopic;
+        var priorTopic = SelectedPermissionTopic;
         var topics = orderedTopics
             .Intersect(discoveredTopics)
             .Concat(discoveredTopics.Except(orderedTopics))
@@ -447,9 +447,9 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
 
         // The previously chosen topic stays selected if it still exists. Otherwise the first topic
         // is selected.
-        SelectedPermissionTopic = priorArea is not null
-            && PermissionTopics.Contains(priorArea)
-            ? priorArea
+        SelectedPermissionTopic = priorTopic is not null
+            && PermissionTopics.Contains(priorTopic)
+            ? priorTopic
             : PermissionTopics.FirstOrDefault();
 
         // Groups must be rebuilt before Members, because each member's group names are looked up
@@ -565,10 +565,10 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
         {
             var category = item.Category;
             var permission = item.Permission;
-            var exactRules = MatchingRules(SelectedMember.DirectRules, permission.Key).ToArray();
+            var matchingRules = MatchingRules(SelectedMember.DirectRules, permission.Key).ToArray();
             // A direct Deny from a wildcard still overrides a group Allow, because the direct
             // state is combined with the group states below.
-            var direct = Combine(exactRules.Select(rule => rule.State));
+            var direct = Combine(matchingRules.Select(rule => rule.State));
             var fromGroups = assignedGroups
                 .Select(group => (
                     group.Name,
@@ -592,15 +592,15 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
                 ? "Owner"
                 : effective == PermissionRuleState.Unset
                     ? "Not allowed"
-                    : exactRules.FirstOrDefault(rule => rule.State == effective
+                    : matchingRules.FirstOrDefault(rule => rule.State == effective
                         && rule.Selector == permission.Key) is not null
                         ? $"{effectText} individually"
-                        : exactRules.FirstOrDefault(rule => rule.State == effective) is not null
-                            ? $"{effectText} by {exactRules.First(rule => rule.State == effective).Selector}"
+                        : matchingRules.FirstOrDefault(rule => rule.State == effective) is not null
+                            ? $"{effectText} by {matchingRules.First(rule => rule.State == effective).Selector}"
                             : $"{effectText} by {string.Join(", ", sources)}";
             // A matching direct rule whose selector is not this exact key is a wildcard. In that
             // case the action clears a rule rather than falling back to groups.
-            var actionLabel = exactRules.Any(rule => rule.Selector != permission.Key)
+            var actionLabel = matchingRules.Any(rule => rule.Selector != permission.Key)
                 ? "Clear rule"
                 : "Use groups";
             MemberPermissions.Add(new OrganizationPermissionEntryViewModel(
@@ -981,9 +981,9 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
         // is restored, or else the first non-Advanced topic. This happens before the tab is
         // removed.
         if (SelectedPermissionTopic == AdvancedTopic)
-            SelectedPermissionTopic = _lastPermissionArea
-                is { } lastArea && PermissionTopics.Contains(lastArea)
-                ? lastArea
+            SelectedPermissionTopic = _lastPermissionTopic
+                is { } lastTopic && PermissionTopics.Contains(lastTopic)
+                ? lastTopic
                 : PermissionTopics.FirstOrDefault(topic => topic != AdvancedTopic);
         PermissionTopics.Remove(AdvancedTopic);
     }
@@ -1003,7 +1003,7 @@ public sealed partial class OrganizationAccessViewModel : ObservableObject
     partial void OnSelectedPermissionTopicChanged(string? oldValue, string? newValue)
     {
         if (newValue is not null && newValue != AdvancedTopic)
-            _lastPermissionArea = newValue;
+            _lastPermissionTopic = newValue;
 
         // If search text is present when the topic changes, clearing the search triggers its own
         // refresh, so there is no need to refresh twice.

@@ -220,7 +220,7 @@ public sealed partial class QuoteEditorViewModel : SalesDocumentEditorViewModel
 
         // The source job is sent only on the first save, which links the new quote to it. The
         // local Windows time zone id is converted to IANA when possible.
-        return await MutateAsync(() => _quotes.SaveAsync(new(){OrganizationId = OrganizationId, QuoteId = QuoteId, OperationId = _operationId, ExpectedRevision = Revision, Details = details, IssueOnSave = issue, CustomerId = CustomerId, ContactCustomerId = ContactCustomerId, SourceJobId = IsSaved ? null : _sourceJob?.JobId, ExpectedJobRevision = IsSaved ? null : _sourceJob?.Revision, TimeZoneId = TimeZoneInfo.TryConvertWindowsIdToIanaId(TimeZoneInfo.Local.Id, out var ianaTime) ? ianaTime : TimeZoneInfo.Local.Id }));
+        return await MutateAsync(() => _quotes.SaveAsync(new(){OrganizationId = OrganizationId, QuoteId = QuoteId, OperationId = _operationId, ExpectedRevision = Revision, Details = details, IssueOnSave = issue, CustomerId = CustomerId, ContactCustomerId = ContactCustomerId, SourceJobId = IsSaved ? null : _sourceJob?.JobId, ExpectedJobRevision = IsSaved ? null : _sourceJob?.Revision, TimeZoneId = TimeZoneInfo.TryConvertWindowsIdToIanaId(TimeZoneInfo.Local.Id, out var ianaZoneId) ? ianaZoneId : TimeZoneInfo.Local.Id }));
     }
 
     [RelayCommand(CanExecute = nameof(CanIssue))]

@@ -148,7 +148,7 @@ public sealed partial class ReleaseAdminViewModel : ObservableObject, IDisposabl
     public bool ImportManifest(DesktopReleaseManifestDto? manifest)
     {
         if (PackageLocked || IsBusy) return false;
-        if (manifest is null || manifest.SchemaVersion != 2 || !ReleaseRules.IsValid(manifest.Bundle))
+        if (manifest is null || manifest.SchemaVersion != DesktopReleaseManifestDto.CurrentSchemaVersion || !ReleaseRules.IsValid(manifest.Bundle))
         {
             Message = "Choose a complete desktop release manifest from the JobTracker toolkit.";
             return false;

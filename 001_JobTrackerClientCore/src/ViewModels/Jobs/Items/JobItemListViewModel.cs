@@ -7,6 +7,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JobTracker.Shared.DTOs.Jobs;
+using JobTracker.Shared.Limits;
 
 /// <summary>
 /// The editor of a job's item rows: inline add, per-row edit and remove gated
@@ -46,7 +47,7 @@ public sealed partial class JobItemListViewModel : ObservableObject
     }
 
     /// <summary>Whether adding is allowed (under the 100-row cap).</summary>
-    public bool CanAdd => this.canAdd() && this.Rows.Count < 100;
+    public bool CanAdd => this.canAdd() && this.Rows.Count < JobLimits.Items;
 
     public bool HasNoItems => this.Rows.Count == 0;
 
