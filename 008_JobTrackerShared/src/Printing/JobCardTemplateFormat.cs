@@ -7,8 +7,8 @@ public static class JobCardTemplateFormat
     /// <summary>
     /// Uploads must be xlsx workbooks of at most 4 MiB.
     /// </summary>
-    public const string MediaType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
-    public const int MaximumBytes = 4 * 1024 * 1024;
+    public const string MediaType = SpreadsheetTemplateFormat.MediaType;
+    public const int MaximumBytes = SpreadsheetTemplateFormat.MaximumBytes;
 
     public static IReadOnlyList<string> Placeholders { get; } = Array.AsReadOnly(new[]
     {

@@ -31,8 +31,8 @@ public static class SalesDocumentTemplateFormat
     /// The row check runs only when the field check passes, and each line row must carry
     /// LineDescription.
     /// </summary>
-    public static string? Validate(byte[] bytes, IReadOnlyList<string> fields, string number) =>
-        SpreadsheetTemplateFormat.Validate(bytes, fields, number)
+    public static string? Validate(byte[] bytes, IReadOnlyList<string> fields, string numberField) =>
+        SpreadsheetTemplateFormat.Validate(bytes, fields, numberField)
         ?? SpreadsheetTemplateFormat.ValidateRepeatingRow(bytes, "Line", "LineDescription");
 
     #endregion

@@ -2,6 +2,7 @@ using System.Net.Mail;
 using JobTracker.Shared.DTOs.Quotes;
 using JobTracker.Shared.Enums.Inventory;
 using JobTracker.Shared.Enums.Quotes;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Shared.Quotes;
 
@@ -20,7 +21,7 @@ public static class QuoteCalculation
     public static bool TryCalculate(SalesDocumentDetailsDto details, out QuoteTotalsDto totals, out string error)
     {
         totals = new();
-        if (details is null || string.IsNullOrWhiteSpace(details.Title) || details.Title.Length > 200)
+        if (details is null || string.IsNullOrWhiteSpace(details.Title) || details.Title.Length > QuoteLimits.Title)
         {
             error = "Enter a document title.";
             return false;
@@ -31,9 +32,9 @@ public static class QuoteCalculation
             return false;
         }
         error = "Check the recipient, document details and expiry date.";
-        if (details.Recipient?.Name is not { Length: <= 200 } || details.Recipient.Phone?.Length > 500 ||
+        if (details.Recipient?.Name is not { Length: <= QuoteLimits.Name } || details.Recipient.Phone?.Length > 500 ||
             details.Recipient.Email?.Length > 500 || details.Recipient.Address?.Length > 2000 ||
-            details.Description is not { Length: <= 10000 } || details.Terms is not { Length: <= 10000 } ||
+            details.Description is not { Length: <= QuoteLimits.Description } || details.Terms is not { Length: <= 10000 } ||
             string.IsNullOrWhiteSpace(details.TaxLabel) || details.TaxLabel.Length > 40 ||
             details.ValidUntil is { Year: < 1900 or > 9998 }) return false;
         var email = details.Recipient.Email?.Trim();
@@ -46,7 +47,7 @@ public static class QuoteCalculation
         }
         error = "Give each line a description and unit.";
         if (details.Lines is null || details.Lines.Any(static line => line is null ||
-            string.IsNullOrWhiteSpace(line.Description) || line.Description.Length > 1000 ||
+            string.IsNullOrWhiteSpace(line.Description) || line.Description.Length > QuoteLimits.LineDescription ||
             string.IsNullOrWhiteSpace(line.Unit) || line.Unit.Length > 30 || line.CatalogueItemId == Guid.Empty ||
             line.InternalPriceNote?.Length > 1000 || line.InternalPriceNote?.Contains('\0') == true)) return false;
         return TryCalculatePrices(details, out totals, out error);
@@ -63,7 +64,7 @@ public static class QuoteCalculation
         error = "Check the tax rate in Organisation settings.";
         if (!Amount(details.TaxRate) || details.TaxRate > 100) return false;
         error = "Use up to 100 lines with positive quantities (up to four decimal places) and nonnegative unit prices.";
-        if (details.Lines is null || details.Lines.Count > 100 || details.Lines.Any(static line => line is null ||
+        if (details.Lines is null || details.Lines.Count > QuoteLimits.Lines || details.Lines.Any(static line => line is null ||
             line.LineId == Guid.Empty || !Enum.IsDefined(line.TaxBasis) || !Amount(line.Quantity) ||
             line.Quantity == 0 || !SalesPricing.ValidUnitPrice(line.UnitPrice)) || details.Lines.Select(line => line.LineId).Distinct().Count() != details.Lines.Count) return false;
         var net = new decimal[details.Lines.Count];
@@ -76,7 +77,7 @@ public static class QuoteCalculation
             // The unit price is first converted to the basis the line discount is stated in, so a
             // fixed discount is taken from an amount on the same basis.
             var priced = Money(line.Quantity * SalesPricing.UnitPrice(line.UnitPrice, line.TaxBasis, discountBasis, details.TaxRate));
-            if (priced > 999_999_999)
+            if (priced > QuoteLimits.MaximumAmount)
             {
                 error = "A line total is too large.";
                 return false;
@@ -93,7 +94,7 @@ public static class QuoteCalculation
                 ? 1m + details.TaxRate / 100m : 1m));
         }
         var subtotal = net.Sum();
-        if (subtotal > 999_999_999)
+        if (subtotal > QuoteLimits.MaximumAmount)
         {
             error = "The total is too large.";
             return false;
@@ -143,7 +144,7 @@ public static class QuoteCalculation
             Net = lines.Sum(line => line.Net), Tax = lines.Sum(line => line.Tax), Lines = lines
         };
         // Each line and the subtotal are already checked, but net plus tax can still pass the cap.
-        if (totals.Total > 999_999_999)
+        if (totals.Total > QuoteLimits.MaximumAmount)
         {
             totals = new();
             error = "The total including tax is too large.";
@@ -174,7 +175,7 @@ public static class QuoteCalculation
     /// <summary>
     /// Allows 0 to 999,999,999 with at most four decimal places.
     /// </summary>
-    private static bool Amount(decimal value) => value is >= 0 and <= 999_999_999 && decimal.Round(value, 4) == value;
+    private static bool Amount(decimal value) => value is >= 0 and <= QuoteLimits.MaximumAmount && decimal.Round(value, 4) == value;
 
     #endregion
 }

@@ -1,6 +1,7 @@
 using JobTracker.Shared.DTOs.Quotes;
 using JobTracker.Shared.Enums.Inventory;
 using JobTracker.Shared.Enums.Quotes;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Shared.Quotes;
 
@@ -15,7 +16,7 @@ public static class SalesPricing
     public static bool ValidCurrencyLabel(string? code) => !string.IsNullOrWhiteSpace(code)
         && code.Length <= CurrencyLabelLength && code == code.Trim();
     public static bool ValidUnitPrice(decimal value) => value is >= 0
-        and <= 999_999_999 && decimal.Round(value, UnitPrecision) == value;
+        and <= QuoteLimits.MaximumAmount && decimal.Round(value, UnitPrecision) == value;
     public static decimal UnitPrice(decimal price, PriceTaxBasis from, PriceTaxBasis to,
         decimal rate)
     {

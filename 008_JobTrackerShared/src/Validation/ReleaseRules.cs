@@ -27,7 +27,7 @@ public static partial class ReleaseRules
 
         // A null entry fails here rather than throwing, and FileName returns an empty string for
         // unknown platforms, which never equals a real file name.
-        var packageRules = packages.All(package =>
+        var everyPackageValid = packages.All(package =>
             package is not null
             && ReleasePlatforms.All.Contains(package.Platform)
             && package.Size is > 0 and <= MaximumInstallerBytes
@@ -35,7 +35,7 @@ public static partial class ReleaseRules
             && package.FileName == FileName(bundle.Version, bundle.Build, package.Platform));
         // Every package passed the membership check, so a distinct count equal to the platform
         // count rules out one platform appearing twice while another is missing.
-        return packageRules && packages.Select(package => package.Platform).Distinct(StringComparer.Ordinal).Count() == ReleasePlatforms.All.Count;
+        return everyPackageValid && packages.Select(package => package.Platform).Distinct(StringComparer.Ordinal).Count() == ReleasePlatforms.All.Count;
     }
 
     /// <summary>Returns true when two bundles describe the same exact release identity and package bytes, independent of package order.</summary>
@@ -54,11 +54,11 @@ public static partial class ReleaseRules
         && version.Split('.').All(part => int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out var number) && number <= 65_535);
 
     /// <summary>Builds the canonical package file name for one release platform.</summary>
-    public static string FileName(string version, int build, string platform = "win-x64") => platform switch
+    public static string FileName(string version, int build, string platform = ReleasePlatforms.Windows) => platform switch
     {
-        "win-x64" => $"JobTracker-{version}-b{build}-win-x64-setup.exe",
-        "linux-x64-appimage" => $"JobTracker-{version}-b{build}-linux-x64.AppImage",
-        "linux-x64-deb" => $"JobTracker-{version}-b{build}-linux-x64.deb",
+        ReleasePlatforms.Windows => $"JobTracker-{version}-b{build}-win-x64-setup.exe",
+        ReleasePlatforms.LinuxAppImage => $"JobTracker-{version}-b{build}-linux-x64.AppImage",
+        ReleasePlatforms.LinuxDeb => $"JobTracker-{version}-b{build}-linux-x64.deb",
         _ => string.Empty
     };
 

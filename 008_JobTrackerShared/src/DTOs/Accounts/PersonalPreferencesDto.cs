@@ -7,6 +7,7 @@ using JobTracker.Shared.DTOs.Invoices;
 using JobTracker.Shared.DTOs.Jobs;
 using JobTracker.Shared.DTOs.Quotes;
 using JobTracker.Shared.Enums.Accounts;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Shared.DTOs.Accounts;
 
@@ -48,7 +49,7 @@ public sealed record PersonalPreferencesDto
         && (QuoteList is null || QuoteList.IsValid())
         && (InvoiceList is null || InvoiceList.IsValid())
         && JobCreation is not null
-        && JobCreation.DefaultDateOffsetDays is >= 0 and <= 365
+        && JobCreation.DefaultDateOffsetDays is >= 0 and <= JobLimits.MaximumDateOffsetDays
         && WindowLayouts is not null
         && WindowLayouts.All(pair => Enum.IsDefined(pair.Key) && pair.Value is not null && pair.Value.IsValid())
         && DirectoryGrids is not null

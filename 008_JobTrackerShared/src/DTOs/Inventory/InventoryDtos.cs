@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using JobTracker.Shared.Enums.Inventory;
 using JobTracker.Shared.Preferences;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Shared.DTOs.Inventory;
 
@@ -70,8 +71,8 @@ public sealed class CatalogueRestockingDto
     /// decimal places, e.g. 2.5 passes, 1.23456 or -1 fails.
     /// </summary>
     private static bool Valid(decimal? value) => value is not { } quantity
-        || quantity is >= decimal.Zero and <= 999_999_999m
-        && decimal.Round(quantity, 4) == quantity;
+        || quantity is >= decimal.Zero and <= InventoryLimits.MaximumAmount
+        && decimal.Round(quantity, InventoryLimits.DecimalPlaces) == quantity;
 }
 
 public sealed record InventoryListPreferencesDto

@@ -1,4 +1,5 @@
 using JobTracker.Shared.DTOs.Addresses;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Shared.DTOs.Jobs;
 
@@ -10,5 +11,5 @@ public sealed record JobCreationPreferencesDto
     /// Defaults to seven days when the stored preferences omit this value, so a missing field never
     /// yields zero.
     /// </summary>
-    public int DefaultDateOffsetDays { get; init; } = 7;
+    public int DefaultDateOffsetDays { get; init; } = JobLimits.DefaultDateOffsetDays;
 }

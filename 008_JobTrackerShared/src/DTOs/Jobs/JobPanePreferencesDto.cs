@@ -1,5 +1,6 @@
 using System.Linq;
 using JobTracker.Shared.Enums.Jobs;
+using JobTracker.Shared.Limits;
 
 namespace JobTracker.Shared.DTOs.Jobs;
 
@@ -25,15 +26,15 @@ public sealed record JobPanePreferencesDto
     /// within 1 to 100000.
     /// </summary>
     public bool IsValid() =>
-        Search?.Length <= 254 &&
-        Page is >= 1 and <= 100000 &&
+        Search?.Length <= JobLimits.Search &&
+        Page is >= 1 and <= JobLimits.MaxPage &&
         Enum.IsDefined(SortBy) &&
         Valid(Statuses) &&
         Valid(Settings) &&
         Valid(Dates) &&
         Dates?.Contains(JobDateFilter.All) != true &&
         (Archived is null || (Archived.Length <= 2 && Archived.Distinct().Count() == Archived.Length)) &&
-        (Members is null || (Members.Length <= 2000 &&
+        (Members is null || (Members.Length <= JobLimits.MaxFilteredStaff &&
                              !Members.Contains(Guid.Empty) &&
                              Members.Distinct().Count() == Members.Length));
 
