@@ -255,14 +255,12 @@ public sealed class WebSocketClient : IWebSocketClient
             RaiseError(wex);
             // Read at the moment of failure, so a failure during DisconnectAsync counts as
             // client-initiated.
-            var ev = _userInitiatedClose;
-            await HandleClosedAsync(ev, null, wex.Message).ConfigureAwait(false);
+            await HandleClosedAsync(_userInitiatedClose, null, wex.Message).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
             RaiseError(ex);
-            var ev = _userInitiatedClose;
-            await HandleClosedAsync(ev, null, ex.Message).ConfigureAwait(false);
+            await HandleClosedAsync(_userInitiatedClose, null, ex.Message).ConfigureAwait(false);
         }
     }
 

@@ -78,8 +78,8 @@ public sealed record PermissionDecision
         }
 
         // Explicit grant and denial need at least one selector; every other reason must have none.
-        var selectorReason = reason is PermissionDecisionReason.ExplicitGrant or PermissionDecisionReason.ExplicitDeny;
-        if (selectorReason != selectors.Count > 0)
+        var requiresSelectors = reason is PermissionDecisionReason.ExplicitGrant or PermissionDecisionReason.ExplicitDeny;
+        if (requiresSelectors != selectors.Count > 0)
         {
             throw new ArgumentException(
                 "Matching selectors are required only for explicit grant or denial decisions.",

@@ -111,9 +111,7 @@ public class JsonCommandMessageParser : ICommandMessageParser
     {
         // For a non-nullable value type the result is never null, so the throw is reachable only
         // when T can hold null and the input is the literal null.
-        T deserialized = JsonSerializer.Deserialize<T>(rawMessage) ?? throw new InvalidOperationException("Failed to deserialize JSON.");
-
-        return deserialized;
+        return JsonSerializer.Deserialize<T>(rawMessage) ?? throw new InvalidOperationException("Failed to deserialize JSON.");
     }
 
     /// <summary>
@@ -175,8 +173,6 @@ public class JsonCommandMessageParser<TMessage> : ICommandMessageParser<TMessage
     {
         // Same rule as the static Parse<T>: the throw only fires for the literal null input when
         // TMessage can hold null.
-        var message = JsonSerializer.Deserialize<TMessage>(rawMessage) ?? throw new InvalidOperationException("Failed to deserialize JSON.");
-
-        return message;
+        return JsonSerializer.Deserialize<TMessage>(rawMessage) ?? throw new InvalidOperationException("Failed to deserialize JSON.");
     }
 }

@@ -42,13 +42,13 @@ public class CommandDispatcher
             var builder = Register(descriptor.CommandName, BuildInvoker(descriptor, serviceProvider))
                 .WithPriority(descriptor.Priority);
 
-            var attrType = descriptor.HandlerType;
+            var handlerType = descriptor.HandlerType;
             // Only attributes declared directly on the handler type count, not inherited ones.
-            foreach (var skip in attrType.GetCustomAttributes<SkipMiddlewareAttribute>(false))
+            foreach (var skip in handlerType.GetCustomAttributes<SkipMiddlewareAttribute>(false))
                 // ReSharper disable once MustUseReturnValue
                 builder.Registration.SkippedMiddlewares.Add(skip.MiddlewareType);
 
-            foreach (var require in attrType.GetCustomAttributes<RequireMiddlewareAttribute>(false))
+            foreach (var require in handlerType.GetCustomAttributes<RequireMiddlewareAttribute>(false))
                 // ReSharper disable once MustUseReturnValue
                 builder.Registration.RequiredMiddlewares.Add(require.MiddlewareType);
         }
@@ -331,10 +331,10 @@ public class CommandDispatcher
 
             var sw = Stopwatch.StartNew();
             await using var scope = sp.CreateAsyncScope();
-            var rawHandler = (ICommandHandler<TRequest>)scope.ServiceProvider
+            var typedHandler = (ICommandHandler<TRequest>)scope.ServiceProvider
                 .GetRequiredService(descriptor.HandlerType);
 
-            await new TypedHandlerAdapter<TRequest>(rawHandler)
+            await new TypedHandlerAdapter<TRequest>(typedHandler)
                 .InvokeAsync(context, cancellationToken);
 
             sw.Stop();

@@ -53,8 +53,7 @@ public static class CommandFlowServiceCollectionExtensions
                     if (options.Middlewares.Any(m => m.MiddlewareType == type))
                         continue;
 
-                    var globalAttr = type.GetCustomAttribute<GlobalMiddlewareAttribute>(inherit: false);
-                    var isGlobal = globalAttr != null;
+                    var isGlobal = type.GetCustomAttribute<GlobalMiddlewareAttribute>(inherit: false) != null;
 
                     options.Middlewares.Add(new MiddlewareDescriptor(type, isGlobal));
                 }

@@ -70,7 +70,7 @@ internal sealed class CommandHandlerScanner
                     continue;
                 }
 
-                var requestType = ExtractTypeArguments(type, kind.Value);
+                var requestType = ExtractRequestType(type, kind.Value);
                 // A null name means no attribute, no custom convention and fallback disabled; such
                 // handlers are dropped.
                 var commandName = ResolveCommandName(type, attr, requestType, options);
@@ -146,7 +146,7 @@ internal sealed class CommandHandlerScanner
         return isRaw ? CommandHandlerKind.Raw : null;
     }
 
-    private static Type? ExtractTypeArguments(Type type, CommandHandlerKind kind)
+    private static Type? ExtractRequestType(Type type, CommandHandlerKind kind)
     {
         if (kind != CommandHandlerKind.Typed)
         {

@@ -94,7 +94,7 @@ public static class CommandRules
     /// A null or whitespace-only payload fails this rule.
     /// </summary>
     public static ICommandRule HasNonEmptyPayload =>
-        new DelegateRule(ctx => !string.IsNullOrWhiteSpace(ctx.Payload?.ToString()));
+        new DelegateRule(ctx => !string.IsNullOrWhiteSpace(ctx.Payload));
 
     /// <summary>
     /// Returns a rule that evaluates to true when the specified synchronous delegate predicate returns true.

@@ -232,7 +232,7 @@ public sealed class ConnectionService : IConnectionService
                 if (!string.IsNullOrEmpty(token)) options.Headers["Authorization"] = $"Bearer {token}";
                 try
                 {
-                    // No caller token here: 003 ties the receive loop's life to the connect token.
+                    // No caller token here: WebSocketClient.ConnectAsync ties the receive loop's life to the connect token.
                     await _socket.ConnectAsync(endpoint, options).ConfigureAwait(false);
                     return null;
                 }
