@@ -30,9 +30,9 @@ public sealed class DocumentSaveButton : SplitButton
     public static string PrintLabel => OperatingSystem.IsWindows() ? "Save and print" : "Save as PDF";
     public DocumentSaveButton()
     {
-        var issue = new MenuItem { Header = "Save and issue" }; _issue = issue;
-        _save = new MenuItem(); var email = new MenuItem { Header = "Save and email" }; _email = email;
-        var print = new MenuItem { Header = PrintLabel }; _print = print;
+        _issue = new MenuItem { Header = "Save and issue" };
+        _save = new MenuItem(); _email = new MenuItem { Header = "Save and email" };
+        _print = new MenuItem { Header = PrintLabel };
         Classes.Add("primary");
         Flyout = new MenuFlyout { Items = { _email, _print, _issue, _save } };
         // The main click follows the same priority as the label in Update: delivery first, then

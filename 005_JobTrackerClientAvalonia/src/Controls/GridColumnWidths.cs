@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using JobTracker.Client.Avalonia.Services;
+using JobTracker.Shared.Preferences;
 
 namespace JobTracker.Client.Avalonia.Controls;
 
@@ -114,7 +115,7 @@ internal sealed class GridColumnWidths<T> where T : struct, System.Enum
         var widths = new Dictionary<T, double>();
         foreach (var column in columns)
             if (column.Tag is T key && double.IsFinite(column.ActualWidth))
-                widths[key] = Math.Clamp(Math.Round(column.ActualWidth, 1), 40, 4096);
+                widths[key] = Math.Clamp(Math.Round(column.ActualWidth, 1), ListColumnWidths.Minimum, ListColumnWidths.Maximum);
         // Columns without an enum Tag or with a non-finite width are skipped; an empty result is
         // not saved.
         if (widths.Count > 0)

@@ -581,7 +581,7 @@ public partial class MainWindow : Window
         {
             if (_currentView is WorkspaceShellView workspace)
             {
-                workspace.CloseJobWindows();
+                workspace.CloseEditorWindows();
             }
 
             // ToArray copies the list first because closing a window removes it from OwnedWindows
@@ -620,7 +620,7 @@ public partial class MainWindow : Window
 
         if (_currentView is WorkspaceShellView shell)
         {
-            shell.CloseJobWindows();
+            shell.CloseEditorWindows();
         }
 
         // With no signed-in account the current screen is left as it is, since there is no
@@ -638,7 +638,7 @@ public partial class MainWindow : Window
         // asking again.
         if (!_jobCloseConfirmed
             && _currentView is WorkspaceShellView workspace
-            && (workspace.HasUnsavedJobChanges || workspace.HasPendingJobOperation))
+            && (workspace.HasUnsavedChanges || workspace.HasPendingOperation))
         {
             e.Cancel = true;
             // A second close request while the confirmation is still open is swallowed here, so

@@ -9,6 +9,7 @@ using JobTracker.Client.Core.Enums.Customers;
 using JobTracker.Client.Core.Services.Organizations.Interfaces;
 using JobTracker.Client.Core.State;
 using JobTracker.Client.Core.ViewModels.Customers;
+using JobTracker.Shared.Limits;
 using System.IO.Compression;
 using System.Text;
 
@@ -162,7 +163,7 @@ public partial class CustomersView : UserControl
         {
             // The 4 MB cap is checked before each block is appended, so a 4,194,304-byte file is
             // accepted and one byte more throws before the buffer grows past the limit.
-            if (buffer.Length + read > 4 * 1024 * 1024)
+            if (buffer.Length + read > CustomerLimits.XeroImportBytes)
                 throw new InvalidDataException("Choose a contacts CSV of up to 4 MB.");
             buffer.Write(block, 0, read);
         }

@@ -162,7 +162,7 @@ public partial class RelatedJobsView : UserControl
         }
     }
 
-    Task Restored(bool status, CancellationToken cancellation)
+    Task Restored(bool reconnected, CancellationToken cancellation)
     {
         if (cancellation.IsCancellationRequested || Model is null)
         {

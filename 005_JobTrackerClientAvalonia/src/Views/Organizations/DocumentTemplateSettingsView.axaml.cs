@@ -342,10 +342,10 @@ public partial class DocumentTemplateSettingsView : UserControl, IDisposable
                 // read only writes the bytes actually returned.
                 while (await source.ReadAsync(chunk) is > 0 and var read)
                 {
-                    // 4_194_304 is 4 × 1024 × 1024, the 4 MB limit shown in the guide text. The
+                    // MaximumBytes is 4 × 1024 × 1024, the 4 MB limit shown in the guide text. The
                     // check runs per chunk, so an oversized file fails as soon as the running
                     // total passes the limit, without reading the rest.
-                    if (buffer.Length + read > 4_194_304)
+                    if (buffer.Length + read > SpreadsheetTemplateFormat.MaximumBytes)
                         throw new InvalidOperationException("Choose a template smaller than 4 MB.");
                     buffer.Write(chunk, 0, read);
                 }

@@ -1,11 +1,11 @@
+using Avalonia.Controls;
 using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Core.State;
 using JobTracker.Client.Core.ViewModels.Organizations;
-using AVUI = Avalonia.Controls.UserControl;
 
 namespace JobTracker.Client.Avalonia.Views.Organizations;
 
-public partial class OrganizationActivityView : AVUI
+public partial class OrganizationActivityView : UserControl
 {
 	public OrganizationActivityView()
 	{

@@ -129,7 +129,7 @@ public partial class RelatedQuotesView : UserControl
         events.ConnectionRestored -= Restored;
     }
 
-    Task Restored(bool changed, CancellationToken ct) => ct.IsCancellationRequested
+    Task Restored(bool reconnected, CancellationToken ct) => ct.IsCancellationRequested
         ? Task.CompletedTask : Model?.RefreshLiveAsync() ?? Task.CompletedTask;
 
     async Task Changed(WorkspaceChangedEvent change, CancellationToken ct)

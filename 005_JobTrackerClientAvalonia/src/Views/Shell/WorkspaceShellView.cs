@@ -440,8 +440,8 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
                 break;
             case DashboardDirectory.Invoices when _viewModel.CanViewInvoices:
                 OnInvoicesClicked(this, new RoutedEventArgs());
-                // The invoices view exposes its model only through DataContext, read via Control.
-                if ((_invoicesView as Control)?.DataContext is InvoiceListViewModel invoices)
+                // The invoices view exposes its model only through DataContext.
+                if (_invoicesView?.DataContext is InvoiceListViewModel invoices)
                 {
                     invoices.ShowStatus(filter);
                 }
@@ -481,9 +481,9 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
     }
 
     /// <summary>
-    /// True when any standalone job editor shown by the current organization has changes.
+    /// True when any standalone editor shown by the current organization has changes.
     /// </summary>
-    public bool HasUnsavedJobChanges
+    public bool HasUnsavedChanges
     {
         get
         {
@@ -529,7 +529,7 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
     /// True when one of those open editors is waiting for the server. Remote refreshes
     /// must not replace its form while that server round trip remains outstanding.
     /// </summary>
-    public bool HasPendingJobOperation
+    public bool HasPendingOperation
     {
         get
         {
@@ -579,7 +579,7 @@ public partial class WorkspaceShellView : UserControl, Navigation.IHeaderNavigat
     /// <summary>
     /// Discards every open editor after the caller has made its unsaved-data choice.
     /// </summary>
-    public void CloseJobWindows()
+    public void CloseEditorWindows()
     {
         // Call this only after the user has chosen to discard. Every editor is dropped without
         // further prompts.

@@ -21,7 +21,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
     {
         // While work is running the method always returns false, so leaving never proceeds
         // mid-operation, even if the user would discard.
-        if (HasPendingJobOperation)
+        if (HasPendingOperation)
         {
             if (RecordWindows.IsWorking(_workspaceOrganizationId)
                 || (_quotesView?.ViewModel?.HasPendingOperation ?? false))
@@ -70,7 +70,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
             return false;
         }
 
-        if (HasUnsavedJobChanges)
+        if (HasUnsavedChanges)
         {
             // Without a host window the prompt cannot be shown, so unsaved edits are kept rather
             // than discarded silently.
@@ -127,7 +127,7 @@ public partial class WorkspaceShellView : UserControl, IHeaderNavigationHost
         _customersView?.ViewModel?.RefreshAccess();
         _inventoryView?.ViewModel?.RefreshAccess();
         _quotesView?.ViewModel?.RefreshAccess();
-        ((_invoicesView as Control)?.DataContext as JobTracker.Client.Core.ViewModels.Invoices.InvoiceListViewModel)?.RefreshAccess();
+        (_invoicesView?.DataContext as JobTracker.Client.Core.ViewModels.Invoices.InvoiceListViewModel)?.RefreshAccess();
         (_organizationSettingsView?.DataContext as JobTracker.Client.Core.ViewModels.Organizations.OrganizationSettingsViewModel)?.RefreshAccess();
         (_organizationMembersView?.DataContext as JobTracker.Client.Core.ViewModels.Organizations.OrganizationMembersViewModel)?.RefreshAccess();
         (_organizationActivityView?.DataContext as JobTracker.Client.Core.ViewModels.Organizations.OrganizationActivityViewModel)?.RefreshAccess();
