@@ -15,8 +15,7 @@ public partial class AboutWindow : Window
 
         // Text is set in code after InitializeComponent, because AppVersionText only exists once
         // the XAML is loaded.
-        var versionLabel = $"Version {DesktopBuild.Version} · build {DesktopBuild.Build}";
-        AppVersionText.Text = versionLabel;
+        AppVersionText.Text = $"Version {DesktopBuild.Version} · build {DesktopBuild.Build}";
     }
 
     /// <summary>

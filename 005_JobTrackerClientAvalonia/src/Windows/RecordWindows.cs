@@ -93,8 +93,7 @@ internal static class RecordWindows
                 // Window sizes are in device-independent units while positions are in pixels, so
                 // sizes are scaled, e.g. 800 wide at scale 1.5 becomes 1200 pixels.
                 var scale = origin.RenderScaling;
-                var wa = origin.Screens.ScreenFromWindow(origin)?.WorkingArea;
-                if (wa is { } area)
+                if (origin.Screens.ScreenFromWindow(origin)?.WorkingArea is { } area)
                 {
                     var w = (int)(window.Width * scale);
                     var h = (int)(window.Height * scale);

@@ -44,8 +44,8 @@ public partial class SplashWindow : Window
         _animationClock.Start();
         _animationTimer.Start();
         var authentication = _authGate.TryRestoreAsync();
-        var timeout = Task.Delay(MinimumDisplayTime);
-        await Task.WhenAll(authentication, timeout);
+        var minimumDisplay = Task.Delay(MinimumDisplayTime);
+        await Task.WhenAll(authentication, minimumDisplay);
         TransitionToApp();
     }
 

@@ -86,11 +86,11 @@ public sealed class JobCardRenderer : IDisposable
         // takes the remaining 40%.
         var scheduleWidth = Width * .6f;
         var schedule = Layout(scheduleText, 18, FontWeight.Bold, scheduleWidth - 10f);
-        var business = Layout(appointment ? "Mobile" : "Workshop", 11, FontWeight.SemiBold, Width - scheduleWidth);
+        var workSetting = Layout(appointment ? "Mobile" : "Workshop", 11, FontWeight.SemiBold, Width - scheduleWidth);
         // Both header texts are centred vertically on the taller of the two.
-        var headerHeight = (float)Math.Max(schedule.Height, business.Height);
+        var headerHeight = (float)Math.Max(schedule.Height, workSetting.Height);
         Draw(schedule, Margin, _y + (headerHeight - (float)schedule.Height) / 2f);
-        Draw(business, Margin + scheduleWidth, _y + (headerHeight - (float)business.Height) / 2f);
+        Draw(workSetting, Margin + scheduleWidth, _y + (headerHeight - (float)workSetting.Height) / 2f);
         _y += headerHeight + 5;
         if (!string.IsNullOrWhiteSpace(card.Job.AssignedToName))
             Paragraph("Assigned to: " + card.Job.AssignedToName);

@@ -23,56 +23,56 @@ public static class SalesDocumentTemplateBuilder
         for (int i = 0; i < widths.Length; i++) sheet.Columns[i].SetWidth(widths[i], LengthUnit.Point);
         sheet.Cells.GetSubrange("A1:G26").Style.Font.Name = "Arial";
         // GemBox font sizes are in twentieths of a point, so 180 is 9 pt. The other sizes passed
-        // to P follow the same unit.
+        // to PlaceText follow the same unit.
         sheet.Cells.GetSubrange("A1:G26").Style.Font.Size = 180;
         sheet.Cells.GetSubrange("A1:G26").Style.VerticalAlignment = VerticalAlignmentStyle.Center;
-        // This sets a 19 pt baseline for every row. Each later P call overrides the height of its
+        // This sets a 19 pt baseline for every row. Each later PlaceText call overrides the height of its
         // first row, and the last call on a row wins. For example, E7:G7 at 36 replaces A7:D7's
         // 27.
         for (int r = 0; r < 26; r++) sheet.Rows[r].SetHeight(19, LengthUnit.Point);
-        P("A1:D1", invoice || receipt ? "{DocumentHeading}" : "QUOTE", 32, 420, true);
-        P("E1:G1", receipt ? "Invoice {InvoiceNumber}" : invoice ? "{InvoiceNumber}" : "{QuoteNumber}", 32, 340, true);
+        PlaceText("A1:D1", invoice || receipt ? "{DocumentHeading}" : "QUOTE", 32, 420, true);
+        PlaceText("E1:G1", receipt ? "Invoice {InvoiceNumber}" : invoice ? "{InvoiceNumber}" : "{QuoteNumber}", 32, 340, true);
         sheet.Cells["E1"].Style.HorizontalAlignment = HorizontalAlignmentStyle.Right;
-        P("A2:D2", "{CompanyName}", 23, 280, true);
-        // The logo area spans rows 2–4, but P sets only row 2's height. Rows 3 and 4 keep the
+        PlaceText("A2:D2", "{CompanyName}", 23, 280, true);
+        // The logo area spans rows 2–4, but PlaceText sets only row 2's height. Rows 3 and 4 keep the
         // heights set by the A3 and A4 calls.
-        P("E2:G4", "{CompanyLogo}", 23, 180);
+        PlaceText("E2:G4", "{CompanyLogo}", 23, 180);
         sheet.Cells["E2"].Style.HorizontalAlignment = HorizontalAlignmentStyle.Right;
-        P("A3:D3", "{CompanyPhone}  {CompanyEmail}", 24);
-        P("A4:D4", "{CompanyAddress}", 24);
-        P("A5:G5", invoice || receipt ? "{TaxNumber}" : "{CompanyWebsite}  {TaxNumber}", 16, 165);
-        P("A6:D6", "{Date}", 30, 360, true);
+        PlaceText("A3:D3", "{CompanyPhone}  {CompanyEmail}", 24);
+        PlaceText("A4:D4", "{CompanyAddress}", 24);
+        PlaceText("A5:G5", invoice || receipt ? "{TaxNumber}" : "{CompanyWebsite}  {TaxNumber}", 16, 165);
+        PlaceText("A6:D6", "{Date}", 30, 360, true);
         // Receipts get an empty merged cell here so the row's layout still matches the other
         // kinds.
-        P("E6:G6", receipt ? "" : invoice ? "{Due}" : "Valid until {ValidUntil}", 30, 200, true);
-        P("A7:D7", receipt ? "Received from  {CustomerName}" : invoice ? "{RecipientHeading}  {CustomerName}" : "Prepared for  {CustomerName}", 27, 225, true);
-        P("E7:G7", invoice || receipt ? "" : "{Status}  |  Revision {Revision}", 36);
-        P("A8:G8", "{ContactLine}", 18);
-        P("A9:G9", "{PostalAddress}", 22);
-        P("A10:G10", "{Phone}  {Email}", 20);
-        P("A11:G11", "{Title}", 28, 230, true);
+        PlaceText("E6:G6", receipt ? "" : invoice ? "{Due}" : "Valid until {ValidUntil}", 30, 200, true);
+        PlaceText("A7:D7", receipt ? "Received from  {CustomerName}" : invoice ? "{RecipientHeading}  {CustomerName}" : "Prepared for  {CustomerName}", 27, 225, true);
+        PlaceText("E7:G7", invoice || receipt ? "" : "{Status}  |  Revision {Revision}", 36);
+        PlaceText("A8:G8", "{ContactLine}", 18);
+        PlaceText("A9:G9", "{PostalAddress}", 22);
+        PlaceText("A10:G10", "{Phone}  {Email}", 20);
+        PlaceText("A11:G11", "{Title}", 28, 230, true);
         if (receipt)
         {
-            P("A12:G12", "Payments received", 24, 215, true);
-            P("A14:B14", "Date received", 24, bold: true);
-            P("C14:E14", "Payment reference", 24, bold: true);
-            P("F14:G14", "Amount", 24, bold: true);
-            P("A15:B15", "{PaymentDate}", 24);
-            P("C15:E15", "{PaymentReference}", 24);
-            P("F15:G15", "{PaymentAmount}", 24);
+            PlaceText("A12:G12", "Payments received", 24, 215, true);
+            PlaceText("A14:B14", "Date received", 24, bold: true);
+            PlaceText("C14:E14", "Payment reference", 24, bold: true);
+            PlaceText("F14:G14", "Amount", 24, bold: true);
+            PlaceText("A15:B15", "{PaymentDate}", 24);
+            PlaceText("C15:E15", "{PaymentReference}", 24);
+            PlaceText("F15:G15", "{PaymentAmount}", 24);
             sheet.Cells["F14"].Style.HorizontalAlignment = sheet.Cells["F15"].Style.HorizontalAlignment = HorizontalAlignmentStyle.Right;
-            P("A17:F17", "Invoice total", 22);
-            P("G17:G17", "{Total}", 22);
-            P("A18:F18", "{ReceiptTaxHeading}", 22);
-            P("G18:G18", "{TaxAmount}", 22);
-            P("A19:F19", "Balance owing", 22);
-            P("G19:G19", "{BalanceDue}", 22);
-            P("A21:F21", "Amount received", 30, 240, true);
-            P("G21:G21", "{AmountPaid}", 30, 240, true);
+            PlaceText("A17:F17", "Invoice total", 22);
+            PlaceText("G17:G17", "{Total}", 22);
+            PlaceText("A18:F18", "{ReceiptTaxHeading}", 22);
+            PlaceText("G18:G18", "{TaxAmount}", 22);
+            PlaceText("A19:F19", "Balance owing", 22);
+            PlaceText("G19:G19", "{BalanceDue}", 22);
+            PlaceText("A21:F21", "Amount received", 30, 240, true);
+            PlaceText("G21:G21", "{AmountPaid}", 30, 240, true);
         }
         else
         {
-            P("A12:G12", "{Description}", 45, 180);
+            PlaceText("A12:G12", "{Description}", 45, 180);
             string[] headers = ["Description", "Qty", "Unit", "Price", "Discount", "{ItemTaxHeading}", "{ItemTotalHeading}"];
             string[] values = ["{LineDescription}", "{LineQuantity}", "{LineUnit}", "{LineUnitPrice}", "{LineDiscount}", "{LineTax}", "{LineDisplayTotal}"];
             for (int c = 0; c < headers.Length; c++)
@@ -82,34 +82,34 @@ public static class SalesDocumentTemplateBuilder
                 sheet.Cells[13, c].Value = headers[c]; sheet.Cells[13, c].Style.Font.Weight = ExcelFont.BoldWeight;
                 sheet.Cells[14, c].Value = values[c]; sheet.Cells[14, c].Style.WrapText = true;
             }
-            // These cells are written directly rather than through P, so their row heights have to
+            // These cells are written directly rather than through PlaceText, so their row heights have to
             // be set here.
             sheet.Rows[13].SetHeight(27, LengthUnit.Point); sheet.Rows[14].SetHeight(24, LengthUnit.Point);
-            P("A17:F17", "Subtotal", 22); P("G17:G17", "{DisplaySubtotal}", 22);
-            P("A18:F18", "{DiscountHeading}", 22); P("G18:G18", "{DisplayDiscount}", 22);
-            P("A19:F19", "{TaxHeading}", 22); P("G19:G19", "{TaxAmount}", 22);
+            PlaceText("A17:F17", "Subtotal", 22); PlaceText("G17:G17", "{DisplaySubtotal}", 22);
+            PlaceText("A18:F18", "{DiscountHeading}", 22); PlaceText("G18:G18", "{DisplayDiscount}", 22);
+            PlaceText("A19:F19", "{TaxHeading}", 22); PlaceText("G19:G19", "{TaxAmount}", 22);
             if (invoice && !creditNote)
             {
-                P("A20:F20", "{PaidHeading}", 22); P("G20:G20", "{AmountPaid}", 22);
-                P("A21:F21", "{BalanceHeading}", 30, 240, true); P("G21:G21", "{BalanceDue}", 30, 240, true);
+                PlaceText("A20:F20", "{PaidHeading}", 22); PlaceText("G20:G20", "{AmountPaid}", 22);
+                PlaceText("A21:F21", "{BalanceHeading}", 30, 240, true); PlaceText("G21:G21", "{BalanceDue}", 30, 240, true);
             }
             else
             {
                 // Index 19 is row 20, which holds the paid line on invoices. Without that line it
                 // shrinks to a 4 pt gap above the total.
                 sheet.Rows[19].SetHeight(4, LengthUnit.Point);
-                P("A21:F21", "Total", 30, 240, true); P("G21:G21", "{Total}", 30, 240, true);
+                PlaceText("A21:F21", "Total", 30, 240, true); PlaceText("G21:G21", "{Total}", 30, 240, true);
             }
             // Only the invoice layout, including credit notes, has a correction line.
-            if (invoice) P("A23:G23", "{Correction}", 25, 165);
-            P("A25:G25", invoice ? "{TermsHeading}" : "Terms", 25, 210, true);
-            P("A26:G26", "{Terms}", 45, 180);
+            if (invoice) PlaceText("A23:G23", "{Correction}", 25, 165);
+            PlaceText("A25:G25", invoice ? "{TermsHeading}" : "Terms", 25, 210, true);
+            PlaceText("A26:G26", "{Terms}", 45, 180);
             foreach (string id in new[] { "A12", "A26" }) sheet.Cells[id].Style.VerticalAlignment = VerticalAlignmentStyle.Top;
         }
         // These indexes are empty rows 13, 16 and 24. They become 8 pt spacers and must stay free
         // of placeholders.
         foreach (int r in new[] { 12, 15, 23 }) sheet.Rows[r].SetHeight(8, LengthUnit.Point);
-        P("A22:G22", "All amounts in {Currency}", 20, 160); sheet.Cells["A22"].Style.HorizontalAlignment = HorizontalAlignmentStyle.Right;
+        PlaceText("A22:G22", "All amounts in {Currency}", 20, 160); sheet.Cells["A22"].Style.HorizontalAlignment = HorizontalAlignmentStyle.Right;
         // The fill covers the header row (or the receipt payment headings) and the grand-total row
         // in every layout.
         foreach (string r in new[] { "A14:G14", "A21:G21" }) sheet.Cells.GetSubrange(r).Style.FillPattern.SetSolid(SpreadsheetColor.FromArgb(234, 237, 239));
@@ -119,7 +119,7 @@ public static class SalesDocumentTemplateBuilder
         sheet.PrintOptions.LeftMargin = sheet.PrintOptions.RightMargin = .4; sheet.PrintOptions.TopMargin = sheet.PrintOptions.BottomMargin = .5;
         using MemoryStream stream = new(); file.Save(stream, SaveOptions.XlsxDefault); return stream.ToArray();
 
-        void P(string range, string text, double height = 22, int font = 180, bool bold = false)
+        void PlaceText(string range, string text, double height = 22, int font = 180, bool bold = false)
         {
             // Only multi-cell ranges are merged. Single-cell ranges such as "G17:G17" are styled
             // without a merge.

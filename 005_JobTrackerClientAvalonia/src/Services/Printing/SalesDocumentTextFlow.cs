@@ -98,7 +98,7 @@ internal sealed class SalesDocumentTextFlow
             .Where(row => !_sheet.Rows[row].Hidden)
             .Sum(row => _sheet.Rows[row].GetHeight(LengthUnit.Point));
         // Two points are allowed for the cell's own margin, matching SheetOverhead.
-        if (lines.Length * lineHeight + 2 <= available) { return true; }
+        if (lines.Length * lineHeight + SheetOverhead <= available) { return true; }
 
         // Heading under which text that does not fit is handed back.
         string heading = placeholders.Contains("{Description}", StringComparison.Ordinal)

@@ -27,8 +27,8 @@ public static class SpreadsheetJobCardRenderer
     {
         // Between one and twenty-five jobs are accepted per run.
         if (cards.Count is < 1 or > 25) throw new InvalidOperationException("Select up to 25 saved jobs.");
-        var taxError = JobCardTemplateFormat.Validate(template);
-        if (taxError is not null) throw new InvalidOperationException(taxError);
+        var templateError = JobCardTemplateFormat.Validate(template);
+        if (templateError is not null) throw new InvalidOperationException(templateError);
 
         PrintDocument? document = null;
         try

@@ -14,8 +14,8 @@ public static class SpreadsheetQuoteRenderer
     {
         // The template is validated before anything is rendered, and its message is surfaced as
         // the error.
-        var taxError = Shared.Printing.QuoteTemplateFormat.Validate(template);
-        if (taxError is not null) throw new InvalidOperationException(taxError);
+        var templateError = Shared.Printing.QuoteTemplateFormat.Validate(template);
+        if (templateError is not null) throw new InvalidOperationException(templateError);
         return SpreadsheetSalesDocumentRenderer.Render(template, source.Quote.Details, source.Quote.Totals, source.DisplayTaxBasis,
             Values(source), "Quote", source.Quote.QuoteReference, logo, paper, ct, null);
     }

@@ -37,10 +37,10 @@ internal static class SpreadsheetSalesDocumentRenderer
         var byId = totals.Lines.ToDictionary(line => line.LineId);
         foreach (var line in details.Lines)
         {
-            var lt = byId[line.LineId];
+            var lineTotals = byId[line.LineId];
             // Unit price and line discount are always worked out tax-exclusive, whatever display
             // basis is chosen.
-            var lineDiscount = SalesPricing.LineDiscount(line, lt, details.TaxRate, PriceTaxBasis.TaxExclusive, details.Discount.Value > 0);
+            var lineDiscount = SalesPricing.LineDiscount(line, lineTotals, details.TaxRate, PriceTaxBasis.TaxExclusive, details.Discount.Value > 0);
             rows.Add(new Dictionary<string, string>(values)
             {
                 ["LineNumber"] = (rows.Count + 1).ToString(CultureInfo.InvariantCulture),
@@ -49,14 +49,14 @@ internal static class SpreadsheetSalesDocumentRenderer
                 ["LineUnit"] = line.Unit,
                 ["LineUnitPrice"] = Money(SalesPricing.UnitPrice(line.UnitPrice, line.TaxBasis, PriceTaxBasis.TaxExclusive, details.TaxRate)),
                 ["LinePriceBasis"] = details.TaxRegistered ? "excl. " + details.TaxLabel : "",
-                ["LineSubtotal"] = Money(SalesPricing.LineSubtotal(line, lt, details.TaxRate, display, details.Discount.Value > 0)),
+                ["LineSubtotal"] = Money(SalesPricing.LineSubtotal(line, lineTotals, details.TaxRate, display, details.Discount.Value > 0)),
                 ["LineDiscount"] = lineDiscount == 0 ? "" : Money(lineDiscount),
-                ["LineInvoiceDiscount"] = Money(lt.QuoteDiscount),
-                ["LineQuoteDiscount"] = Money(lt.QuoteDiscount),
-                ["LineNet"] = Money(lt.Net),
-                ["LineTax"] = details.TaxRegistered ? Money(lt.Tax) : "",
-                ["LineTotal"] = Money(lt.Total),
-                ["LineDisplayTotal"] = Money(SalesPricing.DisplayLineTotal(lt, display)),
+                ["LineInvoiceDiscount"] = Money(lineTotals.QuoteDiscount),
+                ["LineQuoteDiscount"] = Money(lineTotals.QuoteDiscount),
+                ["LineNet"] = Money(lineTotals.Net),
+                ["LineTax"] = details.TaxRegistered ? Money(lineTotals.Tax) : "",
+                ["LineTotal"] = Money(lineTotals.Total),
+                ["LineDisplayTotal"] = Money(SalesPricing.DisplayLineTotal(lineTotals, display)),
             });
         }
 
@@ -89,7 +89,7 @@ internal static class SpreadsheetSalesDocumentRenderer
             {
                 ct.ThrowIfCancellationRequested();
                 using var templateStream = new MemoryStream(template, writable: false);
-                using MemoryStream? overlayStream = logo is { Length: > 0 } ? new MemoryStream(logo, writable: false) : null;
+                using MemoryStream? logoStream = logo is { Length: > 0 } ? new MemoryStream(logo, writable: false) : null;
                 var source = ExcelFile.Load(templateStream, LoadOptions.XlsxDefault);
                 var sheet = source.Worksheets[0];
                 var used = sheet.GetUsedCellRange(false) ?? throw new InvalidOperationException("The template is empty.");
@@ -142,9 +142,9 @@ internal static class SpreadsheetSalesDocumentRenderer
                     var rowValues = offsetInChunk >= 0 && offsetInChunk < chunk ? rows[offset + offsetInChunk] : values;
                     if (writer.Fill(cell, rowValues, hasContactLine)) continue;
                     if (offsetInChunk >= 0 && offsetInChunk < chunk)
-                        SpreadsheetDocumentLayout.FillCell(sheet, cell, rows[offset + offsetInChunk], overlayStream, overflow, $"{rowLabel} {offset + offsetInChunk + 1} - ", true);
+                        SpreadsheetDocumentLayout.FillCell(sheet, cell, rows[offset + offsetInChunk], logoStream, overflow, $"{rowLabel} {offset + offsetInChunk + 1} - ", true);
                     else
-                        SpreadsheetDocumentLayout.FillCell(sheet, cell, values, overlayStream, overflow, "", false);
+                        SpreadsheetDocumentLayout.FillCell(sheet, cell, values, logoStream, overflow, "", false);
                 }
                 // A footer row is hidden only when all of its cells are blank after filling. An
                 // empty discount or tax heading therefore removes its whole row.

@@ -17,8 +17,7 @@ public partial class CustomerMergeWindow : DraftDocumentWindow {
 
     /// <summary>
     /// Without a live events service the window still works; the subscription call receives null
-    /// and any live refresh is left to that helper. Listed in its own comments, the trailing true
-    /// is not named by the shown code.
+    /// and any live refresh is left to that helper.
     /// </summary>
     public CustomerMergeWindow(CustomerMergeViewModel model, ServerEventsService? events = null) : this() {
         DataContext = model;

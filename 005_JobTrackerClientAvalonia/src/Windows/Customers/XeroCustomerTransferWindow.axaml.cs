@@ -47,10 +47,10 @@ public partial class XeroCustomerTransferWindow : Window
         var window = new XeroCustomerTransferWindow { Title = "Export for Xero" };
         window.Summary.Text = $"{export.CustomerCount:N0} active " +
                               $"{(export.CustomerCount == 1 ? "customer" : "customers")}";
-        var summary = export.Files.Count > 1
+        var explanation = export.Files.Count > 1
             ? $"Save {export.Files.Count:N0} CSV files in a ZIP. Extract them and import each file into Xero."
             : "Save your JobTracker customers as a CSV file you can import into Xero.";
-        window.Explanation.Text = summary;
+        window.Explanation.Text = explanation;
 
         if (export.CustomersWithAdditionalPeople > 0)
         {
@@ -61,7 +61,7 @@ public partial class XeroCustomerTransferWindow : Window
                 ? "One customer has extra people saved in JobTracker, such as a billing contact."
                 : $"{extra:N0} customers have extra people saved in JobTracker, such as a billing contact.";
             var hint = window.PeopleHint.Text;
-            // The handler closes over summary and the first hint text so unticking the box
+            // The handler closes over explanation and the first hint text so unticking the box
             // restores exactly what was shown before; both are computed once here.
             window.IncludePeople.IsCheckedChanged += delegate
             {
@@ -73,7 +73,7 @@ public partial class XeroCustomerTransferWindow : Window
                 // original summary still fits.
                 window.Explanation.Text = extra < export.CustomerCount && window.ExportPeople
                     ? "Save a ZIP of CSV files to import into Xero. Customers with extra people get a separate file."
-                    : summary;
+                    : explanation;
             };
         }
 

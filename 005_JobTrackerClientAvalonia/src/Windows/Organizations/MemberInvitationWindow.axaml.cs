@@ -75,11 +75,11 @@ public partial class MemberInvitationWindow : Window
         // Closing is deferred while IsBusy, so a running save or revoke finishes first. The check
         // repeats inside the posted callback because state can change before it runs, and Close is
         // never called from inside a PropertyChanged handler.
-        if (IsVisible && !Model.IsBusy && SharedClosed())
+        if (IsVisible && !Model.IsBusy && HasNothingToShow())
         {
             Dispatcher.UIThread.Post(() =>
             {
-                if (IsVisible && !Model.IsBusy && SharedClosed())
+                if (IsVisible && !Model.IsBusy && HasNothingToShow())
                 {
                     Close();
                 }
@@ -109,7 +109,7 @@ public partial class MemberInvitationWindow : Window
     /// True when this window no longer has anything to show: the right to invite is gone, the
     /// selection moved off the invitation captured at construction, or the composer was closed.
     /// </summary>
-    private bool SharedClosed()
+    private bool HasNothingToShow()
     {
         if (!Model.CanInviteMembers) return true;
         if (!_creating)

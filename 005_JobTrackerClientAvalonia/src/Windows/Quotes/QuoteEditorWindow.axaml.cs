@@ -126,13 +126,13 @@ public partial class QuoteEditorWindow : DraftDocumentWindow
             await Task.WhenAll(model.RefreshLiveAsync(),
                 model.RefreshPricingAsync());
         }
-        void OnInvalidated(object? _, System.ComponentModel.PropertyChangedEventArgs args)
+        void OnInvalidated(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
         {
             // Session and connection changes can be raised off the UI thread; the handler re-posts
             // itself so model state and Close are only touched on the UI thread.
             if (!Dispatcher.UIThread.CheckAccess())
             {
-                Dispatcher.UIThread.Post(() => OnInvalidated(_, args));
+                Dispatcher.UIThread.Post(() => OnInvalidated(sender, args));
                 return;
             }
             model.RefreshState();

@@ -236,7 +236,7 @@ public partial class UpdatesWindow : Window, IDisposable
                 }
                 // AppImages run directly and need the execute bit; .deb files are opened by a
                 // package installer instead.
-                if (package.Platform == "linux-x64-appimage" &&
+                if (package.Platform == ReleasePlatforms.LinuxAppImage &&
                     target.TryGetLocalPath() is { } savedPath)
                 {
                     File.SetUnixFileMode(savedPath,
@@ -244,7 +244,7 @@ public partial class UpdatesWindow : Window, IDisposable
                         UnixFileMode.UserWrite |
                         UnixFileMode.UserExecute);
                 }
-                Model.Message = package.Platform == "linux-x64-appimage"
+                Model.Message = package.Platform == ReleasePlatforms.LinuxAppImage
                     ? "Update saved. Close JobTracker, then run the new AppImage."
                     : "Update saved. Close JobTracker, then open the .deb file with your software installer.";
                 return;

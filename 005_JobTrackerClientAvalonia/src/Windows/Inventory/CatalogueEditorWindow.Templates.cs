@@ -29,7 +29,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
     /// Section showing a stock movement: heading, attribution, stock summary,
     /// reason and the before/after table of changed fields.
     /// </summary>
-    private static Control BuildMovementSection()
+    private static Control BuildActivityItem()
     {
         // A dynamic resource lets the spacing follow theme or resource changes while the window is
         // open.
@@ -99,7 +99,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
         changes.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Changes"),
-            ItemTemplate = new FuncDataTemplate<InventoryChangeDto>((_, _) => (Control)XamlClosure_31.Build_3(null!)),
+            ItemTemplate = new FuncDataTemplate<InventoryChangeDto>((_, _) => BuildChangeRow()),
         });
 
         section.Children.Add(changes);

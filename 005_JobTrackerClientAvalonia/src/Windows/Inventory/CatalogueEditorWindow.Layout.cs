@@ -11,6 +11,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using JobTracker.Client.Avalonia.Controls;
 using JobTracker.Client.Core.ViewModels.Inventory;
+using JobTracker.Shared.Limits;
 using System;
 
 namespace JobTracker.Client.Avalonia.Windows.Inventory;
@@ -94,7 +95,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
             Classes = { "job-value" },
             [!TextBox.TextProperty] = new Binding("Name"),
             [!TextBox.IsReadOnlyProperty] = new Binding("!CanEdit"),
-            MaxLength = 200,
+            MaxLength = InventoryLimits.Name,
             [AutomationProperties.NameProperty] = "Item name (required)"
         };
         nameScope.Register("ItemName", itemName);
@@ -105,7 +106,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
             [!NumericUpDown.ValueProperty] = new Binding("ReorderAt"),
             FormatString = "0.####",
             Minimum = 0m,
-            Maximum = 999999999m,
+            Maximum = InventoryLimits.MaximumAmount,
             [!InputElement.IsEnabledProperty] = new Binding("CanEdit"),
             ShowButtonSpinner = false,
             Watermark = "Not set",
@@ -119,7 +120,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
             [!NumericUpDown.ValueProperty] = new Binding("RestockTo"),
             FormatString = "0.####",
             Minimum = 0m,
-            Maximum = 999999999m,
+            Maximum = InventoryLimits.MaximumAmount,
             [!InputElement.IsEnabledProperty] = new Binding("CanEdit"),
             ShowButtonSpinner = false,
             Watermark = "Not set",
@@ -183,7 +184,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
             [!NumericUpDown.ValueProperty] = new Binding("OpeningQuantity"),
             FormatString = "0.####",
             Minimum = 0m,
-            Maximum = 999999999m,
+            Maximum = InventoryLimits.MaximumAmount,
             [!InputElement.IsEnabledProperty] = new Binding("CanEdit"),
             [AutomationProperties.NameProperty] = "Current quantity"
         };
@@ -219,7 +220,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
                         Classes = { "job-value" },
                         [!TextBox.TextProperty] = new Binding("Code"),
                         [!TextBox.IsReadOnlyProperty] = new Binding("!CanEdit"),
-                        MaxLength = 80,
+                        MaxLength = InventoryLimits.Code,
                         [AutomationProperties.NameProperty] = "Item code"
                     },
                     new TextBlock { Classes = { "field-label" }, Text = "Description" },
@@ -231,7 +232,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
                         AcceptsReturn = true,
                         TextWrapping = TextWrapping.Wrap,
                         Height = 120,
-                        MaxLength = 10000,
+                        MaxLength = InventoryLimits.Description,
                         [AutomationProperties.NameProperty] = "Item description"
                     },
                     restockingSection
@@ -303,7 +304,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
                                 [!NumericUpDown.ValueProperty] = new Binding("CostPrice"),
                                 FormatString = "0.00",
                                 Minimum = 0m,
-                                Maximum = 999999999m,
+                                Maximum = InventoryLimits.MaximumAmount,
                                 [!InputElement.IsEnabledProperty] = new Binding("CanEdit"),
                                 ShowButtonSpinner = false,
                                 [AutomationProperties.NameProperty] = "Cost price"
@@ -336,7 +337,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
                                 [!NumericUpDown.ValueProperty] = new Binding("SellingPrice"),
                                 FormatString = "0.00",
                                 Minimum = 0m,
-                                Maximum = 999999999m,
+                                Maximum = InventoryLimits.MaximumAmount,
                                 [!InputElement.IsEnabledProperty] = new Binding("CanEdit"),
                                 ShowButtonSpinner = false,
                                 [AutomationProperties.NameProperty] = "Selling price"
@@ -391,7 +392,7 @@ public partial class CatalogueEditorWindow : DraftDocumentWindow
                         Content = new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("History"),
-                            ItemTemplate = new FuncDataTemplate<InventoryActivityViewModel>((_, _) => BuildMovementSection())
+                            ItemTemplate = new FuncDataTemplate<InventoryActivityViewModel>((_, _) => BuildActivityItem())
                         }
                     },
                     new Grid

@@ -7,8 +7,8 @@ public sealed record ImageChoiceResult(ImageChoice? Selection, string ErrorMessa
     /// Shares one instance for every cancellation; an empty error message distinguishes it from a
     /// failure.
     /// </summary>
-    public static ImageChoiceResult Cancelled { get; } = new((ImageChoice?)null, string.Empty);
+    public static ImageChoiceResult Cancelled { get; } = new(null, string.Empty);
 
     public static ImageChoiceResult Failed(string message)
-        => new((ImageChoice?)null, message);
+        => new(null, message);
 }

@@ -2,6 +2,7 @@ using JobTracker.Shared.DTOs.Addresses;
 using JobTracker.Shared.DTOs.Accounts;
 using JobTracker.Shared.DTOs.Customers;
 using JobTracker.Shared.Enums.Accounts;
+using JobTracker.Shared.Limits;
 using JobTracker.Client.Core.ViewModels.Customers;
 using JobTracker.Client.Avalonia.Windows;
 using JobTracker.Client.Avalonia.Controls;
@@ -57,8 +58,8 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
         // sub-view-models directly. This puts a local value on the same DataContext property that
         // BuildDetailsTab bound to "PostalAddress" and "StreetAddress".
         DataContext = viewModel;
-        ((Control)this.FindControl<AddressEditorView>("PostalAddressView")!).DataContext = viewModel.PostalAddress;
-        ((Control)this.FindControl<AddressEditorView>("StreetAddressView")!).DataContext = viewModel.StreetAddress;
+        this.FindControl<AddressEditorView>("PostalAddressView")!.DataContext = viewModel.PostalAddress;
+        this.FindControl<AddressEditorView>("StreetAddressView")!.DataContext = viewModel.StreetAddress;
     }
 
     /// <summary>
@@ -198,18 +199,18 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
         var leftColumn = new StackPanel { Spacing = 12 };
         // The MaxLength values in this tab cap input in the UI: 200 for names, 50 for phone,
         // mobile and reference, 500 for website. They are the only length limits shown here.
-        leftColumn.Children.Add(FieldGroup("Customer name *", EditorTextBox("Name", 200)));
+        leftColumn.Children.Add(FieldGroup("Customer name *", EditorTextBox("Name", CustomerLimits.Name)));
 
         var nameRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 12 };
-        nameRow.Children.Add(FieldGroup("Primary contact first name", EditorTextBox("PrimaryFirstName", 200)));
-        var lastName = FieldGroup("Primary contact last name", EditorTextBox("PrimaryLastName", 200));
+        nameRow.Children.Add(FieldGroup("Primary contact first name", EditorTextBox("PrimaryFirstName", CustomerLimits.Name)));
+        var lastName = FieldGroup("Primary contact last name", EditorTextBox("PrimaryLastName", CustomerLimits.Name));
         Grid.SetColumn(lastName, 1);
         nameRow.Children.Add(lastName);
         leftColumn.Children.Add(nameRow);
 
         var phoneRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 12 };
-        phoneRow.Children.Add(FieldGroup("Phone", EditorTextBox("Phone", 50)));
-        var mobile = FieldGroup("Mobile", EditorTextBox("Mobile", 50));
+        phoneRow.Children.Add(FieldGroup("Phone", EditorTextBox("Phone", CustomerLimits.Phone)));
+        var mobile = FieldGroup("Mobile", EditorTextBox("Mobile", CustomerLimits.Phone));
         Grid.SetColumn(mobile, 1);
         phoneRow.Children.Add(mobile);
         leftColumn.Children.Add(phoneRow);
@@ -222,9 +223,9 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
         email.Bind(EmailAddressField.IsEditableProperty, new Binding("CanEdit"));
         leftColumn.Children.Add(FieldGroup("Email", email));
 
-        leftColumn.Children.Add(FieldGroup("Website", EditorTextBox("Website", 500)));
+        leftColumn.Children.Add(FieldGroup("Website", EditorTextBox("Website", CustomerLimits.Website)));
 
-        var accountReference = FieldGroup("Account reference", EditorTextBox("AccountReference", 50));
+        var accountReference = FieldGroup("Account reference", EditorTextBox("AccountReference", CustomerLimits.AccountReference));
         ToolTip.SetTip(accountReference, "An optional customer code, such as CUST-001.");
         leftColumn.Children.Add(accountReference);
         fields.Children.Add(leftColumn);
@@ -255,7 +256,7 @@ public partial class CustomerEditorWindow : DraftDocumentWindow
         notes.AcceptsReturn = true;
         notes.TextWrapping = TextWrapping.Wrap;
         notes.Height = 110;
-        notes.MaxLength = 10000;
+        notes.MaxLength = CustomerLimits.Notes;
         // Read-only rather than disabled, so notes stay selectable and scrollable when CanEdit is
         // false.
         notes.Bind(TextBox.IsReadOnlyProperty, new Binding("!CanEdit"));
