@@ -10,7 +10,7 @@ public enum VerticalAlignmentStyle { Bottom, Top, Center }
 
 public enum ExcelPictureFormat { Png }
 
-/// <summary>Zero-based, inclusive cell rectangle; shared by merged, named and picture anchors so row inserts move them.</summary>
+/// <summary>Zero-based, inclusive cell rectangle; shared by merged and named ranges so row inserts move them (pictures keep their own Row/Column).</summary>
 internal sealed class Region(int r1, int c1, int r2, int c2)
 {
     public int R1 = r1, C1 = c1, R2 = r2, C2 = c2;

@@ -32,6 +32,7 @@ using JobTracker.Client.Core.ViewModels.Jobs;
 using JobTracker.Client.Core.ViewModels.Organizations;
 using JobTracker.Shared.DTOs.Accounts;
 using JobTracker.Shared.Enums.Accounts;
+using JobTracker.Shared.Limits;
 using JobTracker.Shared.Security;
 using JobTracker.Tests.Client.Harness;
 using TELRATRONet.Base.Client.Interfaces;
@@ -39,7 +40,7 @@ using static JobTracker.Tests.Client.Harness.Session;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>Sign-in, account, security, preferences, theme, support log and invitation-link jobs (1-6, 43-45).</summary>
+/// <summary>Sign-in, account, security, preferences, theme, support log and invitation links.</summary>
 public class AccountJobsTests
 {
     [AvaloniaFact]
@@ -306,7 +307,7 @@ public class AccountJobsTests
 
         preferences.SelectedOrganization = session.Organizations.Single(o => o.OrganizationId != first.OrganizationId);
         await preferences.PendingLoad;
-        Assert.Equal(7, preferences.DefaultDateOffsetDays);
+        Assert.Equal(JobLimits.DefaultDateOffsetDays, preferences.DefaultDateOffsetDays);
         preferences.CopySource = preferences.CopySources.Single();
         await preferences.CopyCommand.ExecuteAsync(null);
         Assert.Equal("Saved", preferences.Status);

@@ -20,11 +20,12 @@ using JobTracker.Shared.Commands.Requests.Jobs;
 using JobTracker.Shared.DTOs.Customers;
 using JobTracker.Shared.DTOs.Jobs;
 using JobTracker.Shared.Enums.Customers;
+using JobTracker.Shared.Limits;
 using JobTracker.Tests.Client.Harness;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>Jobs 27-30: customers, merge, Xero contacts import and export, through the program's own view models.</summary>
+/// <summary>Customers, merge, Xero contacts import and export, through the program's own view models.</summary>
 public class CustomerJobsTests
 {
     private const string Contacts = "*ContactName,EmailAddress,PhoneNumber,POAddressLine1,POCity,Colour\r\n"
@@ -249,7 +250,7 @@ public class CustomerJobsTests
     public async Task Xero_import_is_refused_by_the_server_for_a_file_over_4_MB_or_with_no_ContactName_column()
     {
         var model = await WorkspaceAsync("Xero Mistakes");
-        Assert.Null(await model.ImportXeroAsync("*ContactName\r\n" + new string('a', 4 * 1024 * 1024 + 1), true));
+        Assert.Null(await model.ImportXeroAsync("*ContactName\r\n" + new string('a', CustomerLimits.XeroImportBytes + 1), true));
         Assert.Equal("Choose a contacts CSV of up to 4 MB.", model.ErrorMessage);
         Assert.Null(await model.ImportXeroAsync("Name,Email\r\nAda,ada@example.com\r\n", true));
         Assert.Equal("This file is not a Xero contacts CSV. It needs a ContactName column.", model.ErrorMessage);
@@ -275,8 +276,8 @@ public class CustomerJobsTests
             finally { File.Delete(path); }
         }
         Assert.Equal(Contacts, await Read([0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes(Contacts)]));
-        Assert.Equal(4 * 1024 * 1024, (await Read(new byte[4 * 1024 * 1024])).Length);
-        Assert.Equal("Choose a contacts CSV of up to 4 MB.", (await Assert.ThrowsAsync<InvalidDataException>(() => Read(new byte[4 * 1024 * 1024 + 1]))).Message);
+        Assert.Equal(CustomerLimits.XeroImportBytes, (await Read(new byte[CustomerLimits.XeroImportBytes])).Length);
+        Assert.Equal("Choose a contacts CSV of up to 4 MB.", (await Assert.ThrowsAsync<InvalidDataException>(() => Read(new byte[CustomerLimits.XeroImportBytes + 1]))).Message);
         await Assert.ThrowsAsync<DecoderFallbackException>(() => Read(Encoding.Latin1.GetBytes("*ContactName\r\nCafé Müller\r\n")));
 
         var csv = Path.Combine(folder, "Xero customers 2025-02-03.csv");

@@ -22,7 +22,7 @@ using JobTracker.Tests.Client.Harness;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>Jobs 37-39 (catalogue, stock, pricing and tax) and 41-42 (updates, release administration).</summary>
+/// <summary>Catalogue, stock, pricing and tax; updates and release administration.</summary>
 public class InventoryAndReleaseJobsTests
 {
     /// <summary>
@@ -253,7 +253,7 @@ public class InventoryAndReleaseJobsTests
     /// <summary>A toolkit manifest (schema 2) with one package per platform, as the release toolkit writes it.</summary>
     private static DesktopReleaseManifestDto Manifest(string version, int build) => new()
     {
-        SchemaVersion = 2,
+        SchemaVersion = DesktopReleaseManifestDto.CurrentSchemaVersion,
         Bundle = new()
         {
             Version = version, Build = build,

@@ -29,11 +29,12 @@ using JobTracker.Shared.DTOs.Invoices;
 using JobTracker.Shared.DTOs.Jobs;
 using JobTracker.Shared.Enums.Invoices;
 using JobTracker.Shared.Enums.Jobs;
+using JobTracker.Shared.Limits;
 using static JobTracker.Tests.Client.Harness.Session;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>Jobs 17-26: the dashboard, the jobs list, job editing, sign-off, item checks and suggested items, through the program's own composition.</summary>
+/// <summary>The dashboard, the jobs list, job editing, sign-off, item checks and suggested items, through the program's own composition.</summary>
 public class JobJobsTests
 {
     private static Guid Org => Get<OrganizationSessionStore>().Selected!.OrganizationId;
@@ -115,9 +116,9 @@ public class JobJobsTests
     {
         var jobs = await WorkspaceAsync("Finding Plumbing");
         await StoreAsync("Service boiler at Queen Street", Today, Me);
-        for (var i = 0; i < 25; i++) await StoreAsync($"Routine check {i:00}", Today.AddDays(40));
+        for (var i = 0; i < JobLimits.PageSize; i++) await StoreAsync($"Routine check {i:00}", Today.AddDays(40));
         await jobs.InitializeAsync();
-        Assert.Equal(25, jobs.Rows.Count);
+        Assert.Equal(JobLimits.PageSize, jobs.Rows.Count);
         Assert.True(jobs.CanNext);
 
         // A filter change still loading disables paging, so no page is read with filters it never used.
@@ -143,7 +144,7 @@ public class JobJobsTests
         Assert.True(jobs.IsSplit);
         Assert.Equal(("Workshop", "Mobile"), (jobs.FirstPane!.PaneTitle, jobs.SecondPane!.PaneTitle));
         await UntilAsync(() => !jobs.SyncLayoutCommand.IsRunning && !jobs.FirstPane.IsBusy, "the split never saved");
-        Assert.Equal(25, jobs.FirstPane.Rows.Count);
+        Assert.Equal(JobLimits.PageSize, jobs.FirstPane.Rows.Count);
         var again = Get<JobsViewModel>();
         await again.InitializePreferencesAsync();
         Assert.Contains(JobListColumn.JobNumber, again.Layout.VisibleColumns);
@@ -267,7 +268,7 @@ public class JobJobsTests
 
         // The 101st item is refused with the item-limit message and the entry is kept.
         editor.BeginEditCommand.Execute(null);
-        for (var i = 1; i < 100; i++) Assert.True(editor.Items.TryAdd($"Part {i}"));
+        for (var i = 1; i < JobLimits.Items; i++) Assert.True(editor.Items.TryAdd($"Part {i}"));
         editor.Items.NewItemName = "One too many";
         await editor.SaveCommand.ExecuteAsync(null);
         Assert.Equal("This item cannot be added. Check your access and the item limit, or clear the entry.", editor.Items.ErrorMessage);
@@ -400,7 +401,7 @@ public class JobJobsTests
         Assert.Contains("Spanner", jobs.Editor.ItemChoices.Select(choice => choice.Name));
         await suggestions.LoadAsync();
         Assert.Equal(4, suggestions.Items.Rows.Count);
-        for (var i = 4; i < 100; i++) Assert.True(suggestions.Items.TryAdd($"Item {i}"));
+        for (var i = 4; i < JobLimits.Items; i++) Assert.True(suggestions.Items.TryAdd($"Item {i}"));
         Assert.False(suggestions.Items.TryAdd("Item 101"));
     }
 

@@ -21,7 +21,7 @@ using static JobTracker.Tests.Client.Harness.Session;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>Jobs 7-16 (organizations, members, access, activity, billing) through the program's own view models.</summary>
+/// <summary>Organizations, members, access, activity and billing through the program's own view models.</summary>
 public class OrganizationJobsTests
 {
     private static OrganizationSessionStore Store => Get<OrganizationSessionStore>();
@@ -86,7 +86,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job07_09_create_organizations_and_switch_between_them()
+    public async Task Create_organizations_and_switch_between_them()
     {
         await SignUpAsync("Ada Lovelace");
         var create = Get<CreateOrganizationViewModel>();
@@ -129,7 +129,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job08_11_invite_preview_join_and_manage_invitations()
+    public async Task Invite_preview_join_and_manage_invitations()
     {
         await SignUpWithOrganizationAsync("Ada Lovelace", "Lovelace Plumbing Ltd");
         await SettleAsync();
@@ -198,7 +198,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job10_business_details_addresses_and_logos()
+    public async Task Business_details_addresses_and_logos()
     {
         await SignUpWithOrganizationAsync("Ada Lovelace", "Lovelace Plumbing");
         await SettleAsync();
@@ -248,7 +248,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job12_edit_and_remove_members_and_leave()
+    public async Task Edit_and_remove_members_and_leave()
     {
         var (_, _, charlesId) = await OwnerAndMemberAsync("Lovelace Plumbing Ltd");
         var members = await MembersAsync();
@@ -291,7 +291,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job13_transfer_ownership()
+    public async Task Transfer_ownership()
     {
         var (_, _, charlesId) = await OwnerAndMemberAsync("Lovelace Plumbing Ltd");
         var members = await MembersAsync();
@@ -317,7 +317,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job14_permission_groups_and_member_rules()
+    public async Task Permission_groups_and_member_rules()
     {
         var (_, charles, charlesId) = await OwnerAndMemberAsync("Lovelace Plumbing Ltd");
         var access = Get<OrganizationAccessViewModel>();
@@ -364,7 +364,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job15_activity_with_search_and_people_filters()
+    public async Task Activity_with_search_and_people_filters()
     {
         await OwnerAndMemberAsync("Lovelace Plumbing Ltd");
         await InviteAsync(await MembersAsync(), NewEmail("mary"));
@@ -386,7 +386,7 @@ public class OrganizationJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job16_billing_unpaid_grace_then_read_only()
+    public async Task Billing_unpaid_grace_then_read_only()
     {
         await SignUpWithOrganizationAsync("Ada Lovelace", "Lovelace Plumbing Ltd");
         await SettleAsync();

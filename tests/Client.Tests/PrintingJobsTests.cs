@@ -30,7 +30,7 @@ using UglyToad.PdfPig;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>Jobs 24 and 40 (with the quote, invoice, credit note and receipt documents): preview, PDF, email draft, custom templates.</summary>
+/// <summary>Job cards and the quote, invoice, credit note and receipt documents: preview, PDF, email draft, custom templates.</summary>
 public class PrintingJobsTests
 {
     private static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;

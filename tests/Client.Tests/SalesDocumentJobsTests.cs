@@ -39,7 +39,7 @@ using static JobTracker.Tests.Client.Harness.Session;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>Quotes, invoices and payments (jobs 31-36) through the program's view models, windows and the server replacement.</summary>
+/// <summary>Quotes, invoices and payments through the program's view models, windows and the server replacement.</summary>
 public class SalesDocumentJobsTests
 {
     private static Guid Org => Get<OrganizationSessionStore>().Selected!.OrganizationId;
@@ -136,7 +136,7 @@ public class SalesDocumentJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job31_a_quote_from_catalogue_and_free_text_lines_is_priced_by_QuoteCalculation_and_saved_for_its_customer()
+    public async Task A_quote_from_catalogue_and_free_text_lines_is_priced_by_QuoteCalculation_and_saved_for_its_customer()
     {
         await SignUpAsync();
         var inventory = Get<IInventoryClientService>();
@@ -215,7 +215,7 @@ public class SalesDocumentJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job32_issue_accept_revise_and_decline_a_quote_and_its_save_menu_reaches_email_and_preview()
+    public async Task Issue_accept_revise_and_decline_a_quote_and_its_save_menu_reaches_email_and_preview()
     {
         await SignUpAsync();
         var editor = await NewQuoteAsync();
@@ -257,7 +257,7 @@ public class SalesDocumentJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job33_quotes_link_to_jobs_a_job_is_created_from_an_accepted_quote_and_the_list_filters_them()
+    public async Task Quotes_link_to_jobs_a_job_is_created_from_an_accepted_quote_and_the_list_filters_them()
     {
         await SignUpAsync();
         var draft = await NewQuoteAsync();
@@ -304,7 +304,7 @@ public class SalesDocumentJobsTests
         Assert.Equal(quote.QuoteId, Assert.Single(related.Items).QuoteId);
     }
 
-    /// <summary>A new invoice editor as the invoices list opens it, with one 200.00 line for Carol.</summary>
+    /// <summary>A new invoice editor as the invoices list opens it, with two lines, 200.00 in all, for Carol.</summary>
     private static async Task<(InvoiceEditorWindow Window, InvoiceEditorViewModel Model)> StandaloneInvoiceAsync(Window host)
     {
         Click(host, "Create invoice");
@@ -328,7 +328,7 @@ public class SalesDocumentJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job34_invoices_are_created_standalone_from_a_quote_version_and_from_completed_work()
+    public async Task Invoices_are_created_standalone_from_a_quote_version_and_from_completed_work()
     {
         await SignUpAsync();
         var host = await InvoiceListAsync();
@@ -386,7 +386,7 @@ public class SalesDocumentJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job35_an_invoice_is_issued_through_its_save_menu_and_a_void_one_prints_its_credit_note()
+    public async Task An_invoice_is_issued_through_its_save_menu_and_a_void_one_prints_its_credit_note()
     {
         await SignUpAsync();
         var host = await InvoiceListAsync();
@@ -414,7 +414,7 @@ public class SalesDocumentJobsTests
     }
 
     [AvaloniaFact]
-    public async Task Job36_payments_are_recorded_corrected_and_reversed_balances_follow_InvoiceRules_and_the_list_filters_them()
+    public async Task Payments_are_recorded_corrected_and_reversed_balances_follow_InvoiceRules_and_the_list_filters_them()
     {
         await SignUpAsync();
         var host = await InvoiceListAsync();

@@ -16,6 +16,7 @@ using JobTracker.Shared.DTOs.Invoices;
 using JobTracker.Shared.DTOs.Quotes;
 using JobTracker.Shared.Enums.Invoices;
 using JobTracker.Shared.Enums.Inventory;
+using JobTracker.Shared.Limits;
 using JobTracker.Shared.Networking;
 using JobTracker.Shared.Quotes;
 using JobTracker.Shared.Security;
@@ -32,7 +33,7 @@ using TELRATRONet.Base.Shared.Subscriptions;
 
 namespace Server.Tests;
 
-/// <summary>The server replacement's rules the jobs rest on, each through its real HTTPS and /ws/ surface on loopback.</summary>
+/// <summary>The server replacement's rules the client relies on, each through its real HTTPS and /ws/ surface on loopback.</summary>
 public sealed class ServerRulesTests(ServerRulesTests.Server server) : IClassFixture<ServerRulesTests.Server>
 {
     private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.UtcNow);
@@ -89,7 +90,7 @@ public sealed class ServerRulesTests(ServerRulesTests.Server server) : IClassFix
     {
         await using var owner = await server.SignUpAsync("Katherine");
         var org = await owner.CreateOrganizationAsync();
-        for (var i = 1; i <= 26; i++) Ok(await owner.Send(NewCustomer(org, $"Harbour {i:00}")));
+        for (var i = 1; i <= CustomerLimits.PageSize + 1; i++) Ok(await owner.Send(NewCustomer(org, $"Harbour {i:00}")));
         Ok(await owner.Send(NewCustomer(org, "Quarry")));
         var archived = Ok(await owner.Send(NewCustomer(org, "Harbour Old")));
         Ok(await owner.Send(new SetCustomerArchivedAction { OrganizationId = org, CustomerId = archived.CustomerId, ExpectedRevision = archived.Revision, Archived = true }));
@@ -98,7 +99,7 @@ public sealed class ServerRulesTests(ServerRulesTests.Server server) : IClassFix
             Ok(await owner.Send(new GetCustomersRequest { OrganizationId = org, Search = search, PageNumber = page, SortDescending = descending, Archived = archivedOnly }));
         var first = await Page("harbour", 1);
         Assert.True(first.HasMore);
-        Assert.Equal(Enumerable.Range(1, 25).Select(i => $"Harbour {i:00}"), first.Items.Select(c => c.Details.Name));
+        Assert.Equal(Enumerable.Range(1, CustomerLimits.PageSize).Select(i => $"Harbour {i:00}"), first.Items.Select(c => c.Details.Name));
         var second = await Page("harbour", 2);
         Assert.False(second.HasMore);
         Assert.Equal(["Harbour 26"], second.Items.Select(c => c.Details.Name));

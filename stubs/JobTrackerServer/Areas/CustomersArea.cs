@@ -259,7 +259,7 @@ public static class CustomersArea
         return c.Ok(Dto(c, r.OrganizationId, x));
     }
 
-    private static CustomerDetailsDto Take(CustomerDetailsDto kept, CustomerDetailsDto duplicate, IReadOnlyCollection<CustomerMergeField> fields)
+    private static CustomerDetailsDto MergedDetails(CustomerDetailsDto kept, CustomerDetailsDto duplicate, IReadOnlyCollection<CustomerMergeField> fields)
     {
         bool Use(CustomerMergeField f) => fields.Contains(f);
         return kept with
@@ -303,7 +303,7 @@ public static class CustomersArea
         pair = (kept, duplicate);
         return c.Ok(new CustomerMergePreviewDto
         {
-            KeptCustomer = Dto(c, r.OrganizationId, kept), Duplicate = Dto(c, r.OrganizationId, duplicate), Result = Take(kept.Details, duplicate.Details, fields),
+            KeptCustomer = Dto(c, r.OrganizationId, kept), Duplicate = Dto(c, r.OrganizationId, duplicate), Result = MergedDetails(kept.Details, duplicate.Details, fields),
             Quotes = w.Quotes.Values.Count(q => q.CustomerId == duplicate.Id || q.ContactCustomerId == duplicate.Id),
             OpenJobs = jobs.Count(j => !j.Archived && j.Status == JobStatus.Open), CompletedJobs = jobs.Count(j => !j.Archived && j.Status != JobStatus.Open),
             ArchivedJobs = jobs.Count(j => j.Archived), ContactLinksMoved = outgoing.Count + incoming.Count - self - redundant,

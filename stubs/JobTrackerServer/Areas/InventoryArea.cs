@@ -46,7 +46,7 @@ public static class InventoryArea
 
     private static CommandResponse<CatalogueItemDto> Invalid(RequestContext c, string message) => c.Fail<CatalogueItemDto>(ErrorType.Validation, message);
 
-    private static bool Amount(decimal? value) => value is not { } v || v is >= 0 and <= InventoryLimits.MaximumAmount && decimal.Round(v, InventoryLimits.DecimalPlaces) == v;
+    private static bool ValidQuantity(decimal? value) => value is not { } v || v is >= 0 and <= InventoryLimits.MaximumAmount && decimal.Round(v, InventoryLimits.DecimalPlaces) == v;
 
     private static bool Stocked(ItemRecord i) => i.Details.Kind == CatalogueItemKind.StockedProduct;
 
@@ -140,7 +140,7 @@ public static class InventoryArea
         if (!string.IsNullOrWhiteSpace(d.Code) && w.Items.Values.Any(i => i.Id != r.ItemId && !i.Archived && string.Equals(i.Details.Code.Trim(), d.Code.Trim(), StringComparison.OrdinalIgnoreCase)))
             return Invalid(c, "Another item already uses this code.");
         var opening = exists || d.Kind != CatalogueItemKind.StockedProduct ? 0 : r.OpeningQuantity ?? 0;
-        if (!Amount(opening)) return Invalid(c, "Current quantity must be zero or positive, with up to four decimal places.");
+        if (!ValidQuantity(opening)) return Invalid(c, "Current quantity must be zero or positive, with up to four decimal places.");
         if (opening > 0 && c.Deny<CatalogueItemDto>(r.OrganizationId, "inventory.receive", true, Feature) is { } noReceive) return noReceive;
         // Prices are stored tax-exclusive; an inclusive selling price remembers the rate it was entered at.
         var rate = w.Settings.Tax.Rate;
@@ -212,7 +212,7 @@ public static class InventoryArea
         if (item.Archived || !Stocked(item)) return Invalid(c, "Stock is recorded only for active stocked products.");
         var change = r.Kind == StockMovementKind.Used ? -r.Quantity : r.Quantity;
         if (r.MovementId == Guid.Empty || (r.Kind == StockMovementKind.Adjustment ? r.Quantity == 0 : r.Quantity <= 0)
-            || !Amount(Math.Abs(r.Quantity)) || item.Quantity + change is < 0 or > InventoryLimits.MaximumAmount
+            || !ValidQuantity(Math.Abs(r.Quantity)) || item.Quantity + change is < 0 or > InventoryLimits.MaximumAmount
             || string.IsNullOrWhiteSpace(r.Reason) || r.Reason.Length > InventoryLimits.Reason)
             return Invalid(c, "Enter a valid quantity and reason. Stock cannot go below zero.");
         Move(c, r.OrganizationId, item, r.Kind, r.Quantity, r.Reason.Trim(), r.MovementId);

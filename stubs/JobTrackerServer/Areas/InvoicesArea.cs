@@ -295,7 +295,7 @@ public static class InvoicesArea
         return Area.Remember(w, operationId, c.Ok(Dto(c, w.Id, i)));
     }
 
-    private static bool Money(decimal amount) => amount > 0 && decimal.Round(amount, 2) == amount && amount <= QuoteLimits.MaximumAmount;
+    private static bool ValidPaymentAmount(decimal amount) => amount > 0 && decimal.Round(amount, 2) == amount && amount <= QuoteLimits.MaximumAmount;
 
     private static CommandResponse<InvoiceDto> Change(ChangeInvoiceAction r, RequestContext c)
     {
@@ -323,7 +323,7 @@ public static class InvoicesArea
                 (i.Totals, i.IssueDate, i.DueDate) = (totals, today, due);
                 return Changed(c, w, i, r.OperationId, "Issued");
             case InvoiceAction.RecordPayment when i.Status is InvoiceStatus.Unpaid or InvoiceStatus.PartlyPaid:
-                if (!Money(r.Amount) || r.Amount > balance || r.PaymentDate is null || note.Length > 200)
+                if (!ValidPaymentAmount(r.Amount) || r.Amount > balance || r.PaymentDate is null || note.Length > 200)
                     return Invalid(c, "Enter a payment date and an amount above zero, within the balance, to the cent.");
                 i.Payments.Add(new InvoicePaymentDto { PaymentId = Guid.CreateVersion7(), Date = r.PaymentDate.Value, Amount = r.Amount, Reference = note });
                 return Changed(c, w, i, r.OperationId, "Recorded a payment");
@@ -334,7 +334,7 @@ public static class InvoicesArea
             case InvoiceAction.CorrectPayment when i.Status != InvoiceStatus.Void && payment is not null:
                 var reason = r.CorrectionReason?.Trim() ?? string.Empty;
                 if (reason.Length is 0 or > 500) return Invalid(c, "Enter a reason of up to 500 characters.");
-                if (!Money(r.Amount) || r.Amount > balance + payment.Amount || r.PaymentDate is null || note.Length > 200)
+                if (!ValidPaymentAmount(r.Amount) || r.Amount > balance + payment.Amount || r.PaymentDate is null || note.Length > 200)
                     return Invalid(c, "Enter a payment date and an amount above zero, within the balance, to the cent.");
                 i.Payments[i.Payments.IndexOf(payment)] = payment with { ReversedUtc = DateTime.UtcNow, ReversalReason = reason };
                 i.Payments.Add(new InvoicePaymentDto
