@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace JobTracker.Tests.Client;
 
-/// <summary>The rules of 005's own local services: the server address and the preferences file.</summary>
+/// <summary>The rules of the program's own local services: the server address and the preferences file.</summary>
 public class AppServicesTests
 {
     private const string Fixed = "https://jobtracker.example/";

@@ -166,7 +166,7 @@ public sealed class ServerRulesTests(ServerRulesTests.Server server) : IClassFix
         return response.Data!;
     }
 
-    /// <summary>One signed-in device: its tokens and the 012 ConnectionService it talks to /ws/ with.</summary>
+    /// <summary>One signed-in device: its tokens and the TELRATRONet.Base.Client ConnectionService it talks to /ws/ with.</summary>
     public sealed class Device(string email, string deviceId, JsonElement tokens) : IAccessTokenProvider, IAsyncDisposable
     {
         public string Email { get; } = email;

@@ -2,7 +2,7 @@ using CyvaTia.Security.Permissions.Catalog;
 
 namespace JobTracker.Server;
 
-/// <summary>The organization permission catalogue: every key the client checks (008 *PermissionKeys and the rest it names).</summary>
+/// <summary>The organization permission catalogue: every key the client checks (JobTracker.Shared *PermissionKeys and the rest it names).</summary>
 public static class PermissionCatalogue
 {
     private static readonly (string Category, string Name, string Description, (string Key, string Name)[] Permissions)[] Areas =
