@@ -355,15 +355,12 @@ public sealed class WebSocketClient : IWebSocketClient
 
     public async ValueTask DisposeAsync()
     {
-        // Repeated calls do nothing; _disposed is set first so DisconnectAsync below still runs
-        // its own check.
+        // Repeated calls do nothing; _disposed is set only after DisconnectAsync, whose own check
+        // would otherwise throw before the socket is closed.
         if (_disposed) return;
-        _disposed = true;
 
         try
         {
-            // DisconnectAsync calls ThrowIfDisposed, which throws because the flag is already set;
-            // the catch hides this.
             await DisconnectAsync().ConfigureAwait(false);
         }
         catch
@@ -372,6 +369,7 @@ public sealed class WebSocketClient : IWebSocketClient
         }
         finally
         {
+            _disposed = true;
             _lifecycleCts?.Dispose();
             _sendLock.Dispose();
         }

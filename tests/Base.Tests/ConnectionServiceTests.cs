@@ -25,6 +25,7 @@ public sealed class ConnectionServiceTests : IDisposable
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly LoopbackServer _server = new();
     private readonly Probe _probe = new();
+    private readonly ServiceProvider _provider;
     private readonly ConnectionService _connection;
     private readonly Channel<ConnectionStateChanged> _changes = Channel.CreateUnbounded<ConnectionStateChanged>();
 
@@ -35,7 +36,8 @@ public sealed class ConnectionServiceTests : IDisposable
         services.AddSingleton(_probe);
         services.AddCommandFlow(options => options.UseD4RKNetClient().ScanAssemblyContaining<ConnectionServiceTests>());
         services.AddD4RKNetBaseClient();
-        _connection = (ConnectionService)services.BuildServiceProvider().GetRequiredService<IConnectionService>();
+        _provider = services.BuildServiceProvider();
+        _connection = (ConnectionService)_provider.GetRequiredService<IConnectionService>();
         _connection.ReconnectDelay = TimeSpan.FromMilliseconds(50);
         _connection.StateChanged += (change, _) => { _changes.Writer.TryWrite(change); return Task.CompletedTask; };
     }
@@ -155,6 +157,17 @@ public sealed class ConnectionServiceTests : IDisposable
         Assert.Equal(ConnectionState.Disconnected, _connection.State);
         Assert.Equal(4, _server.Authorizations.Count);
         await Assert.ThrowsAsync<InvalidOperationException>(() => _connection.SendRequestAsync(new EchoRequest()));
+    }
+
+    [Fact]
+    public async Task Disposing_the_services_at_shutdown_closes_the_open_socket()
+    {
+        var server = await ConnectAsync();
+        var received = server.ReceiveAsync(new byte[64], default);
+        var closing = received.ContinueWith(_ => server.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default)).Unwrap();
+        await _provider.DisposeAsync();
+        Assert.Equal(WebSocketMessageType.Close, (await received.WaitAsync(Wait)).MessageType);
+        await closing;
     }
 
     public sealed class Probe
